@@ -1,0 +1,50 @@
+#pragma warning disable 1591
+
+[assembly: global::System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
+#pragma warning restore 1591
+
+namespace ValraVia
+{
+	public partial class Resource
+	{
+		public partial class Styleable
+		{
+			
+			private Styleable ()
+			{
+			}
+		}
+		
+		public class Xml
+		{
+			
+			// aapt resource value: 0x7f130000
+			public static int image_share_filepaths = 2131755008;
+			
+			// aapt resource value: 0x7f130001
+			public static int standalone_badge = 2131755009;
+			
+			// aapt resource value: 0x7f130002
+			public static int standalone_badge_gravity_bottom_end = 2131755010;
+			
+			// aapt resource value: 0x7f130003
+			public static int standalone_badge_gravity_bottom_start = 2131755011;
+			
+			// aapt resource value: 0x7f130004
+			public static int standalone_badge_gravity_top_start = 2131755012;
+			
+			// aapt resource value: 0x7f130005
+			public static int standalone_badge_offset = 2131755013;
+			
+			static Xml()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Xml()
+			{
+			}
+		}
+	}
+}
+#pragma warning restore 1591

@@ -1,0 +1,15 @@
+using System;
+using SQLite;
+
+namespace AlteBex.Model
+{
+    public class StatutsMachine
+    {
+        /// <summary>
+        /// Id is assigned by SQLite on insert.
+        /// </summary>
+        [PrimaryKey, AutoIncrement]
+        public Int32 id { get; set; }
+        public string libelle { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using SQLite;
+
+namespace AlteBex.Model
+{
+    public class Travaux
+    {
+        /// <summary>
+        /// Id comes from the data, not from AutoIncrement.
+        /// </summary>
+        [PrimaryKey]
+        public Int32 Id { get; set; }
+        public string Libelle { get; set; }
+    }
+}
