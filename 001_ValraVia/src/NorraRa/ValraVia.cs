@@ -1,7 +1,7 @@
 using System;
 using System.Timers;
 
-using OPT1_ClassLib;
+using SYMETIX_ClassLib;
 using Android;
 
 using SylaTor;
@@ -51,7 +51,7 @@ namespace NorraRa
             // call is not guarded against repeats.
             if (Now.Hour == 23 && Now.Minute == 59)
             {
-                LanveTra.KillMyApp_static();
+                SylaTor.LanveTra.KillMyApp_static();
             }
 
 
@@ -65,18 +65,18 @@ namespace NorraRa
                 try  // Le try est pour pouvoir déverouiller même si une erreur s'est produite
                 {
                     // On lance le check d'alertes toutes les 30 minutes
-                    if (LanveTra.EnableBackgroundSync && LastAlert.AddMinutes(30) < Now)
+                    if (SylaTor.LanveTra.EnableBackgroundSync && LastAlert.AddMinutes(30) < Now)
                     {
                         try
                         {
-                            LanveTra.RenseignePointageDepuisInters_static();
-                            string Retour = LanveTra.CheckAlertes();
+                            SylaTor.LanveTra.RenseignePointageDepuisInters_static();
+                            string Retour = SylaTor.LanveTra.CheckAlertes();
                             // Set only on success, so a failed check is retried on the next tick,
                             // 10 s later.
                             LastAlert = DateTime.Now;
                             if (Retour != "")
                             {
-                                LanveTra.Alert("ATTENTION !", Retour, true);
+                                SylaTor.LanveTra.Alert("ATTENTION !", Retour, true);
                             }
                         }
                         catch (Exception ex)
@@ -85,26 +85,26 @@ namespace NorraRa
                         }
                     }
 
-                    if (LanveTra.EnableBackgroundSync && Objets.IsWANConnected(true))
+                    if (SylaTor.LanveTra.EnableBackgroundSync && Objets.IsWANConnected(true))
                     {
                         // Cleared first so that only an error raised by this update run gets
                         // logged.
-                        LanveTra.LastErrorMessage = "";
-                        LanveTra.ScanDownloadAndRunDataUpdate();
-                        if (LanveTra.LastErrorMessage != "")
+                        SylaTor.LanveTra.LastErrorMessage = "";
+                        SylaTor.LanveTra.ScanDownloadAndRunDataUpdate();
+                        if (SylaTor.LanveTra.LastErrorMessage != "")
                         {
-                            LanveTra.AddLog("Une erreur s'est produite pendant l'intégration de données transmises par le serveur : " + LanveTra.LastErrorMessage, 1, "M2M");
+                            SylaTor.LanveTra.AddLog("Une erreur s'est produite pendant l'intégration de données transmises par le serveur : " + SylaTor.LanveTra.LastErrorMessage, 1, "M2M");
                         }
 
                         // A full resend at most every 5 minutes; other ticks send with false.
                         if ((DateTime.Now - LastResend).TotalMinutes >= FrequenceReSendInMinutes)
                         {
-                            LanveTra.SendDatas(null, true);
+                            SylaTor.LanveTra.SendDatas(null, true);
                             LastResend = DateTime.Now;
                         }
                         else
                         {
-                            LanveTra.SendDatas(null, false);
+                            SylaTor.LanveTra.SendDatas(null, false);
                         }
 
                     }
@@ -117,7 +117,7 @@ namespace NorraRa
             }
             else if ((Now - LockedTime).TotalMinutes > TimeOutLockMinutes)
             {
-                LanveTra.AddLog("Synchro vérouillée depuis plus de " + TimeOutLockMinutes + " (" + LockedTime.ToShortTimeString() + ") : Déverouillage automatique.  Dernier message d'erreur connu : " + LanveTra.LastErrorMessage, 2, "M2M");
+                SylaTor.LanveTra.AddLog("Synchro vérouillée depuis plus de " + TimeOutLockMinutes + " (" + LockedTime.ToShortTimeString() + ") : Déverouillage automatique.  Dernier message d'erreur connu : " + SylaTor.LanveTra.LastErrorMessage, 2, "M2M");
                 Locked = false;
             }
         }

@@ -8,7 +8,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using XLabs.Forms.Controls;
 using SylaTor;
-using OPT1_ClassLib;
+using SYMETIX_ClassLib;
 
 namespace AlteBex.View
 {
@@ -50,7 +50,7 @@ namespace AlteBex.View
             // The next line id is one above the largest stored id. If the largest is 41 the next
             // is 42, and on an empty table it is 1. The counter only goes up in bAjouter_Click,
             // after each insert.
-            idDemandeArticle = int.Parse(cn.getSelect("SELECT COALESCE(MAX(idDemandeArticle),0) FROM OPT1_M2M_DMDREAPLIG")) + 1;
+            idDemandeArticle = int.Parse(cn.getSelect("SELECT COALESCE(MAX(idDemandeArticle),0) FROM SYMETIX_M2M_DMDREAPLIG")) + 1;
             listeArticles = new ObservableCollection<Articles>();
             // The catalogue list is capped at 200 rows. Sorting by length first puts "A12" before
             // "A100".
@@ -58,7 +58,7 @@ namespace AlteBex.View
             DemandeFiltre.ItemsSource = listeArticles;
             LignesDeLaDemande = new ObservableCollection<DemandeReapproArticle>();
             // The general comments of the selected request are loaded into eCommentaires.
-            eCommentaires.Text = cn.getSelect("SELECT Commentaires FROM OPT1_M2M_DMDREAPENT WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";");
+            eCommentaires.Text = cn.getSelect("SELECT Commentaires FROM SYMETIX_M2M_DMDREAPENT WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";");
             estCommande = pEstCommande;
             if(estCommande)
             {
@@ -82,7 +82,7 @@ namespace AlteBex.View
             if (idDemandeSelectionnee > 0)
             {
                 idDemande = idDemandeSelectionnee;
-                arttmp = cnx.Query<DemandeReapproArticle>("SELECT * FROM [OPT1_M2M_DMDREAPLIG] WHERE idDemande = " + idDemandeSelectionnee.ToString()+";");
+                arttmp = cnx.Query<DemandeReapproArticle>("SELECT * FROM [SYMETIX_M2M_DMDREAPLIG] WHERE idDemande = " + idDemandeSelectionnee.ToString()+";");
             }
             else
             {
@@ -92,7 +92,7 @@ namespace AlteBex.View
                 // With no request selected, this reloads lines still marked "A valider" that have
                 // the same estCommande flag. Lines added earlier but never sent therefore show up
                 // again here.
-                arttmp = cnx.Query<DemandeReapproArticle>("SELECT * FROM [OPT1_M2M_DMDREAPLIG] WHERE StatutSynchro LIKE '%" + statutASelect + "%' AND COALESCE(estCommande,'0') = '" + strCommande +"';");
+                arttmp = cnx.Query<DemandeReapproArticle>("SELECT * FROM [SYMETIX_M2M_DMDREAPLIG] WHERE StatutSynchro LIKE '%" + statutASelect + "%' AND COALESCE(estCommande,'0') = '" + strCommande +"';");
             }
             foreach (DemandeReapproArticle art in arttmp)
             {
@@ -161,12 +161,12 @@ namespace AlteBex.View
                     // The line is removed both from the screen and from the table. No other step
                     // restores it.
                     LignesDeLaDemande.Remove(daSuppr);
-                    cnx.Execute("DELETE FROM OPT1_M2M_DMDREAPLIG WHERE idDemandeArticle = " + daSuppr.idDemandeArticle.ToString() +";");
+                    cnx.Execute("DELETE FROM SYMETIX_M2M_DMDREAPLIG WHERE idDemandeArticle = " + daSuppr.idDemandeArticle.ToString() +";");
                 }
             }
         }
 
-        public void onSBFocused(System.Object sender, SelectedItemChangedEventArgs e) 
+        public void onSBFocused(System.Object sender, FocusEventArgs e) 
         {
             BlocRechercheDemande.HeightRequest = 400;
             BlocRechercheDemande.MinimumHeightRequest = 400;
@@ -220,7 +220,7 @@ namespace AlteBex.View
                     {
                         articleAAjouter.StatutSynchro = "En erreur";
                     }
-                    String updateString = "UPDATE [OPT1_M2M_DMDREAPLIG] SET Quantite=" + articleAAjouter.Quantite.ToString() + " WHERE ReferenceArticle='" + Objets.StrClean(articleAAjouter.ReferenceArticle) + "' AND idDemande=" + idDemandeSelectionnee.ToString() + " AND COALESCE(estCommande,'0')='"+strCommande+"'";
+                    String updateString = "UPDATE [SYMETIX_M2M_DMDREAPLIG] SET Quantite=" + articleAAjouter.Quantite.ToString() + " WHERE ReferenceArticle='" + Objets.StrClean(articleAAjouter.ReferenceArticle) + "' AND idDemande=" + idDemandeSelectionnee.ToString() + " AND COALESCE(estCommande,'0')='"+strCommande+"'";
 
                     
                     // The update runs first. If it touches no row, the reference is not yet in
@@ -234,7 +234,7 @@ namespace AlteBex.View
                         articleAAjouter.idDemande = idDemandeSelectionnee;
 
                         LignesDeLaDemande.Add(articleAAjouter);
-                        cnx.Execute("INSERT INTO OPT1_M2M_DMDREAPLIG (ReferenceArticle, Designation, StatutSynchro, Quantite, idDemandeArticle, idDemande, estCommande, qteRestante ) VALUES ('" + Objets.StrClean(articleAAjouter.ReferenceArticle) + "','" + Objets.StrClean(articleAAjouter.Designation) + "', '" + Objets.StrClean(articleAAjouter.StatutSynchro) + "'," + articleAAjouter.Quantite.ToString() + "," + idDemandeArticle.ToString() + "," + idDemandeSelectionnee.ToString() + ",'" + strCommande + "','0')");
+                        cnx.Execute("INSERT INTO SYMETIX_M2M_DMDREAPLIG (ReferenceArticle, Designation, StatutSynchro, Quantite, idDemandeArticle, idDemande, estCommande, qteRestante ) VALUES ('" + Objets.StrClean(articleAAjouter.ReferenceArticle) + "','" + Objets.StrClean(articleAAjouter.Designation) + "', '" + Objets.StrClean(articleAAjouter.StatutSynchro) + "'," + articleAAjouter.Quantite.ToString() + "," + idDemandeArticle.ToString() + "," + idDemandeSelectionnee.ToString() + ",'" + strCommande + "','0')");
                         // The increment happens only after an insert, so ids stay consecutive and
                         // unique within this screen.
                         idDemandeArticle += 1;
@@ -288,25 +288,25 @@ namespace AlteBex.View
                 {
                     // Each line moves from idDemandeSelectionnee to idDemande, and its remaining
                     // quantity starts equal to its requested quantity.
-                    cnx.Execute("UPDATE OPT1_M2M_DMDREAPLIG SET Quantite='" + articleAUpdate.Quantite.ToString() + "', qteRestante ='" + articleAUpdate.Quantite.ToString()+"', StatutSynchro='A envoyer', idDemande = " + idDemande.ToString() + ", Commentaires = '" + Objets.StrClean(articleAUpdate.Commentaires) + "' WHERE idDemande = ' " + Objets.StrClean(idDemandeSelectionnee.ToString()) + "' AND idDemandeArticle = '" + Objets.StrClean(articleAUpdate.idDemandeArticle.ToString()) + "' AND COALESCE(estCommande,'0')='" + strCommande + "' ;");
+                    cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Quantite='" + articleAUpdate.Quantite.ToString() + "', qteRestante ='" + articleAUpdate.Quantite.ToString()+"', StatutSynchro='A envoyer', idDemande = " + idDemande.ToString() + ", Commentaires = '" + Objets.StrClean(articleAUpdate.Commentaires) + "' WHERE idDemande = ' " + Objets.StrClean(idDemandeSelectionnee.ToString()) + "' AND idDemandeArticle = '" + Objets.StrClean(articleAUpdate.idDemandeArticle.ToString()) + "' AND COALESCE(estCommande,'0')='" + strCommande + "' ;");
                 }
 
                 // A request with id 0 is new. It gets its header row under the timestamp id, and
                 // then any header left under id 0 of the same type is deleted.
                 if(idDemandeSelectionnee == 0)
                 {
-                    cnx.Execute("INSERT INTO OPT1_M2M_DMDREAPENT (idDemande, dateDemande, QuantiteArticles, StatutSynchro, Commentaires, estCommande, statutDemande) VALUES (" + idDemande.ToString() + ", '" + DateTime.Now.ToString("dd/MM/yyyy") + "'," + qteReappro + ",'A envoyer','" + Objets.StrClean(eCommentaires.Text) + "','" + strCommande + "','En cours')");
-                    cnx.Execute("DELETE FROM OPT1_M2M_DMDREAPENT WHERE idDemande = 0 AND estCommande='"+ strCommande + "';");
+                    cnx.Execute("INSERT INTO SYMETIX_M2M_DMDREAPENT (idDemande, dateDemande, QuantiteArticles, StatutSynchro, Commentaires, estCommande, statutDemande) VALUES (" + idDemande.ToString() + ", '" + DateTime.Now.ToString("dd/MM/yyyy") + "'," + qteReappro + ",'A envoyer','" + Objets.StrClean(eCommentaires.Text) + "','" + strCommande + "','En cours')");
+                    cnx.Execute("DELETE FROM SYMETIX_M2M_DMDREAPENT WHERE idDemande = 0 AND estCommande='"+ strCommande + "';");
                 }
                 else
                 {
                     // For an existing request the header keeps its id, and only its status and
                     // comments change.
-                    cnx.Execute("UPDATE OPT1_M2M_DMDREAPENT SET StatutSynchro='A envoyer', Commentaires='" + Objets.StrClean(eCommentaires.Text) + "' WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";");
+                    cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPENT SET StatutSynchro='A envoyer', Commentaires='" + Objets.StrClean(eCommentaires.Text) + "' WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";");
 
                     foreach(DemandeReapproArticle daU in LignesDeLaDemande)
                     {
-                        cnx.Execute("UPDATE OPT1_M2M_DMDREAPLIG SET Quantite='" + daU.Quantite.ToString() + "', StatutSynchro='A envoyer', Commentaires = '" + Objets.StrClean(daU.Commentaires) + "' WHERE idDemande = " + Objets.StrClean(idDemandeSelectionnee.ToString()) + " AND idDemandeArticle = '" + Objets.StrClean(daU.idDemandeArticle.ToString()) + "';");
+                        cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Quantite='" + daU.Quantite.ToString() + "', StatutSynchro='A envoyer', Commentaires = '" + Objets.StrClean(daU.Commentaires) + "' WHERE idDemande = " + Objets.StrClean(idDemandeSelectionnee.ToString()) + " AND idDemandeArticle = '" + Objets.StrClean(daU.idDemandeArticle.ToString()) + "';");
                     }
                 }
                 popOk();
@@ -342,14 +342,14 @@ namespace AlteBex.View
         /// </summary>
         public Boolean SaveCom()
         {
-            String requete = "SELECT COUNT(idDemande) FROM OPT1_M2M_DMDREAPLIG WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";";
+            String requete = "SELECT COUNT(idDemande) FROM SYMETIX_M2M_DMDREAPLIG WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";";
             if ((int.Parse(cn.getSelect(requete))==1))
             {
-                cnx.Execute("UPDATE OPT1_M2M_DMDREAPENT SET Commentaires='" + Objets.StrClean(eCommentaires.Text) + "' WHERE idDemande = " + idDemandeSelectionnee.ToString()+";");
+                cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPENT SET Commentaires='" + Objets.StrClean(eCommentaires.Text) + "' WHERE idDemande = " + idDemandeSelectionnee.ToString()+";");
             }
             else
             {
-                cnx.Execute("UPDATE OPT1_M2M_DMDREAPENT SET Commentaires='" + Objets.StrClean(eCommentaires.Text) + "' WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";");
+                cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPENT SET Commentaires='" + Objets.StrClean(eCommentaires.Text) + "' WHERE idDemande = " + idDemandeSelectionnee.ToString() + ";");
 
             }
 
@@ -357,15 +357,15 @@ namespace AlteBex.View
             // empty request is not kept.
             if ((idDemandeSelectionnee != 0)&&(idDemandeSelectionnee != -1))
             {
-                int nombreArticles = int.Parse(cn.getSelect("SELECT COUNT (idDemandeArticle) FROM OPT1_M2M_DMDREAPLIG WHERE idDemande = '" + idDemandeSelectionnee.ToString() + "'"));
+                int nombreArticles = int.Parse(cn.getSelect("SELECT COUNT (idDemandeArticle) FROM SYMETIX_M2M_DMDREAPLIG WHERE idDemande = '" + idDemandeSelectionnee.ToString() + "'"));
                 if (nombreArticles == 0){
-                    cnx.Execute("DELETE FROM OPT1_M2M_DMDREAPENT WHERE idDemande ='" + idDemandeSelectionnee.ToString() + "'");
+                    cnx.Execute("DELETE FROM SYMETIX_M2M_DMDREAPENT WHERE idDemande ='" + idDemandeSelectionnee.ToString() + "'");
                 }
                 
             }
             foreach (DemandeReapproArticle a in LignesDeLaDemande)
             {
-                cnx.Execute("UPDATE OPT1_M2M_DMDREAPLIG SET Commentaires='" + Objets.StrClean(a.Commentaires) + "', Quantite=" + a.Quantite.ToString()+ " WHERE idDemandeArticle = '" + a.idDemandeArticle.ToString() + "' AND idDemande = '" + a.idDemande.ToString() + "';");
+                cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Commentaires='" + Objets.StrClean(a.Commentaires) + "', Quantite=" + a.Quantite.ToString()+ " WHERE idDemandeArticle = '" + a.idDemandeArticle.ToString() + "' AND idDemande = '" + a.idDemande.ToString() + "';");
 
             }
             Navigation.PopAsync();

@@ -3,7 +3,6 @@ using AlteBex.Service;
 using SQLite;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using AlteBex.Classe;
 using SylaTor;
 using Xamarin.Forms.Internals;
 

@@ -1,5 +1,5 @@
 using System;
-using SYMETIX_Controls.Controls;
+using OPT1_Controls.Controls;
 
 using AlteBex.Model;
 using AlteBex.Service;

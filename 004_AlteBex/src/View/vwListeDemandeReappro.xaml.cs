@@ -47,8 +47,8 @@ namespace AlteBex.View
             listeDemandes = new ObservableCollection<DemandeReappro>();
             // The INNER JOIN drops requests that have no lines, and COUNT(*) gives the number of
             // lines per request.
-            string strSQL = @"SELECT E.idDemande, E.dateDemande, COUNT(*) AS QuantiteArticles, E.StatutSynchro, E.Commentaires, E.estCommande FROM [OPT1_M2M_DMDREAPENT] E
-                        INNER JOIN[OPT1_M2M_DMDREAPLIG] L ON L.idDemande = E.idDemande
+            string strSQL = @"SELECT E.idDemande, E.dateDemande, COUNT(*) AS QuantiteArticles, E.StatutSynchro, E.Commentaires, E.estCommande FROM [SYMETIX_M2M_DMDREAPENT] E
+                        INNER JOIN[SYMETIX_M2M_DMDREAPLIG] L ON L.idDemande = E.idDemande
                         WHERE E.StatutSynchro LIKE ? AND COALESCE(E.estCommande,'0') = ? GROUP BY E.idDemande, E.dateDemande, E.StatutSynchro, E.Commentaires, E.estCommande
                           ORDER BY E.idDemande DESC;";
 

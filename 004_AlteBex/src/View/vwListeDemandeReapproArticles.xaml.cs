@@ -38,7 +38,7 @@ namespace AlteBex.View
             cn = app.connexionServices;
             cnx = app.connexion();
             listeDemandes = new ObservableCollection<DemandeReapproArticle>();
-            foreach (DemandeReapproArticle l in cnx.Query<DemandeReapproArticle>("SELECT * FROM [OPT1_M2M_DMDREAPLIG] WHERE idDemande = ? AND COALESCE(estCommande,'0') = ?; ", pSelect, strCommande))
+            foreach (DemandeReapproArticle l in cnx.Query<DemandeReapproArticle>("SELECT * FROM [SYMETIX_M2M_DMDREAPLIG] WHERE idDemande = ? AND COALESCE(estCommande,'0') = ?; ", pSelect, strCommande))
             {
                 listeDemandes.Add(l);
             }
@@ -47,7 +47,7 @@ namespace AlteBex.View
             MyListReappro.ItemsSource = listeDemandes;
             // The overall comment comes from the header table and uses the same request and order
             // filter as the lines.
-            lCommentaires.Text = cn.getSelect("SELECT Commentaires FROM OPT1_M2M_DMDREAPENT WHERE idDemande = " + pSelect.ToString() + " AND COALESCE(estCommande,'0') = '" + strCommande + "';");
+            lCommentaires.Text = cn.getSelect("SELECT Commentaires FROM SYMETIX_M2M_DMDREAPENT WHERE idDemande = " + pSelect.ToString() + " AND COALESCE(estCommande,'0') = '" + strCommande + "';");
         }
     }
 }

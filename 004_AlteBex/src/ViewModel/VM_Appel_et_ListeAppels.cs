@@ -2,7 +2,7 @@ using AlteBex.Model;
 using AlteBex.Service;
 using AlteBex.View;
 using OPT1_Controls;
-using OPT1_ClassLib;
+using SYMETIX_ClassLib;
 using GalaSoft.MvvmLight;
 using System;
 using System.Collections.Generic;
@@ -519,14 +519,14 @@ namespace AlteBex.ViewModel
                 {
                     _DateIntervention = DateTime.ParseExact(value, "dd/MM/yyyy", ci);
                 }
-                catch (Exception ex) { DateIntervention = OPT1_ClassLib.Objets.Date2StrFr(DateTime.Now, true); }
+                catch (Exception ex) { DateIntervention = SYMETIX_ClassLib.Objets.Date2StrFr(DateTime.Now, true); }
 
                 RaisePropertyChanged("DateIntervention");
             }
         }
         public string DateInterventionInSQL
         {
-            get => OPT1_ClassLib.Objets.Date2SQL(_DateIntervention, false, false);
+            get => SYMETIX_ClassLib.Objets.Date2SQL(_DateIntervention, false, false);
         }
 
         // heure debut d'intervention
@@ -665,7 +665,7 @@ namespace AlteBex.ViewModel
             // idLog is assigned here rather than by the database: start one above the highest
             // existing value, or 1 when the table is empty. enregistreHeure then increments it
             // after each insert.
-            nombreDemandes = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM OPT1_M2M_LOG_ETAT_APPEL")) + 1;
+            nombreDemandes = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL")) + 1;
         }
 
         /// <summary>
@@ -684,7 +684,7 @@ namespace AlteBex.ViewModel
             string dateLog = DateTime.Now.ToString("dd/MM/yyyy");
             // The login and button label go through StrClean before the SQL text is built. The
             // time and the date are inserted as they are, with the date in dd/MM/yyyy form.
-            connexion.Execute("INSERT INTO OPT1_M2M_LOG_ETAT_APPEL (numAppel, loginTech, typeBouton, heureAppuie, idLog, StatutSynchro, dateLog) VALUES(" + logAppel.numAppel.ToString() + ",'" + OPT1_ClassLib.Objets.StrClean(logAppel.loginTech) + "','" + OPT1_ClassLib.Objets.StrClean(logAppel.typeBouton) + "','" + logAppel.heureAppuie + "'," + logAppel.idLog.ToString() + ",'A envoyer','" + dateLog + "')");
+            connexion.Execute("INSERT INTO SYMETIX_M2M_LOG_ETAT_APPEL (numAppel, loginTech, typeBouton, heureAppuie, idLog, StatutSynchro, dateLog) VALUES(" + logAppel.numAppel.ToString() + ",'" + SYMETIX_ClassLib.Objets.StrClean(logAppel.loginTech) + "','" + SYMETIX_ClassLib.Objets.StrClean(logAppel.typeBouton) + "','" + logAppel.heureAppuie + "'," + logAppel.idLog.ToString() + ",'A envoyer','" + dateLog + "')");
             this.nombreDemandes++;
         }
 
@@ -879,7 +879,7 @@ namespace AlteBex.ViewModel
                 PresentationHeure heureDebut = new PresentationHeure(PresHeureDebut.placeholder, IsNotReadOnly);
                 heureDebut.Text = modAlteBex.getHeure();
                 PresHeureDebut = heureDebut;
-                DateIntervention = OPT1_ClassLib.Objets.Date2StrFr(DateTime.Now, true);
+                DateIntervention = SYMETIX_ClassLib.Objets.Date2StrFr(DateTime.Now, true);
             });
 
             c_actuHeureFin = new Command(() =>
@@ -887,13 +887,13 @@ namespace AlteBex.ViewModel
                 PresentationHeure heureFin = new PresentationHeure(PresHeureFin.placeholder, IsNotReadOnly);
                 heureFin.Text = modAlteBex.getHeure();
                 PresHeureFin = heureFin;
-                DateIntervention = OPT1_ClassLib.Objets.Date2StrFr(DateTime.Now, true);
+                DateIntervention = SYMETIX_ClassLib.Objets.Date2StrFr(DateTime.Now, true);
             });
             c_envoyer = new Command<int>((int pCallId) =>
             {
                 // pCallId from the view is what gets sent, but the "Fini" check is done against
                 // CallID, which is the selected call.
-                if (int.Parse(connexion.getSelect("SELECT COUNT(CallID) FROM Appels WHERE CallID =" + CallID.ToString() + " AND statutIntervention = '" + OPT1_ClassLib.Objets.StrClean("Fini") + "';")) == 1)
+                if (int.Parse(connexion.getSelect("SELECT COUNT(CallID) FROM Appels WHERE CallID =" + CallID.ToString() + " AND statutIntervention = '" + SYMETIX_ClassLib.Objets.StrClean("Fini") + "';")) == 1)
                 {
                     SauvegarderEtEnvoyer(pCallId);
                     // Runs as soon as SauvegarderEtEnvoyer has been started, because that async
@@ -1392,7 +1392,7 @@ namespace AlteBex.ViewModel
 
             PresHeureDebut = new PresentationHeure(SelectedAppels.HArrivee, IsNotReadOnly);
             PresHeureFin = new PresentationHeure(SelectedAppels.HDepart, IsNotReadOnly);
-            DateIntervention = OPT1_ClassLib.Objets.Date2StrFr(SelectedAppels.DateIntervention, true);
+            DateIntervention = SYMETIX_ClassLib.Objets.Date2StrFr(SelectedAppels.DateIntervention, true);
 
             int idLog = 0;
             int idLog2 = 0;
@@ -1404,8 +1404,8 @@ namespace AlteBex.ViewModel
             // The row with the highest idLog for each button type is the most recent press. When
             // nothing matches, COALESCE gives 0, and the query by idLog 0 normally returns
             // nothing, which shows "00:00".
-            idLog = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM OPT1_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + OPT1_ClassLib.Objets.StrClean("Début d'intervention") + "' AND numAppel = " + CallID + ";"));
-            select = cnx.Query<LogEtatAppel>("SELECT * FROM OPT1_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog + ";");
+            idLog = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("Début d'intervention") + "' AND numAppel = " + CallID + ";"));
+            select = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog + ";");
             if (select.Count != 0)
             {
                 lStatutDeb = new PresentationHeure(select[0].heureAppuie, IsNotReadOnly);
@@ -1415,8 +1415,8 @@ namespace AlteBex.ViewModel
                 lStatutDeb = new PresentationHeure("00:00", IsNotReadOnly);
             }
 
-            idLog2 = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM OPT1_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + OPT1_ClassLib.Objets.StrClean("En pause") + "' AND numAppel = " + CallID + ";"));
-            select2 = cnx.Query<LogEtatAppel>("SELECT * FROM OPT1_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog2 + ";");
+            idLog2 = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("En pause") + "' AND numAppel = " + CallID + ";"));
+            select2 = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog2 + ";");
             if (select2.Count != 0)
             {
                 lStatutPause = new PresentationHeure(select2[0].heureAppuie, IsNotReadOnly);
@@ -1427,8 +1427,8 @@ namespace AlteBex.ViewModel
                 lStatutPause = new PresentationHeure("00:00", IsNotReadOnly);
             }
 
-            idLog3 = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM OPT1_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + OPT1_ClassLib.Objets.StrClean("Fin d'intervention") + "' AND numAppel = " + CallID + ";"));
-            select3 = cnx.Query<LogEtatAppel>("SELECT * FROM OPT1_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog3 + ";");
+            idLog3 = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("Fin d'intervention") + "' AND numAppel = " + CallID + ";"));
+            select3 = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog3 + ";");
             if (select3.Count != 0)
             {
                 lStatutFin = new PresentationHeure(select3[0].heureAppuie, IsNotReadOnly);

@@ -1,0 +1,20 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using AlteBex.ViewModel;
+
+namespace AlteBex.View
+{
+    /// <summary>
+    /// State screen shown after login: one button per call list with its count, the social menu
+    /// and the two restocking screens; everything is driven by VM_EcranSelectionEtatsAppels.
+    /// </summary>
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class EcranSelectionEtatsAppels : ContentPage
+    {
+        public EcranSelectionEtatsAppels()
+        {
+            BindingContext = new VM_EcranSelectionEtatsAppels(this);
+            InitializeComponent();
+        }
+    }
+}
