@@ -12,7 +12,7 @@ namespace AlteBex.Droid
     /// is computed in OnCreate and the repeat is set up in OnStartCommand.
     /// </summary>
     [Service]
-    public class AutoLaunch : Service
+    public class AutoLaunch : Android.App.Service
     {
         /// <summary>
         /// Static, so every start of the service shares one timer and the schedule it holds.

@@ -119,14 +119,14 @@ namespace AlteBex.Droid
 
             try
             {
-                MyLibNative = new LanveTra(Android.App.Application.Context);
+                MyLibNative = new SylaTor.LanveTra(Android.App.Application.Context);
 
                 MyLibNative.AddLog_nonstatic("Version Android : " + XLabs.Platform.Device.AndroidDevice.CurrentDevice.FirmwareVersion, 4);
 
                 MyLibNative.AddLog_nonstatic("RAM restante : " + logDemarrageApp() + " Mo",4);
 
                 // This instance is never used after it is created.
-                ValraVia _NorraRa = new ValraVia();
+                NorraRa.ValraVia _NorraRa = new NorraRa.ValraVia();
                 var db = new SQLite_Android().GetConnection();
 
                 App app = new App(db,MyLibNative);

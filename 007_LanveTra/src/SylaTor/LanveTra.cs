@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using MINEVEL_Mobile_ILibNative;
 
 using Android.Content;
 using System.IO;
@@ -12,7 +11,6 @@ using System.Xml.Schema;
 using System.Data;
 using ZenviTo;
 using SQLite;
-using AlteBex.Models;
 using static AlteBex.App;
 using Xamarin.Forms;
 using static SYMETIX_ClassLib.Objets;
@@ -24,10 +22,8 @@ using SYMETIX_FTPClientHelper;
 using Android.Util;
 using System.Diagnostics;
 using LanveTra;
-using static AlteBex.Popups.PagePopUpCheckList;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 using System.Web;
-using System.Web.Services.Description;
 
 namespace SylaTor
 {
