@@ -57,6 +57,9 @@ namespace AndroidStub
             Environment.SetEnvironmentVariable("HOME", FilesDir);
             Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", FilesDir);
             Environment.SetEnvironmentVariable("TMPDIR", CacheDir + "/");
+            // The device's locale (ANDROID_LOCALE, default fr-FR as the technicians' devices).
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.CurrentCulture =
+                new System.Globalization.CultureInfo(Environment.GetEnvironmentVariable("ANDROID_LOCALE") ?? "fr-FR");
             queue = new BlockingCollection<Action>();
             lock (alerts) alerts.Clear();
             services.Clear();

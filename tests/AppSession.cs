@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using AndroidStub;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Tests
+{
+    // Starts the app as stubs/AndroidHost does (launcher activity on the Android stand-in), each session in its
+    // own app-data folder, and plays the user: pages, entries, buttons, alerts. Needs the FTP stand-in running.
+    public sealed class AppSession : IDisposable
+    {
+        public readonly string AppData;
+        public bool Killed;
+
+        /// <summary>Starts the app; appData: the folder of an earlier run, to start it again.</summary>
+        public AppSession(string appData = null, bool online = true)
+        {
+            FtpServer.Start();
+            AppData = appData ?? Directory.CreateTempSubdirectory("app").FullName;
+            Host.Install(AppData);
+            Host.Online = online;
+            Host.OnKillProcess = () => Killed = true;
+            var context = Android.App.Application.Context;
+            context.StartActivity(context.PackageManager.GetLaunchIntentForPackage(context.PackageName));
+            Until(() => Page is AlteBex.View.Login);
+        }
+
+        public static string NewLogin() => "tech" + Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public Page Page => (Application.Current?.MainPage as NavigationPage)?.CurrentPage;
+
+        public T Named<T>(string name) where T : Element => Page.FindByName<T>(name);
+
+        public void Until(Func<bool> done, int timeoutMs = 30000)
+        {
+            Assert.True(Host.RunUntil(done, timeoutMs), "timed out; alerts: " + string.Join(" / ", Host.PendingAlerts));
+        }
+
+        /// <summary>Waits for an alert whose title holds the text, checks it and answers it.</summary>
+        public PendingAlert Alert(string title, string answer = null, int timeoutMs = 60000)
+        {
+            Until(() => Host.PendingAlerts.Any(a => a.Title.Contains(title)), timeoutMs);
+            var alert = Host.PendingAlerts.Last();
+            Assert.Contains(title, alert.Title);
+            Assert.True(answer == null ? Host.Answer(true) : Host.Answer(answer));
+            return alert;
+        }
+
+        /// <summary>Taps the visible button or the toolbar item of the current page with this text.</summary>
+        public void Tap(string text)
+        {
+            var button = Page.LogicalChildren.SelectMany(Descendants).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisible);
+            if (button != null) ((IButtonController)button).SendClicked();
+            else ((IMenuItemController)Page.ToolbarItems.First(t => t.Text == text)).Activate();
+            Host.RunPending();
+        }
+
+        static System.Collections.Generic.IEnumerable<Element> Descendants(Element e) =>
+            new[] { e }.Concat(e.LogicalChildren.SelectMany(Descendants));
+
+        /// <summary>Runs the back-office stand-in with these arguments, as its command line does.</summary>
+        public static void BackOffice(params string[] args)
+        {
+            var main = Assembly.Load("BackOffice").EntryPoint;
+            main.Invoke(null, new object[] { args });
+        }
+
+        public void Dispose()
+        {
+            SylaTor.LanveTra.EnableBackgroundSync = false;
+            Host.RunPending();
+        }
+    }
+
+    static class FtpServer
+    {
+        static bool started;
+
+        public static void Start()
+        {
+            if (started) return;
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "stubs/ftp/start-ftp.sh"))) dir = dir.Parent;
+            var p = System.Diagnostics.Process.Start("bash", Path.Combine(dir.FullName, "stubs/ftp/start-ftp.sh"));
+            p.WaitForExit();
+            Assert.Equal(0, p.ExitCode);
+            started = true;
+        }
+    }
+}
