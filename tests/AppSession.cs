@@ -68,6 +68,22 @@ namespace Tests
             main.Invoke(null, new object[] { args });
         }
 
+        /// <summary>
+        /// Logs in as the user would (the back office has published the user's params first), up to the state
+        /// screen; the mileage and pointage reminders are answered.
+        /// </summary>
+        public void LogIn(string login, string password = "secret")
+        {
+            BackOffice("params", login, password, "Jean Dupont", "12", "1", "100");
+            Named<Entry>("login").Text = login;
+            Named<Entry>("password").Text = password;
+            Tap("Connexion");
+            Until(() => Page is AlteBex.View.EcranSelectionEtatsAppels, 60000);
+            Host.RunPending();
+            while (Host.PendingAlerts.Any(a => a.Title == "ATTENTION !"))
+                Host.Answer(true);
+        }
+
         public void Dispose()
         {
             SylaTor.LanveTra.EnableBackgroundSync = false;
@@ -79,12 +95,10 @@ namespace Tests
     {
         static bool started;
 
-        public static void Start()
+        public static void Start([System.Runtime.CompilerServices.CallerFilePath] string source = "")
         {
             if (started) return;
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs/ftp/start-ftp.sh"))) dir = dir.Parent;
-            var p = System.Diagnostics.Process.Start("bash", Path.Combine(dir.FullName, "stubs/ftp/start-ftp.sh"));
+            var p = System.Diagnostics.Process.Start("bash", Path.Combine(Path.GetDirectoryName(source), "../stubs/ftp/start-ftp.sh"));
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
             started = true;

@@ -6,19 +6,12 @@ using Xunit;
 
 namespace Tests
 {
-    // Starts the FTP server stand-in (stubs/ftp/start-ftp.sh) once; it does nothing when already running.
+    // The folder of the "Principal" account on the FTP stand-in, started once.
     public class FtpServerFixture
     {
         public readonly string Home = Path.Combine(Environment.GetEnvironmentVariable("FTP_ROOT") ?? "/tmp/bonssav-ftp", "ftp.example");
 
-        public FtpServerFixture()
-        {
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs/ftp/start-ftp.sh"))) dir = dir.Parent;
-            var p = Process.Start("bash", Path.Combine(dir.FullName, "stubs/ftp/start-ftp.sh"));
-            p.WaitForExit();
-            Assert.Equal(0, p.ExitCode);
-        }
+        public FtpServerFixture() { FtpServer.Start(); }
     }
 
     // Job 17-19: the FTP calls of the sync, against the server stand-in (account of the "Principal" server).
