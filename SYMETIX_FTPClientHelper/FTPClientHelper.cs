@@ -16,6 +16,8 @@ namespace SYMETIX_FTPClientHelper
         private const string SendTmpExt = ".sndtmp";
 
         private FtpClient Client;
+        // Une seule opération à la fois sur la connexion partagée (le timer de synchro et l'utilisateur s'en servent en même temps).
+        private readonly object Verrou = new object();
         private string Host, User, Password, LocalDir, RemoteDir;
         private bool SSL, ActiveMode, AutoDisconnect;
 
@@ -41,6 +43,7 @@ namespace SYMETIX_FTPClientHelper
 
         public void Disconnect()
         {
+            lock (Verrou)
             try
             {
                 if (Client != null)
@@ -135,27 +138,30 @@ namespace SYMETIX_FTPClientHelper
         // Exécute l'opération avec AutoRetry tentatives (AutoRetry_Delay secondes entre deux) ; une erreur 5xx (fichier absent...) n'est pas retentée.
         private bool Run(int pTimeout, Func<FtpClient, bool> pAction)
         {
-            LastErrorMessage = "";
-            for (int essai = 1; ; essai++)
+            lock (Verrou)
             {
-                try
+                LastErrorMessage = "";
+                for (int essai = 1; ; essai++)
                 {
-                    bool ok = pAction(Connect(pTimeout));
-                    if (!ok) LastErrorMessage = "Echec de l'opération FTP sur " + Host;
-                    if (AutoDisconnect) Disconnect();
-                    return ok;
-                }
-                catch (Exception ex)
-                {
-                    FtpCommandException cmd = null;
-                    for (Exception e = ex; e != null && cmd == null; e = e.InnerException)
-                        cmd = e as FtpCommandException;
-                    LastErrorMessage = cmd != null ? "(" + cmd.CompletionCode + ") " + cmd.Message.Replace("Code: " + cmd.CompletionCode + " Message: ", "") + " (" + Host + ")"
-                                                   : ex.Message + (ex.InnerException != null ? " : " + ex.InnerException.Message : "");
-                    Disconnect();
-                    if (essai >= AutoRetry || (cmd != null && cmd.CompletionCode.StartsWith("5")))
-                        return false;
-                    Thread.Sleep(AutoRetry_Delay * 1000);
+                    try
+                    {
+                        bool ok = pAction(Connect(pTimeout));
+                        if (!ok) LastErrorMessage = "Echec de l'opération FTP sur " + Host;
+                        if (AutoDisconnect) Disconnect();
+                        return ok;
+                    }
+                    catch (Exception ex)
+                    {
+                        FtpCommandException cmd = null;
+                        for (Exception e = ex; e != null && cmd == null; e = e.InnerException)
+                            cmd = e as FtpCommandException;
+                        LastErrorMessage = cmd != null ? "(" + cmd.CompletionCode + ") " + cmd.Message.Replace("Code: " + cmd.CompletionCode + " Message: ", "") + " (" + Host + ")"
+                                                       : ex.Message + (ex.InnerException != null ? " : " + ex.InnerException.Message : "");
+                        Disconnect();
+                        if (essai >= AutoRetry || (cmd != null && cmd.CompletionCode.StartsWith("5")))
+                            return false;
+                        Thread.Sleep(AutoRetry_Delay * 1000);
+                    }
                 }
             }
         }

@@ -19,14 +19,19 @@ namespace Tests
         public AppSession(string appData = null, bool online = true)
         {
             FtpServer.Start();
-            AppData = appData ?? Directory.CreateTempSubdirectory("app").FullName;
+            var previous = Application.Current; // the previous run's app, which may still show its login page
+            AppData = appData ?? Directory.CreateDirectory(Path.Combine(TempBase, "app" + Guid.NewGuid().ToString("N"))).FullName;
             Host.Install(AppData);
             Host.Online = online;
             Host.OnKillProcess = () => Killed = true;
             var context = Android.App.Application.Context;
             context.StartActivity(context.PackageManager.GetLaunchIntentForPackage(context.PackageName));
-            Until(() => Page is AlteBex.View.Login);
+            Until(() => Application.Current != previous && Page is AlteBex.View.Login);
+            Host.RunPending(); // the login page on screen before the user touches it
         }
+
+        // The machine's temp folder, read before an app points TMPDIR at its own cache.
+        static readonly string TempBase = Path.GetTempPath();
 
         public static string NewLogin() => "tech" + Guid.NewGuid().ToString("N").Substring(0, 8);
 

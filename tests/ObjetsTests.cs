@@ -30,8 +30,9 @@ namespace Tests
         public void LocalSettingsOutliveTheDatabaseFile()
         {
             string home = Directory.CreateTempSubdirectory("home").FullName;
-            string old = Environment.GetEnvironmentVariable("HOME");
+            string old = Environment.GetEnvironmentVariable("HOME"), oldDocuments = Environment.GetEnvironmentVariable("XDG_DOCUMENTS_DIR");
             Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", home);
             try
             {
                 string db = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "BonsSAV.db");
@@ -44,6 +45,7 @@ namespace Tests
             finally
             {
                 Environment.SetEnvironmentVariable("HOME", old);
+                Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", oldDocuments);
                 Directory.Delete(home, true);
             }
         }

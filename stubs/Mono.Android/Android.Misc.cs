@@ -177,9 +177,12 @@ namespace Java.Util
     public class Timer : Java.Lang.Object
     {
         readonly List<System.Threading.Timer> timers = new List<System.Threading.Timer>();
+        /// <summary>Every task scheduled on the device, with its first run and its period (as the device's alarm list shows them).</summary>
+        public static readonly List<(TimerTask Task, DateTime FirstRun, TimeSpan Period)> Scheduled = new List<(TimerTask, DateTime, TimeSpan)>();
 
         public void ScheduleAtFixedRate(TimerTask task, long delay, long period)
         {
+            lock (Scheduled) Scheduled.Add((task, DateTime.Now.AddMilliseconds(delay), TimeSpan.FromMilliseconds(period)));
             lock (timers) timers.Add(new System.Threading.Timer(_ => task.Run(), null, delay, period));
         }
     }

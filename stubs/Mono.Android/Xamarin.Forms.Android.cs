@@ -120,6 +120,8 @@ namespace Xamarin.Forms.Platform.Android
             {
                 if (page is IPageContainer<Page>)
                     page.PropertyChanged += (s, e) => { if (e.PropertyName == "CurrentPage") Device.BeginInvokeOnMainThread(() => Switch(page)); };
+                if (page is NavigationPage nav) // as the renderer's PopViewAsync: the page leaves after its animation, a later turn
+                    nav.PopRequested += (s, e) => { var done = new TaskCompletionSource<bool>(); Device.BeginInvokeOnMainThread(() => done.SetResult(true)); e.Task = done.Task; };
                 controller.IsPlatformEnabled = true;
             }
             if (page is MultiPage<Page> multi)

@@ -239,7 +239,7 @@ namespace AlteBex.Service
                                 + " INNER JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
                                 + "LEFT JOIN [BonSAVMachine] ON [BonSAVMachine].IdBonSAV = [BonsSAV].Id "
                                 + " WHERE ([BonsSAV].StatutSynchro='Envoyé'"
-                                + "AND ([BonsSAV].CallID NOT IN (SELECT CallID FROM Appels WHERE StatutSynchro<>'Envoyé'))"
+                                + "AND ([BonsSAV].CallID NOT IN (SELECT CallID FROM BonsSAV WHERE StatutSynchro<>'Envoyé'))"
                                 + ") "
                                 + "AND (" + getFiltreSQL(pFiltreDate, pFiltreNomCli, pFiltreNoSerie) + ") "
                                 + "ORDER BY CallID DESC;";
@@ -364,7 +364,7 @@ namespace AlteBex.Service
             string lReqSql = "SELECT COUNT(DISTINCT [Appels].CallID) FROM [Appels] "
                             + "INNER JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
                             + "WHERE ([BonsSAV].StatutSynchro='Envoyé'"
-                            + "AND ([BonsSAV].CallID NOT IN (SELECT CallID FROM Appels WHERE StatutSynchro<>'Envoyé'))"
+                            + "AND ([BonsSAV].CallID NOT IN (SELECT CallID FROM BonsSAV WHERE StatutSynchro<>'Envoyé'))"
                             + ")";
 
             return int.Parse(getSelect(lReqSql));
@@ -651,17 +651,16 @@ namespace AlteBex.Service
 
                         // Ajout d'une demande de réappro dans la table SYMETIX_M2M_DMDREAPLIG quand "aReappro" est coché
                         int l_DmdId = int.Parse(cn.getSelect("SELECT COALESCE(MAX(idDemandeArticle),0) FROM SYMETIX_M2M_DMDREAPLIG")) + 1;
-                        // getSelect on "SELECT 1" is parsed as an int, so this expects the
-                        // reference to exist in Articles. A restock request is only queued for a
-                        // known article.
-                        if (tA.aReappro && int.Parse(cn.getSelect("SELECT 1 FROM Articles WHERE Reference = '" + Objets.StrClean(tA.ReferenceArticle) + "'")) == 1)
+                        // getSelect on "SELECT 1" gives "" for an unknown reference, so a restock
+                        // request is only queued for a known article.
+                        if (tA.aReappro && cn.getSelect("SELECT 1 FROM Articles WHERE Reference = '" + Objets.StrClean(tA.ReferenceArticle) + "'") == "1")
                         {
                             // An open request for the same reference (idDemande=0 and estCommande
                             // missing or '0') has its quantity increased instead of getting a
                             // second line. For example, an open line of 2 plus a new quantity of 3
                             // becomes 5.
                             string lReqSql = " UPDATE [SYMETIX_M2M_DMDREAPLIG]"
-                                + " SET Quantite=Quantite+" + tA.Quantite.ToString()
+                                + " SET Quantite=Quantite+" + Objets.ValClean(tA.Quantite)
                                 + " WHERE ReferenceArticle='" + Objets.StrClean(tA.ReferenceArticle) + "'"
                                 + " AND idDemande=0 AND COALESCE(estCommande,'0')='0'";
                             int l_Maj = cn.Execute(lReqSql);
@@ -670,7 +669,7 @@ namespace AlteBex.Service
                             if (l_Maj < 1)
                             {
                                 cnx.Execute("INSERT INTO [SYMETIX_M2M_DMDREAPLIG] (ReferenceArticle, Designation, StatutSynchro, idDemandeArticle, idDemande, Quantite) "
-                                    + "VALUES ('" + Objets.StrClean(tA.ReferenceArticle) + "','" + Objets.StrClean(tA.Designation) + "', 'A valider'," + l_DmdId.ToString() + ",0," + tA.Quantite.ToString() + ")");
+                                    + "VALUES ('" + Objets.StrClean(tA.ReferenceArticle) + "','" + Objets.StrClean(tA.Designation) + "', 'A valider'," + l_DmdId.ToString() + ",0," + Objets.ValClean(tA.Quantite) + ")");
                             }
                         }
 

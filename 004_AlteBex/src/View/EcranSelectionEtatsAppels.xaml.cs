@@ -16,5 +16,12 @@ namespace AlteBex.View
             BindingContext = new VM_EcranSelectionEtatsAppels(this);
             InitializeComponent();
         }
+
+        // The counts follow the calls and reports saved or sent from the lists.
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            ((VM_EcranSelectionEtatsAppels)BindingContext).initString();
+        }
     }
 }

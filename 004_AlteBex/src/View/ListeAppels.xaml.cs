@@ -39,8 +39,11 @@ namespace AlteBex.View
             try
             {
                 // Hands this page back to the view model each time it appears, since the view
-                // model reads the search boxes through it.
+                // model reads the search boxes through it, then clears the selection and reloads the
+                // lists (a call or a report may have been saved or sent meanwhile).
                 vm.View = this;
+                unselect();
+                vm.ReloadAllListeAppel();
             }
             catch (System.Exception ex)
             {

@@ -199,12 +199,13 @@ namespace AlteBex.View
                 DemandeReapproArticle articleAAjouter = new DemandeReapproArticle();
                 articleAAjouter.Designation = ((Articles)DemandeFiltre.SelectedItem).Designation;
                 articleAAjouter.ReferenceArticle = ((Articles)DemandeFiltre.SelectedItem).Reference;
-                // int.Parse throws on an empty or non-numeric quantity field.
-                articleAAjouter.Quantite = int.Parse(SBQuantiteDemande.Text);
+                // An empty or non-numeric quantity field is refused like an unknown reference.
+                Boolean verifQuantite = int.TryParse(SBQuantiteDemande.Text, out int quantite);
+                articleAAjouter.Quantite = quantite;
 
                 // The reference is checked against the catalogue before anything is written. If it
                 // is not found, only the error popup is shown.
-                Boolean verifExistenceArticle = int.Parse(cn.getSelect("SELECT 1 FROM Articles WHERE Reference = '" + Objets.StrClean(articleAAjouter.ReferenceArticle) + "'")) == 1;
+                Boolean verifExistenceArticle = verifQuantite && cn.getSelect("SELECT 1 FROM Articles WHERE Reference = '" + Objets.StrClean(articleAAjouter.ReferenceArticle) + "'") == "1";
 
                 if (verifExistenceArticle)
                 {
@@ -288,7 +289,7 @@ namespace AlteBex.View
                 {
                     // Each line moves from idDemandeSelectionnee to idDemande, and its remaining
                     // quantity starts equal to its requested quantity.
-                    cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Quantite='" + articleAUpdate.Quantite.ToString() + "', qteRestante ='" + articleAUpdate.Quantite.ToString()+"', StatutSynchro='A envoyer', idDemande = " + idDemande.ToString() + ", Commentaires = '" + Objets.StrClean(articleAUpdate.Commentaires) + "' WHERE idDemande = ' " + Objets.StrClean(idDemandeSelectionnee.ToString()) + "' AND idDemandeArticle = '" + Objets.StrClean(articleAUpdate.idDemandeArticle.ToString()) + "' AND COALESCE(estCommande,'0')='" + strCommande + "' ;");
+                    cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Quantite='" + Objets.ValClean(articleAUpdate.Quantite) + "', qteRestante ='" + Objets.ValClean(articleAUpdate.Quantite)+"', StatutSynchro='A envoyer', idDemande = " + idDemande.ToString() + ", Commentaires = '" + Objets.StrClean(articleAUpdate.Commentaires) + "' WHERE idDemande = ' " + Objets.StrClean(idDemandeSelectionnee.ToString()) + "' AND idDemandeArticle = '" + Objets.StrClean(articleAUpdate.idDemandeArticle.ToString()) + "' AND COALESCE(estCommande,'0')='" + strCommande + "' ;");
                 }
 
                 // A request with id 0 is new. It gets its header row under the timestamp id, and
@@ -306,7 +307,7 @@ namespace AlteBex.View
 
                     foreach(DemandeReapproArticle daU in LignesDeLaDemande)
                     {
-                        cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Quantite='" + daU.Quantite.ToString() + "', StatutSynchro='A envoyer', Commentaires = '" + Objets.StrClean(daU.Commentaires) + "' WHERE idDemande = " + Objets.StrClean(idDemandeSelectionnee.ToString()) + " AND idDemandeArticle = '" + Objets.StrClean(daU.idDemandeArticle.ToString()) + "';");
+                        cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Quantite='" + Objets.ValClean(daU.Quantite) + "', StatutSynchro='A envoyer', Commentaires = '" + Objets.StrClean(daU.Commentaires) + "' WHERE idDemande = " + Objets.StrClean(idDemandeSelectionnee.ToString()) + " AND idDemandeArticle = '" + Objets.StrClean(daU.idDemandeArticle.ToString()) + "';");
                     }
                 }
                 popOk();
@@ -365,7 +366,7 @@ namespace AlteBex.View
             }
             foreach (DemandeReapproArticle a in LignesDeLaDemande)
             {
-                cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Commentaires='" + Objets.StrClean(a.Commentaires) + "', Quantite=" + a.Quantite.ToString()+ " WHERE idDemandeArticle = '" + a.idDemandeArticle.ToString() + "' AND idDemande = '" + a.idDemande.ToString() + "';");
+                cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Commentaires='" + Objets.StrClean(a.Commentaires) + "', Quantite=" + Objets.ValClean(a.Quantite)+ " WHERE idDemandeArticle = '" + a.idDemandeArticle.ToString() + "' AND idDemande = '" + a.idDemande.ToString() + "';");
 
             }
             Navigation.PopAsync();

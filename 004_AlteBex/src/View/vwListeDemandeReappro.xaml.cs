@@ -47,9 +47,9 @@ namespace AlteBex.View
             listeDemandes = new ObservableCollection<DemandeReappro>();
             // The INNER JOIN drops requests that have no lines, and COUNT(*) gives the number of
             // lines per request.
-            string strSQL = @"SELECT E.idDemande, E.dateDemande, COUNT(*) AS QuantiteArticles, E.StatutSynchro, E.Commentaires, E.estCommande FROM [SYMETIX_M2M_DMDREAPENT] E
+            string strSQL = @"SELECT E.idDemande, E.dateDemande, COUNT(*) AS QuantiteArticles, E.StatutSynchro, E.Commentaires, E.estCommande, E.statutDemande FROM [SYMETIX_M2M_DMDREAPENT] E
                         INNER JOIN[SYMETIX_M2M_DMDREAPLIG] L ON L.idDemande = E.idDemande
-                        WHERE E.StatutSynchro LIKE ? AND COALESCE(E.estCommande,'0') = ? GROUP BY E.idDemande, E.dateDemande, E.StatutSynchro, E.Commentaires, E.estCommande
+                        WHERE E.StatutSynchro LIKE ? AND COALESCE(E.estCommande,'0') = ? GROUP BY E.idDemande, E.dateDemande, E.StatutSynchro, E.Commentaires, E.estCommande, E.statutDemande
                           ORDER BY E.idDemande DESC;";
 
             // The status is matched with LIKE '%label%', so a pSelect outside 2–5 leaves pStr

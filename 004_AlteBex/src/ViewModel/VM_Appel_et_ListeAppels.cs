@@ -453,9 +453,9 @@ namespace AlteBex.ViewModel
                 if (value == _selectedPresAppels) { return; }
                 _selectedPresAppels = value;
                 // AppelsATraiter and AppelsATraiterColor are built in the same order in
-                // ReloadAllListeAppel, so the same index points to the same call. Setting it to
-                // null gives IndexOf -1, and ElementAt then throws.
-                SelectedAppels = AppelsATraiter.ElementAt(AppelsATraiterColor.IndexOf(value));
+                // ReloadAllListeAppel, so the same index points to the same call. Clearing it
+                // clears the selected call too.
+                SelectedAppels = value == null ? null : AppelsATraiter.ElementAt(AppelsATraiterColor.IndexOf(value));
                 if (value != null)
                 {
                     OuvrePresAppel();
@@ -1133,7 +1133,7 @@ namespace AlteBex.ViewModel
                     }
                     // -1 means no choice has been made for Déplacement; 0 and 1 match the
                     // "non"/"oui" entries.
-                    if (PresDeplacement.IdDeplacement == -1)
+                    if (SelectedAppels.Deplacement == -1)
                     {
                         app.AddLog("Sauvegarde de l'appel " + pCallId + " refusé ; champ déplacement non renseigné (-1)", 4);
                         await View.DisplayAlert("Enregistrement impossible", "Veuillez renseigner le champ \"Déplacement\".", "Ok");

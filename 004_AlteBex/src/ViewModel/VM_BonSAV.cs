@@ -58,9 +58,7 @@ namespace AlteBex.ViewModel
                 if (value == _bonsav)
                     return;
                 _bonsav = value;
-                // Raises "Bonsav", which is not this property's name, so bindings to
-                // MonModeleBonSAV are not refreshed by it.
-                RaisePropertyChanged("Bonsav");
+                RaisePropertyChanged("MonModeleBonSAV");
             }
 
         }

@@ -147,9 +147,7 @@ namespace AlteBex.ViewModel
 
             List<Pointage> l;
 
-            // The filter on kilometrage compares the quoted text 'kilometrage', not the column, so
-            // every row whose date matches is counted whatever its mileage value.
-            l = cnx.Query<Model.Pointage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE ? AND 'kilometrage' > 0;", "%" + date + "%");
+            l = cnx.Query<Model.Pointage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE ? AND kilometrage > 0;", "%" + date + "%");
             if (l != null && l.Count == 0)
             {
                 await LoginView.DisplayAlert("ATTENTION !", "Veuillez saisir le kilométrage de votre véhicule !", "Ok");

@@ -896,6 +896,14 @@ namespace SylaTor
                 DateTime hDebutPause3;
                 DateTime hFinPause3;
 
+                // Une heure jamais saisie (ligne créée par RenseignePointageDepuisInters) vaut 00:00:00 ; celles des boutons de l'appel sont en HH:mm.
+                foreach (DataColumn dc in dt.Columns)
+                {
+                    if (dt.Rows[0][dc] == DBNull.Value)
+                        dt.Rows[0][dc] = "00:00:00";
+                    else if (GetStr(dt.Rows[0][dc]).Length == 5)
+                        dt.Rows[0][dc] = GetStr(dt.Rows[0][dc]) + ":00";
+                }
                 hDebutInter = new DateTime(2017, 1, 1, Int16.Parse(dt.Rows[0][0].ToString().Substring(0, 2)), Int16.Parse(dt.Rows[0][0].ToString().Substring(3, 2)), Int16.Parse(dt.Rows[0][0].ToString().Substring(6, 2)));
                 hDebutPause = new DateTime(2017, 1, 1, Int16.Parse(dt.Rows[0][1].ToString().Substring(0, 2)), Int16.Parse(dt.Rows[0][1].ToString().Substring(3, 2)), Int16.Parse(dt.Rows[0][1].ToString().Substring(6, 2)));
                 hFinPause = new DateTime(2017, 1, 1, Int16.Parse(dt.Rows[0][2].ToString().Substring(0, 2)), Int16.Parse(dt.Rows[0][2].ToString().Substring(3, 2)), Int16.Parse(dt.Rows[0][2].ToString().Substring(6, 2)));
@@ -1260,9 +1268,9 @@ namespace SylaTor
             ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
 
             List<String> ftp = new List<string>();
-            if (FileNameHKACK == "")
+            if (FileNameHKACK != SYMETIX_ClassLib.Objets.SHA1("pour:" + B1MLogin + ":HKACK", false))
             {
-                // si la variable n'a pas encore été initialisée
+                // si les variables n'ont pas encore été initialisées pour ce login
                 FileNameHKACK = SYMETIX_ClassLib.Objets.SHA1("pour:" + B1MLogin + ":HKACK", false);
                 FileNameACK = SYMETIX_ClassLib.Objets.SHA1("ACK", false);
                 FileNameNACK = SYMETIX_ClassLib.Objets.SHA1("NACK", false);
@@ -2353,7 +2361,7 @@ namespace SylaTor
                 AddLog("clsGetterDemandeReap.DoIntegreData : Done (" + cnt + " demandes.)", 4);
 
                 // Mettre à jour les demandes en traitées si toutes les pièces sont à 0
-                sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_DMDREAPENT SET statutDemande = 'Traitée' WHERE (SELECT SUM(qteRestante) FROM SYMETIX_M2M_DMDREAPLIG GROUP BY qteRestante HAVING idDemande = SYMETIX_M2M_DMDREAPENT.idDemande) = 0");
+                sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_DMDREAPENT SET statutDemande = 'Traitée' WHERE (SELECT SUM(qteRestante) FROM SYMETIX_M2M_DMDREAPLIG WHERE idDemande = SYMETIX_M2M_DMDREAPENT.idDemande) = 0");
 
                 return AutoTablesOK;
             }

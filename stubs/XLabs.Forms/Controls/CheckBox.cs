@@ -24,7 +24,7 @@ namespace XLabs.Forms.Controls
             box.CheckedChanged += (s, e) => Checked = e.Value;
             var tap = new TapGestureRecognizer();
             tap.Tapped += (s, e) => { if (IsEnabled) Checked = !Checked; };
-            label.GestureRecognizers.Add(tap);
+            GestureRecognizers.Add(tap);
             Content = new StackLayout { Orientation = StackOrientation.Horizontal, Children = { box, label } };
         }
 
