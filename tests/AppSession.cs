@@ -66,11 +66,14 @@ namespace Tests
         static System.Collections.Generic.IEnumerable<Element> Descendants(Element e) =>
             new[] { e }.Concat(e.LogicalChildren.SelectMany(Descendants));
 
-        /// <summary>Runs the back-office stand-in with these arguments, as its command line does.</summary>
-        public static void BackOffice(params string[] args)
+        /// <summary>Runs the back-office stand-in with these arguments, as its command line does, and returns what it prints.</summary>
+        public static string BackOffice(params string[] args)
         {
-            var main = Assembly.Load("BackOffice").EntryPoint;
-            main.Invoke(null, new object[] { args });
+            var (stdout, output) = (Console.Out, new StringWriter());
+            Console.SetOut(output);
+            try { Assembly.Load("BackOffice").EntryPoint.Invoke(null, new object[] { args }); }
+            finally { Console.SetOut(stdout); }
+            return output.ToString();
         }
 
         /// <summary>
@@ -80,8 +83,7 @@ namespace Tests
         public void LogIn(string login, string password = "secret")
         {
             BackOffice("params", login, password, "Jean Dupont", "12", "1", "100");
-            Named<Entry>("login").Text = login;
-            Named<Entry>("password").Text = password;
+            Type(login, password);
             Tap("Connexion");
             Until(() => Page is AlteBex.View.EcranSelectionEtatsAppels, 60000);
             Host.RunPending();
@@ -94,6 +96,24 @@ namespace Tests
             SylaTor.LanveTra.EnableBackgroundSync = false;
             Host.RunPending();
         }
+
+        /// <summary>Types the login and the password on the login page.</summary>
+        public void Type(string login, string password)
+        {
+            Named<Entry>("login").Text = login;
+            Named<Entry>("password").Text = password;
+        }
+
+        /// <summary>A data-set file as the back office gets it from its ERP.</summary>
+        public static string DataFile(string rows)
+        {
+            string f = Path.Combine(TempBase, "data" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(f, "<NewDataSet>" + rows + "</NewDataSet>");
+            return f;
+        }
+
+        /// <summary>The first value the query gives in the running app's database ("" for no row).</summary>
+        public static string Sql(string query) => ((AlteBex.App)Application.Current).ilb.GetSelect(query);
     }
 
     static class FtpServer

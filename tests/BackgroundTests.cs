@@ -4,6 +4,7 @@ using AlteBex.View;
 using AndroidStub;
 using Xamarin.Forms;
 using Xunit;
+using static Tests.AppSession;
 using static Tests.SyncTests;
 using LT = SylaTor.LanveTra;
 
@@ -21,7 +22,7 @@ namespace Tests
             using var app = LoggedIn(login, autoSync: false);
             // A call started at 01:00 (as its button writes it), calls published: with AutoSync off a tick does nothing of them.
             Exec("INSERT INTO SYMETIX_M2M_LOG_ETAT_APPEL (numAppel, typeBouton, heureAppuie, idLog, StatutSynchro, dateLog) VALUES (800, 'Début d''intervention', '01:00', 1, 'A envoyer', ?)", day);
-            BackOffice("publish", login, "APPELS", Xml(Row("Appels", "CallID", 800)));
+            BackOffice("publish", login, "APPELS", DataFile(Row("Appels", "CallID", 800)));
             Host.RunUntil(() => false, 11000);
             Assert.Equal("0", Sql("SELECT COUNT(*) FROM Appels"));
             Assert.Equal("A envoyer", Sql("SELECT StatutSynchro FROM SYMETIX_M2M_LOG_ETAT_APPEL"));
@@ -35,7 +36,7 @@ namespace Tests
             Assert.Equal("Envoyé", Sql("SELECT StatutSynchro FROM SYMETIX_M2M_LOG_ETAT_APPEL"));
             BackOffice("read", login);
 
-            BackOffice("publish", login, "APPELS", Xml(Row("Appels", "CallID", 801, "NomClient", "Mairie")));
+            BackOffice("publish", login, "APPELS", DataFile(Row("Appels", "CallID", 801, "NomClient", "Mairie")));
             Exec("INSERT INTO SYMETIX_M2M_KILOMETRAGE (date, kilometrage, StatutSynchro) VALUES (?, '4242', 'A envoyer')", day);
             // The first tick sends everything again (the full resend), the next ones what is to send.
             string read = "";
@@ -61,7 +62,7 @@ namespace Tests
             Assert.Equal(TimeSpan.FromHours(24), period);
 
             NewProcess();
-            BackOffice("publish", login, "APPELS", Xml(Row("Appels", "CallID", 901, "NomClient", "Hôtel Dumas")));
+            BackOffice("publish", login, "APPELS", DataFile(Row("Appels", "CallID", 901, "NomClient", "Hôtel Dumas")));
             var old = Application.Current;
             task.Run();
             Assert.True(Host.RunUntil(() => Application.Current != old && ((NavigationPage)Application.Current.MainPage).CurrentPage is Login, 10000));

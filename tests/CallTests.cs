@@ -9,6 +9,7 @@ using AndroidStub;
 using Xamarin.Forms;
 using Xunit;
 using RadioGroup = XLabs.Forms.Controls.BindableRadioGroup;
+using static Tests.AppSession;
 
 namespace Tests
 {
@@ -33,15 +34,9 @@ namespace Tests
             + Call(2003, "Hôtel Dumas", "2025-03-03") + Bon(931, 2003, "Envoyé", "SN-31") + Bon(932, 2003, "ERR: refusé", "SN-32")
             + Call(2004, "Mairie de Bron", "2025-03-04") + Bon(904, 2004, "Envoyé", "SN-4") + Call(2005, "Pharmacie Roux", "2025-03-05") + Bon(905, 2005, "Ok", "SN-5");
 
-        internal static string Sql(string query) => ((AlteBex.App)Application.Current).ilb.GetSelect(query);
         static string Ids(IEnumerable<Appels> calls) => string.Join(",", calls.Select(a => a.CallID));
 
-        internal static void Publish(string login, string type, string rows)
-        {
-            string f = Path.Combine(Directory.CreateTempSubdirectory("bo").FullName, "data.xml");
-            File.WriteAllText(f, "<NewDataSet>" + rows + "</NewDataSet>");
-            AppSession.BackOffice("--root", Demo, "publish", login, type, f);
-        }
+        internal static void Publish(string login, string type, string rows) => BackOffice("--root", Demo, "publish", login, type, DataFile(rows));
 
         /// <summary>Publishes the data, starts the app on the "Démonstration" server without AutoSync, logs in (first download) and answers the reminders.</summary>
         internal static AppSession Start(params string[] typeAndRows)
@@ -55,8 +50,7 @@ namespace Tests
             app.Named<XLabs.Forms.Controls.CheckBox>("AutoSync").Checked = false;
             Back<Login>(app);
             AppSession.BackOffice("--root", Demo, "params", login, "secret", "Jean Dupont", "12", "1", "100");
-            app.Named<Entry>("login").Text = login;
-            app.Named<Entry>("password").Text = "secret";
+            app.Type(login, "secret");
             app.Tap("Connexion");
             app.Until(() => app.Page is EcranSelectionEtatsAppels && Host.PendingAlerts.Any(a => a.Title == "ATTENTION !"), 60000);
             Host.RunPending();

@@ -15,28 +15,14 @@ namespace Tests
         internal const string Ftp = "/tmp/bonssav-ftp/ftp.example/", Dev = "/tmp/bonssav-ftp/ftp-test.example/";
         static string Day(int days) => DateTime.Today.AddDays(days).ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 
-        /// <summary>A data set file as the back office gets it from its ERP.</summary>
-        internal static string Xml(string body)
-        {
-            string f = Path.Combine(Directory.CreateTempSubdirectory("bo").FullName, "data.xml");
-            File.WriteAllText(f, "<NewDataSet>" + body + "</NewDataSet>");
-            return f;
-        }
-
-        static void Type(AppSession app, string login, string password)
-        {
-            app.Named<Entry>("login").Text = login;
-            app.Named<Entry>("password").Text = password;
-        }
-
         [Fact]
         public void FirstConnectionOnlineSendsTheKeyUpgradesAndFillsTheDatabaseThenShowsTheStateScreenAndTheMileageReminder()
         {
             string login = AppSession.NewLogin();
             using var app = new AppSession();
             AppSession.BackOffice("params", login, "Secret 1", "Jean Dupont", "12", "1", "100");
-            AppSession.BackOffice("publish", login, "APPELS", Xml("<Appels><CallID>501</CallID><NomClient>Boulangerie Martin</NomClient></Appels>"));
-            Type(app, " " + login.ToUpper(), "Secret 1");
+            AppSession.BackOffice("publish", login, "APPELS", AppSession.DataFile("<Appels><CallID>501</CallID><NomClient>Boulangerie Martin</NomClient></Appels>"));
+            app.Type(" " + login.ToUpper(), "Secret 1");
             app.Tap("Connexion");
             app.Until(() => app.Page is EcranSelectionEtatsAppels, 60000);
             Assert.Contains("kilométrage", app.Alert("ATTENTION !").Message);
@@ -45,9 +31,8 @@ namespace Tests
 
             Assert.True(File.Exists(Ftp + SHA1(login + "-SERVER", false) + "/" + SHA1("de:" + login + ":HK", false)));
             Assert.True(File.Exists(Ftp + SHA1("NOTIFSERVER", false) + "/" + SHA1(login + "-SERVER", false)));
-            var db = ((AlteBex.App)Application.Current).connexionServices;
-            Assert.Equal("1.1.2.0", db.getSelect("SELECT version FROM Infos"));
-            Assert.Equal("Boulangerie Martin", db.getSelect("SELECT NomClient FROM Appels WHERE CallID=501"));
+            Assert.Equal("1.1.2.0", AppSession.Sql("SELECT version FROM Infos"));
+            Assert.Equal("Boulangerie Martin", AppSession.Sql("SELECT NomClient FROM Appels WHERE CallID=501"));
             Assert.Equal(login, LocalGetSetting("MINEVEL-Mobile", "Params", "login"));
         }
 
@@ -59,8 +44,8 @@ namespace Tests
             {
                 appData = first.AppData;
                 AppSession.BackOffice("params", login, "secret", "Jean Dupont", "12", "1", "100");
-                AppSession.BackOffice("publish", login, "APPELS", Xml("<Appels><CallID>502</CallID></Appels>"));
-                Type(first, login, "faux");
+                AppSession.BackOffice("publish", login, "APPELS", AppSession.DataFile("<Appels><CallID>502</CallID></Appels>"));
+                first.Type(login, "faux");
                 first.Tap("Connexion");
                 first.Alert("Identification incorrecte");
                 first.LogIn(login);
@@ -73,14 +58,14 @@ namespace Tests
             }
 
             using var again = new AppSession(appData, online: false);
-            Type(again, AppSession.NewLogin(), "secret");
+            again.Type(AppSession.NewLogin(), "secret");
             again.Tap("Connexion");
             Assert.Contains("première connexion", again.Alert("Connexion impossible").Message);
-            Type(again, login, "Secret");
+            again.Type(login, "Secret");
             again.Tap("Connexion");
             again.Alert("Identification incorrecte");
             Assert.IsType<Login>(again.Page);
-            Type(again, login, "secret");
+            again.Type(login, "secret");
             again.Tap("Connexion");
             again.Until(() => again.Page is EcranSelectionEtatsAppels && Host.PendingAlerts.Count == 2);
             string reminders = again.Alert("ATTENTION !").Message + again.Alert("ATTENTION !").Message;
@@ -106,7 +91,7 @@ namespace Tests
                 AppSession.BackOffice("--root", Dev, "params", login, "secret", "Jean Dupont", "12", "1", "100");
                 AppSession.BackOffice("--root", Dev, "versions", "9.0.0", "9.1.0", "Nouvelle version", "--apk", apk);
                 Console.SetOut(TextWriter.Synchronized(seen));
-                Type(app, login, "secret");
+                app.Type(login, "secret");
                 app.Tap("Connexion");
                 Assert.Contains("Nouvelle version : 9.1.0", app.Alert("Mise à jour obligatoire").Message);
                 app.Alert("Mise à jour en cours");

@@ -6,6 +6,7 @@ using AndroidStub;
 using Xamarin.Forms;
 using Xunit;
 using static SYMETIX_ClassLib.Objets;
+using static Tests.AppSession;
 using static Tests.CallTests;
 
 namespace Tests

@@ -1,25 +1,18 @@
-using System.IO;
 using System.Linq;
 using AlteBex.Model;
 using AlteBex.View;
 using Xamarin.Forms;
 using Xunit;
+using static Tests.AppSession;
 
 namespace Tests
 {
     // Job 16: restocking requests, from the state screen to the back office.
     public class RestockTests
     {
-        static string Xml(string rows)
-        {
-            string f = Path.GetTempFileName();
-            File.WriteAllText(f, "<NewDataSet>" + rows + "</NewDataSet>");
-            return f;
-        }
-
         static AppSession Start(string login)
         {
-            AppSession.BackOffice("publish", login, "ARTICLES", Xml("<Machines><NoSerie>M1</NoSerie><Nom>Presse</Nom></Machines>"
+            AppSession.BackOffice("publish", login, "ARTICLES", DataFile("<Machines><NoSerie>M1</NoSerie><Nom>Presse</Nom></Machines>"
                 + "<Articles><Reference>P100</Reference><Designation>Filtre</Designation><StockVeh>4</StockVeh></Articles>"
                 + "<Articles><Reference>P12</Reference><Designation>Joint</Designation><StockVeh>1</StockVeh></Articles>"));
             // a new process: LanveTra names the downloads after the first login it sees
@@ -43,15 +36,6 @@ namespace Tests
             app.Tap("Ajouter");
         }
 
-        static string BackOffice(params string[] args)
-        {
-            var output = new StringWriter();
-            var stdout = System.Console.Out;
-            System.Console.SetOut(output);
-            try { AppSession.BackOffice(args); } finally { System.Console.SetOut(stdout); }
-            return output.ToString();
-        }
-
         static object P(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
 
         static T Open<T>(AppSession app, string button) where T : Page
@@ -61,8 +45,6 @@ namespace Tests
             AndroidStub.Host.RunPending();
             return (T)app.Page;
         }
-
-        static string Db(string sql) => ((AlteBex.App)Application.Current).connexionServices.getSelect(sql);
 
         [Fact]
         public void RequestCreatedOnTheDeviceReachesTheBackOffice()
@@ -100,7 +82,7 @@ namespace Tests
                 + "<StatutSynchro>Ok</StatutSynchro><Commentaires>{1}</Commentaires><estCommande>{2}</estCommande><statutDemande>En cours</statutDemande></SYMETIX_M2M_DMDREAPENT>";
             string lig = "<SYMETIX_M2M_DMDREAPLIG><ReferenceArticle>{0}</ReferenceArticle><Designation>D</Designation><Quantite>2</Quantite><StatutSynchro>Ok</StatutSynchro>"
                 + "<idDemande>{1}</idDemande><idDemandeArticle>{2}</idDemandeArticle><estCommande>{3}</estCommande><qteRestante>{4}</qteRestante></SYMETIX_M2M_DMDREAPLIG>";
-            AppSession.BackOffice("publish", login, "DEMANDESREAPPRO", Xml(string.Format(ent, 101, "Servie", 0) + string.Format(ent, 102, "", 0) + string.Format(ent, 201, "", 1)
+            AppSession.BackOffice("publish", login, "DEMANDESREAPPRO", DataFile(string.Format(ent, 101, "Servie", 0) + string.Format(ent, 102, "", 0) + string.Format(ent, 201, "", 1)
                 + string.Format(lig, "P100", 101, 1, 0, 0) + string.Format(lig, "P12", 101, 2, 0, 0) + string.Format(lig, "P100", 102, 3, 0, 0)
                 + string.Format(lig, "P12", 102, 4, 0, 2) + string.Format(lig, "P12", 201, 5, 1, 0)));
             using var app = Start(login);
@@ -160,7 +142,7 @@ namespace Tests
             app.Tap("Envoyer");
             app.Alert("ATTENTION !");
             Assert.IsType<vwCreationListeDemandeReappro>(app.Page);
-            Assert.Equal("0|A valider", Db("SELECT (SELECT COUNT(*) FROM SYMETIX_M2M_DMDREAPENT) || '|' || GROUP_CONCAT(StatutSynchro) FROM SYMETIX_M2M_DMDREAPLIG"));
+            Assert.Equal("0|A valider", Sql("SELECT (SELECT COUNT(*) FROM SYMETIX_M2M_DMDREAPENT) || '|' || GROUP_CONCAT(StatutSynchro) FROM SYMETIX_M2M_DMDREAPLIG"));
         }
 
         [Fact]
@@ -187,7 +169,7 @@ namespace Tests
             page.LignesDeLaDemande[0].Commentaires = "bloquée";
             AndroidStub.Host.PressHome();
             app.Until(() => app.Page is vwListeDemandeReappro);
-            Assert.Equal("Remplacer par P12|bloquée", Db("SELECT E.Commentaires || '|' || L.Commentaires FROM SYMETIX_M2M_DMDREAPENT E JOIN SYMETIX_M2M_DMDREAPLIG L ON L.idDemande = E.idDemande"));
+            Assert.Equal("Remplacer par P12|bloquée", Sql("SELECT E.Commentaires || '|' || L.Commentaires FROM SYMETIX_M2M_DMDREAPENT E JOIN SYMETIX_M2M_DMDREAPLIG L ON L.idDemande = E.idDemande"));
 
             Pick(app, "MyListReappro", list.ItemsSource.Cast<object>().Single());
             app.Until(() => app.Page is vwCreationListeDemandeReappro && app.Page != page);
@@ -195,7 +177,7 @@ namespace Tests
             ((vwCreationListeDemandeReappro)app.Page).LignesDeLaDemande[0].Quantite = 1.5;
             app.Tap("Envoyer");
             app.Alert("Informations");
-            Assert.Equal(id + "|A envoyer|A envoyer|1.5|1.5", Db("SELECT E.idDemande || '|' || E.StatutSynchro || '|' || L.StatutSynchro || '|' || L.Quantite || '|' || L.qteRestante FROM SYMETIX_M2M_DMDREAPENT E JOIN SYMETIX_M2M_DMDREAPLIG L ON L.idDemande = E.idDemande"));
+            Assert.Equal(id + "|A envoyer|A envoyer|1.5|1.5", Sql("SELECT E.idDemande || '|' || E.StatutSynchro || '|' || L.StatutSynchro || '|' || L.Quantite || '|' || L.qteRestante FROM SYMETIX_M2M_DMDREAPENT E JOIN SYMETIX_M2M_DMDREAPLIG L ON L.idDemande = E.idDemande"));
         }
     }
 }

@@ -13,8 +13,7 @@ namespace Tests
     {
         static void OpenSettings(AppSession app, string login)
         {
-            app.Named<Entry>("login").Text = login;
-            app.Named<Entry>("password").Text = "secret";
+            app.Type(login, "secret");
             app.Tap("Paramètres");
             app.Until(() => app.Page is LoginParametrage);
         }
@@ -25,7 +24,7 @@ namespace Tests
             string login = AppSession.NewLogin(), send = Dev + SHA1(login + "-SERVER", false) + "/";
             using var app = new AppSession();
             AppSession.BackOffice("--root", Dev, "params", login, "secret", "Jean Dupont", "12", "1", "100");
-            AppSession.BackOffice("--root", Dev, "publish", login, "APPELS", Xml("<Appels><CallID>601</CallID></Appels>"));
+            AppSession.BackOffice("--root", Dev, "publish", login, "APPELS", AppSession.DataFile("<Appels><CallID>601</CallID></Appels>"));
             OpenSettings(app, login);
             app.Named<Picker>("pkServeur").SelectedItem = "Développement";
             app.Named<XLabs.Forms.Controls.CheckBox>("AutoSync").Checked = false;
@@ -34,7 +33,7 @@ namespace Tests
             Assert.Equal("Synchronisation terminée.", app.Alert("Synchronisation manuelle").Message);
 
             Assert.IsType<Login>(app.Page);
-            Assert.Equal("601", ((AlteBex.App)Application.Current).connexionServices.getSelect("SELECT CallID FROM Appels"));
+            Assert.Equal("601", AppSession.Sql("SELECT CallID FROM Appels"));
             Assert.True(File.Exists(send + SHA1("de:" + login + ":LOGSINTEGRATIONS", false)));
             Assert.True(File.Exists(send + SHA1("de:" + login + ":HK", false)));
             Assert.Equal(new[] { "Développement", "False", "5" }, new[] { "Server", "AutoSync", "LogLevel" }.Select(k => LocalGetSetting("MINEVEL-Mobile", "Params", k)));

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using AlteBex.Model;
 using AlteBex.View;
@@ -56,11 +55,7 @@ namespace Tests
         static string SendAndRead(string login)
         {
             SylaTor.LanveTra.SendDatas();
-            var stdout = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try { AppSession.BackOffice("read", login); } finally { Console.SetOut(stdout); }
-            return output.ToString();
+            return AppSession.BackOffice("read", login);
         }
 
         [Fact]
@@ -140,8 +135,7 @@ namespace Tests
         static bool MileageReminderAtLogin(string appData, string login)
         {
             using var app = new AppSession(appData);
-            app.Named<Entry>("login").Text = login;
-            app.Named<Entry>("password").Text = "secret";
+            app.Type(login, "secret");
             app.Tap("Connexion");
             app.Until(() => app.Page is EcranSelectionEtatsAppels, 60000);
             bool reminder = Host.RunUntil(() => Host.PendingAlerts.Any(a => a.Message.Contains("kilométrage")), 2000);

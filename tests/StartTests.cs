@@ -19,8 +19,7 @@ namespace Tests
                 first.Named<XLabs.Forms.Controls.CheckBox>("AutoSync").Checked = false;
                 AndroidStub.Host.PressHome();
                 first.Until(() => first.Page is Login);
-                first.Named<Xamarin.Forms.Entry>("login").Text = login;
-                first.Named<Xamarin.Forms.Entry>("password").Text = "faux";
+                first.Type(login, "faux");
                 first.Tap("Connexion");
                 first.Alert("Echec d'authentification");
             }

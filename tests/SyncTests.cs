@@ -8,6 +8,7 @@ using LT = SylaTor.LanveTra;
 using Xamarin.Forms;
 using Xunit;
 using static SYMETIX_ClassLib.Objets;
+using static Tests.AppSession;
 
 namespace Tests
 {
@@ -18,7 +19,6 @@ namespace Tests
         static readonly string[] Tables = { "BonsSAV", "SYMETIX_M2M_KILOMETRAGE", "SYMETIX_M2M_POINTAGE", "LogsIntegrations", "SYMETIX_M2M_LOG_ETAT_APPEL", "SYMETIX_M2M_CONGES", "SYMETIX_M2M_DMDREAPENT", "SYMETIX_M2M_DMDREAPLIG" };
         static readonly string[] Flux = { "BONSSAV", "KILOMETRAGE", "POINTAGE", "LOGSINTEGRATIONS", "LOGETATAPPEL", "CONGES", "DEMANDESREAPPRO" };
 
-        internal static string Sql(string query) => ((AlteBex.App)Application.Current).ilb.GetSelect(query);
         static string Statuses() => string.Join(" / ", Tables.Select(t => Sql("SELECT GROUP_CONCAT(StatutSynchro) FROM (SELECT StatutSynchro FROM " + t + " ORDER BY rowid)")));
         static string Each(Func<string, string> status) => string.Join(" / ", Tables.Select(status));
         static int Received(string read) => Flux.Count(f => read.Contains(f + " reçu"));
@@ -26,34 +26,12 @@ namespace Tests
         /// <summary>A data-set row: Row("Appels", "CallID", 501, "NomClient", "Mairie").</summary>
         internal static string Row(string table, params object[] kv) => "<" + table + ">" + string.Concat(kv.Chunk(2).Select(p => "<" + p[0] + ">" + p[1] + "</" + p[0] + ">")) + "</" + table + ">";
 
-        internal static string Xml(string rows)
-        {
-            string f = Path.Combine(Directory.CreateTempSubdirectory("bo").FullName, "data.xml");
-            File.WriteAllText(f, "<NewDataSet>" + rows + "</NewDataSet>");
-            return f;
-        }
-
-        /// <summary>Runs the back-office stand-in and returns what it prints.</summary>
-        internal static string BackOffice(params string[] args)
-        {
-            var old = Console.Out;
-            var sw = new StringWriter();
-            Console.SetOut(sw);
-            try { AppSession.BackOffice(args); }
-            finally { Console.SetOut(old); }
-            return sw.ToString();
-        }
-
-        /// <summary>Starts the app in a new folder of its own (not under the last run's cache folder).</summary>
-        internal static AppSession Start(string appData = null) => new AppSession(appData ?? Directory.CreateDirectory("/tmp/bonssav-app/" + Guid.NewGuid().ToString("N")).FullName);
-
         /// <summary>Starts the app, sets the server and AutoSync on the settings page, then logs in as the user does.</summary>
         internal static AppSession LoggedIn(string login, bool autoSync = false, string server = "Principal")
         {
-            var app = Start();
+            var app = new AppSession();
             BackOffice("--root", server == "Principal" ? Principal : Dev, "params", login, "secret", "Jean Dupont", "12", "1", "100");
-            app.Named<Entry>("login").Text = login;
-            app.Named<Entry>("password").Text = "secret";
+            app.Type(login, "secret");
             LogInAgain(app, autoSync, server);
             return app;
         }
@@ -90,7 +68,7 @@ namespace Tests
         {
             string login = AppSession.NewLogin(), all = Path.Combine(Dev, SHA1("SERVER-tous", false), SHA1("pour:tous:CHECKLISTPARAMS", false) + ".x");
             string Call(int id, string client) => Row("Appels", "CallID", id, "NomClient", client, "DateIntervention", DateTime.Today.ToString("yyyy-MM-dd") + "T09:00:00");
-            void Publish(string type, string rows) => BackOffice("--root", Dev, "publish", login, type, Xml(rows));
+            void Publish(string type, string rows) => BackOffice("--root", Dev, "publish", login, type, DataFile(rows));
             try
             {
                 Publish("CHECKLISTPARAMS", Row("SYMETIX_M2M_CHKLSTCOL", "Name", "Fait") + Row("SYMETIX_M2M_CHKLSTLIG", "Name", "Courroie"));
@@ -186,7 +164,7 @@ namespace Tests
         {
             string login = AppSession.NewLogin(), call = Row("Appels", "CallID", 701, "NomClient", "Mairie");
             using var app = LoggedIn(login);
-            BackOffice("publish", login, "APPELS", Xml(call), "--hk");
+            BackOffice("publish", login, "APPELS", DataFile(call), "--hk");
             LT.ScanDownloadAndRunDataUpdate();
             Assert.StartsWith("Echec de mise à jour APPELS : ", ((AlteBex.App)Application.Current).ilb.getLastErrorMessage());
             Assert.Equal("0", Sql("SELECT COUNT(*) FROM Appels"));
@@ -194,7 +172,7 @@ namespace Tests
             BackOffice("hkack", login);
             LT.LastErrorMessage = "";
             LT.ScanDownloadAndRunDataUpdate();
-            BackOffice("publish", login, "APPELS", Xml(call), "--hk");
+            BackOffice("publish", login, "APPELS", DataFile(call), "--hk");
             LT.ScanDownloadAndRunDataUpdate();
             Assert.Equal("", LT.LastErrorMessage);
             Assert.Equal("Mairie", Sql("SELECT NomClient FROM Appels WHERE CallID=701"));
@@ -225,7 +203,7 @@ namespace Tests
                 f.Write(Enumerable.Repeat((byte)0xFF, 4096).ToArray());
             }
             NewProcess();
-            using var again = Start(appData);
+            using var again = new AppSession(appData);
             again.Alert("Vérification de la base");
             string read = BackOffice("read", login);
             Assert.Contains("CORRUPTED reçu", read);
