@@ -41,10 +41,10 @@ namespace Android.App
         internal void Launch() { OnCreate(null); OnStart(); }
     }
 
-    public enum StartCommandResult { StickyCompatibility = 0, Sticky = 1, NotSticky = 2, RedeliverIntent = 3 }
+    public enum StartCommandResult { Sticky = 1 }
 
     [Flags]
-    public enum StartCommandFlags { Redelivery = 1, Retry = 2 }
+    public enum StartCommandFlags { }
 
     public abstract class Service : Context
     {
@@ -59,7 +59,6 @@ namespace Android.App
         public class MemoryInfo : Java.Lang.Object
         {
             public long AvailMem { get; set; }
-            public long TotalMem { get; set; }
         }
 
         /// <summary>Reads this machine's memory from /proc/meminfo (kB lines).</summary>
@@ -68,7 +67,6 @@ namespace Android.App
             var lines = File.ReadAllLines("/proc/meminfo");
             long Kb(string key) => long.Parse(lines.First(l => l.StartsWith(key + ":")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
             outInfo.AvailMem = Kb("MemAvailable");
-            outInfo.TotalMem = Kb("MemTotal");
         }
     }
 
@@ -79,12 +77,11 @@ namespace Android.App
 
         public void Show()
         {
-            var shown = buttons.OrderBy(b => b.Which == DialogButtonType.Positive ? 0 : b.Which == DialogButtonType.Neutral ? 1 : 2).ToList();
-            alert.Buttons = shown.Select(b => b.Text).ToArray();
+            alert.Buttons = buttons.Select(b => b.Text).ToArray();
             alert.OnAnswer = i =>
             {
-                var b = shown[i];
-                if (!b.Button.PerformClick()) b.Handler?.Invoke(this, new DialogClickEventArgs((int)b.Which));
+                var b = buttons[i];
+                if (!b.Button.PerformClick()) b.Handler?.Invoke(this, new DialogClickEventArgs());
             };
             AndroidStub.Host.ShowAlert(alert);
         }

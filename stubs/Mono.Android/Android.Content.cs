@@ -18,7 +18,6 @@ namespace Android.Content
         public PM.PackageManager PackageManager { get; } = new PM.PackageManager();
         public Res.AssetManager Assets { get; } = new Res.AssetManager();
         public ContentResolver ContentResolver { get; } = new ContentResolver();
-        public Java.IO.File FilesDir => new Java.IO.File(Host.FilesDir);
         public Java.IO.File CacheDir => new Java.IO.File(Host.CacheDir);
         public Java.IO.File GetExternalFilesDir(string type) => new Java.IO.File(type == null ? Host.ExternalFilesDir : Path.Combine(Host.ExternalFilesDir, type));
 
@@ -41,12 +40,10 @@ namespace Android.Content
     public class Intent : Java.Lang.Object
     {
         public const string ActionView = "android.intent.action.VIEW";
-        public const string ActionMain = "android.intent.action.MAIN";
         readonly Dictionary<string, string> extras = new Dictionary<string, string>();
         internal string Action, MimeType;
         internal Android.Net.Uri Data;
         internal Type Component;
-        internal ActivityFlags Flags;
 
         public Intent(string action) { Action = action; }
         public Intent(Context packageContext, Type type) { Component = type; }
@@ -54,16 +51,12 @@ namespace Android.Content
         public string GetStringExtra(string name) => extras.TryGetValue(name, out var v) ? v : null;
         public Intent PutExtra(string name, string value) { extras[name] = value; return this; }
         public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; MimeType = type; return this; }
-        public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
+        public Intent AddFlags(ActivityFlags flags) => this;
     }
 
-    public enum DialogButtonType { Positive = -1, Negative = -2, Neutral = -3 }
+    public enum DialogButtonType { Positive = -1, Neutral = -3 }
 
-    public class DialogClickEventArgs : EventArgs
-    {
-        public DialogClickEventArgs(int which) { Which = which; }
-        public int Which { get; }
-    }
+    public class DialogClickEventArgs : EventArgs { }
 }
 
 namespace Android.Content.PM
@@ -71,14 +64,13 @@ namespace Android.Content.PM
     [Flags]
     public enum ConfigChanges { Orientation = 0x80, ScreenSize = 0x400 }
 
-    public enum ScreenOrientation { Unspecified = -1, Landscape = 0, Portrait = 1 }
+    public enum ScreenOrientation { Landscape = 0, Portrait = 1 }
 
     [Flags]
-    public enum PackageInfoFlags { Activities = 1 }
+    public enum PackageInfoFlags { }
 
     public class PackageInfo : Java.Lang.Object
     {
-        public string PackageName { get; internal set; }
         public string VersionName { get; internal set; }
     }
 
@@ -90,25 +82,22 @@ namespace Android.Content.PM
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
             if (packageName != PackageName) throw new Exception("NameNotFoundException: " + packageName);
-            return new PackageInfo { PackageName = packageName, VersionName = (string)Host.Manifest.Attribute(Host.AndroidNs + "versionName") };
+            return new PackageInfo { VersionName = (string)Host.Manifest.Attribute(Host.AndroidNs + "versionName") };
         }
 
         public Intent GetLaunchIntentForPackage(string packageName)
         {
             if (packageName != PackageName) return null;
-            return new Intent(null, Host.FindLauncherActivity()) { Action = Intent.ActionMain }.AddFlags(ActivityFlags.NewTask);
+            return new Intent(null, Host.FindLauncherActivity());
         }
     }
 }
 
 namespace Android.Content.Res
 {
-    public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2, Square = 3 }
+    public enum Orientation { Portrait = 1, Landscape = 2 }
 
-    public class Configuration : Java.Lang.Object
-    {
-        public Orientation Orientation { get; set; }
-    }
+    public class Configuration : Java.Lang.Object { }
 
     /// <summary>The app's shipped assets: the Assets folder next to the app's assemblies.</summary>
     public class AssetManager : Java.Lang.Object

@@ -38,9 +38,6 @@ namespace Android.OS
 
     public static class Build
     {
-        public static string Manufacturer => "Linux";
-        public static string Model => Environment.MachineName;
-
         public static class VERSION
         {
             public static string Release => Environment.OSVersion.Version.ToString();

@@ -21,7 +21,7 @@ namespace Xamarin.Forms
     public static class Forms
     {
         public static global::Android.Content.Context Context { get; private set; }
-        public static bool IsInitialized { get; private set; }
+        static bool IsInitialized;
 
         public static void Init(global::Android.Content.Context activity, global::Android.OS.Bundle bundle)
         {
