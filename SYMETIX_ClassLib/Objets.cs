@@ -27,11 +27,12 @@ namespace SYMETIX_ClassLib
         }
 
         /// <summary>
-        /// Empreinte MD5 en Base64 (24 caractères, utilisable comme clé TripleDES) ; les appels passent pHex=false.
+        /// Empreinte MD5 : en hexadécimal (32 caractères) si pHex, sinon en Base64 (24 caractères, utilisable comme clé TripleDES).
         /// </summary>
         public static string MD5(string pText, bool pHex)
         {
-            return Convert.ToBase64String(System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(pText)));
+            byte[] hash = System.Security.Cryptography.MD5.HashData(Encoding.UTF8.GetBytes(pText));
+            return pHex ? Convert.ToHexString(hash).ToLowerInvariant() : Convert.ToBase64String(hash);
         }
 
         private static Aes CryptoFor(string pKey)
@@ -54,7 +55,7 @@ namespace SYMETIX_ClassLib
         }
 
         /// <summary>
-        /// Déchiffre une chaîne de StrCrypt ; en cas d'échec renvoie "" (les appels passent pThrowError=false).
+        /// Déchiffre une chaîne de StrCrypt ; en cas d'échec renvoie "" ou lève l'exception si pThrowError.
         /// </summary>
         public static string StrDecrypt(string pText, string pKey, bool pThrowError)
         {
@@ -67,6 +68,8 @@ namespace SYMETIX_ClassLib
             }
             catch (Exception)
             {
+                if (pThrowError)
+                    throw;
                 return "";
             }
         }
@@ -134,13 +137,13 @@ namespace SYMETIX_ClassLib
         }
 
         /// <summary>
-        /// Nombre écrit pour SQL (point décimal, booléen en 0/1) ; une valeur vide donne NULL si pNullIfEmpty, sinon 0.
+        /// Nombre écrit pour SQL (point décimal, booléen en 0/1) ; une valeur vide donne NULL si pNullIfEmpty, sinon 0 si pZeroIfEmpty.
         /// </summary>
         public static string ValClean(object pValue, bool pZeroIfEmpty = true, bool pNullIfEmpty = false)
         {
             string s = GetStr(pValue).Trim();
             if (s == "")
-                return pNullIfEmpty ? "NULL" : "0";
+                return pNullIfEmpty ? "NULL" : (pZeroIfEmpty ? "0" : "");
             bool b;
             if (bool.TryParse(s, out b))
                 return b ? "1" : "0";
@@ -167,11 +170,11 @@ namespace SYMETIX_ClassLib
         }
 
         /// <summary>
-        /// Taille du fichier ; 0 s'il manque (les appels passent pNoError=true).
+        /// Taille du fichier ; s'il manque, 0 si pNoError, sinon l'exception.
         /// </summary>
         public static long FileSize(string pFileName, bool pNoError)
         {
-            if (!File.Exists(pFileName))
+            if (pNoError && !File.Exists(pFileName))
                 return 0;
             return new FileInfo(pFileName).Length;
         }
@@ -223,19 +226,20 @@ namespace SYMETIX_ClassLib
         }
 
         /// <summary>
-        /// Date au format français jj/mm/aaaa (les appels passent pDateOnly=true).
+        /// Date au format français jj/mm/aaaa, suivie de l'heure sauf si pDateOnly.
         /// </summary>
         public static string Date2StrFr(DateTime pDate, bool pDateOnly)
         {
-            return pDate.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+            return pDate.ToString(pDateOnly ? "dd/MM/yyyy" : "dd/MM/yyyy HH:mm:ss", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
-        /// Date au format SQLite aaaa-mm-jj (les appels passent pWithTime=false, pQuoted=false).
+        /// Date au format SQLite aaaa-mm-jj, avec l'heure si pWithTime, entre quotes si pQuoted.
         /// </summary>
         public static string Date2SQL(DateTime pDate, bool pWithTime, bool pQuoted)
         {
-            return pDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string s = pDate.ToString(pWithTime ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-dd", CultureInfo.InvariantCulture);
+            return pQuoted ? "'" + s + "'" : s;
         }
     }
 }

@@ -19,7 +19,7 @@ namespace SYMETIX_FTPClientHelper
         // Une seule opération à la fois sur la connexion partagée (le timer de synchro et l'utilisateur s'en servent en même temps).
         private readonly object Verrou = new object();
         private string Host, User, Password, LocalDir, RemoteDir;
-        private bool SSL, AutoDisconnect;
+        private bool SSL, ActiveMode, AutoDisconnect;
 
         public string LastErrorMessage = "";
         public bool AutoDeleteOnGet = false;
@@ -37,7 +37,7 @@ namespace SYMETIX_FTPClientHelper
         {
             Disconnect();
             Host = pHost; User = pUser; Password = pPassword;
-            SSL = pSSL; LocalDir = pLocalDir; RemoteDir = pRemoteDir;
+            SSL = pSSL; ActiveMode = pActiveMode; LocalDir = pLocalDir; RemoteDir = pRemoteDir;
             TraceEnabled = pTraceEnabled; AutoDisconnect = pAutoDisconnect;
         }
 
@@ -56,20 +56,22 @@ namespace SYMETIX_FTPClientHelper
             Client = null;
         }
 
-        /// <summary>Télécharge pRemoteFile dans pLocalDir, sous le même nom (les appels passent pLocalFileName="").</summary>
+        /// <summary>Télécharge pRemoteFile dans pLocalDir (sous pLocalFileName, "" = même nom).</summary>
         public bool FTPGet(string pRemoteFile, string pLocalDir, string pLocalFileName = "", object pPrgBar = null, bool pDelFilesAtBegin = false, bool? pAutoDeleteFromFTP = null, bool pDeleteBeforeDownload = false, int pTimeout = -1)
         {
             string remote = RemotePath(pRemoteFile);
             string dir = string.IsNullOrEmpty(pLocalDir) ? LocalDir : pLocalDir;
-            string local = Path.Combine(dir, Path.GetFileName(remote));
+            string local = Path.Combine(dir, string.IsNullOrEmpty(pLocalFileName) ? Path.GetFileName(remote) : pLocalFileName);
             // Inversé par rapport au nom : true laisse le fichier sur le serveur, false le supprime après téléchargement.
             bool keepOnServer = pAutoDeleteFromFTP ?? AutoDeleteOnGet;
 
             return Run(pTimeout, c =>
             {
+                if (pDelFilesAtBegin)
+                    foreach (string f in Directory.GetFiles(dir)) File.Delete(f);
                 if (pDeleteBeforeDownload && File.Exists(local))
                     File.Delete(local);
-                if (c.DownloadFile(local, remote, FtpLocalExists.Overwrite) == FtpStatus.Failed)
+                if (c.DownloadFile(local, remote, AutoOverwrite ? FtpLocalExists.Overwrite : FtpLocalExists.Skip) == FtpStatus.Failed)
                     throw new Exception("Echec du téléchargement de " + remote);
                 if (!keepOnServer)
                     c.DeleteFile(remote);
@@ -100,13 +102,13 @@ namespace SYMETIX_FTPClientHelper
             return Run(-1, c => { c.DeleteFile(remote); return true; });
         }
 
-        /// <summary>Noms (sans chemin) des fichiers de pRemoteDir (les appels passent pFilesOnly=true). Lève l'exception en cas d'échec.</summary>
+        /// <summary>Noms (sans chemin) des éléments de pRemoteDir ; pFilesOnly : fichiers seulement. Lève l'exception en cas d'échec.</summary>
         public List<string> FTPListDirectory(string pRemoteDir, bool pFilesOnly)
         {
             List<string> lst = null;
             if (!Run(-1, c =>
             {
-                lst = c.GetListing(RemotePath(pRemoteDir)).Where(i => i.Type == FtpObjectType.File).Select(i => i.Name).ToList();
+                lst = c.GetListing(RemotePath(pRemoteDir)).Where(i => !pFilesOnly || i.Type == FtpObjectType.File).Select(i => i.Name).ToList();
                 return true;
             }))
                 throw new Exception(LastErrorMessage);
@@ -124,6 +126,7 @@ namespace SYMETIX_FTPClientHelper
             {
                 Client = new FtpClient(Host, User, Password);
                 Client.Config.EncryptionMode = SSL ? FtpEncryptionMode.Explicit : FtpEncryptionMode.None;
+                Client.Config.DataConnectionType = ActiveMode ? FtpDataConnectionType.AutoActive : FtpDataConnectionType.AutoPassive;
             }
             Client.Config.LogToConsole = TraceEnabled;
             Client.Config.ReadTimeout = Client.Config.DataConnectionReadTimeout = pTimeout > 0 ? pTimeout : 15000;
