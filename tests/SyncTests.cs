@@ -78,20 +78,22 @@ namespace Tests
                 // Request 8 is served in part, request 9 in full.
                 Publish("DEMANDESREAPPRO", Row("SYMETIX_M2M_DMDREAPENT", "idDemande", 8, "statutDemande", "En cours") + Row("SYMETIX_M2M_DMDREAPENT", "idDemande", 9, "statutDemande", "En cours")
                     + string.Concat(new[] { (8, 1, 0), (8, 2, 1), (9, 3, 0) }.Select(l => Row("SYMETIX_M2M_DMDREAPLIG", "idDemande", l.Item1, "idDemandeArticle", l.Item2, "qteRestante", l.Item3))));
-                Publish("RESTORE", Call(503, "Hôtel Dumas") + Row("BonsSAV", "Id", 9001, "CallID", 503, "StatutSynchro", "Ok"));
+                Publish("RESTORE", Call(503, "Hôtel Dumas"));
 
                 using var app = LoggedIn(login, server: "Développement");
+                Assert.DoesNotContain("Echec de mise à jour", File.ReadAllText(LT.LogFile));
                 var states = (VM_EcranSelectionEtatsAppels)app.Page.BindingContext;
-                Assert.Equal("A Traiter  (2) Archives  (1)", states.tATraiter + " " + states.tArchives);
+                Assert.Equal("A Traiter  (3) Archives  (0)", states.tATraiter + " " + states.tArchives);
                 Assert.Equal("SN1 Four R1 Joint 3", Sql("SELECT NoSerie||' '||Nom||' '||Reference||' '||Designation||' '||StockVeh FROM Machines, Articles"));
                 Assert.Equal("CP Acceptée", Sql("SELECT typeConge||' '||StatutConge FROM SYMETIX_M2M_CONGES WHERE idDemande=7"));
                 Assert.Equal("8 En cours,9 Traitée", Sql("SELECT GROUP_CONCAT(idDemande||' '||statutDemande) FROM (SELECT * FROM SYMETIX_M2M_DMDREAPENT ORDER BY idDemande)"));
                 Assert.Equal("Fait Courroie", Sql("SELECT c.Name||' '||l.Name FROM SYMETIX_M2M_CHKLSTCOL c, SYMETIX_M2M_CHKLSTLIG l"));
-                Assert.Equal("Appels 501,Appels 502,Appels 503,BonsSAV 9001", Sql("SELECT GROUP_CONCAT(objecttype||' '||objectkey) FROM (SELECT * FROM LogsIntegrations WHERE Operation='IMPORT' ORDER BY objecttype, objectkey)"));
+                Assert.Equal("Appels 501,Appels 502,Appels 503", Sql("SELECT GROUP_CONCAT(objecttype||' '||objectkey) FROM (SELECT * FROM LogsIntegrations WHERE Operation='IMPORT' ORDER BY objecttype, objectkey)"));
                 string read = BackOffice("--root", Dev, "read", login);
                 Assert.All(new[] { "APPELS", "ARTICLES", "CONGES", "DEMANDESREAPPRO", "RESTORE", "CHECKLISTPARAMS" }, t => Assert.Contains(t + ":LASTSYNC reçu : ", read));
 
-                // A later APPELS updates by key, adds, and deletes the calls without report (logged as DELETE).
+                // A later APPELS updates by key, adds, and deletes the calls without report (logged as DELETE): 503 has one.
+                ((AlteBex.App)Application.Current).connexion().Execute("INSERT INTO BonsSAV (Id, CallID, StatutSynchro) VALUES (9001, 503, 'Ok')");
                 Publish("APPELS", Call(501, "Boulangerie Martin et Fils") + Call(504, "Mairie") + Row("AppelsASupprimer", "CallID", 502) + Row("AppelsASupprimer", "CallID", 503));
                 LT.ScanDownloadAndRunDataUpdate();
                 Assert.Equal("", LT.LastErrorMessage ?? "");

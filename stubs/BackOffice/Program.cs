@@ -13,7 +13,9 @@ static class Program
 {
     const string KC = "<ENCRYPTION_KEY>"; // LanveTra.Kcom, as written there
     static readonly string[] Getters = { "RESTORE", "APPELS", "ARTICLES", "CONGES", "DEMANDESREAPPRO", "CHECKLISTPARAMS" };
-    // A RESTORE carries every table of the device's data, empty ones too (clsGetterRestore integrates each of them).
+    // A RESTORE carries every table of the device's data, empty ones too (clsGetterRestore integrates each of them),
+    // each with at least the key column that clsGetterRestore integrates it by.
+    static readonly Dictionary<string, string> RestoreKeys = new Dictionary<string, string> { ["Appels"] = "CallID", ["BonsSAV"] = "Id" };
     static readonly string[] RestoreTables = { "Appels", "BonsSAV", "BonSAVArticles", "BonSAVMachine", "BonSAVTravaux", "BonSAVTypeVisite", "SYMETIX_M2M_CHKLSTVAL",
         "SYMETIX_M2M_DMDREAPENT", "SYMETIX_M2M_DMDREAPLIG", "SYMETIX_M2M_CONGES", "SYMETIX_M2M_KILOMETRAGE", "SYMETIX_M2M_POINTAGE" };
     // flux sent by the device -> ACK folder, table, key column (GetACK_simple / GetACK_multi)
@@ -129,7 +131,11 @@ static class Program
         ds.Tables["INFOS"].Rows.Add(DateTime.Now);
         foreach (string t in type == "RESTORE" ? RestoreTables : new string[0])
             if (!ds.Tables.Contains(t))
-                ds.Tables.Add(t);
+            {
+                DataTable added = ds.Tables.Add(t);
+                if (RestoreKeys.TryGetValue(t, out string key))
+                    added.Columns.Add(key);
+            }
         var sw = new StringWriter();
         ds.WriteXml(sw, XmlWriteMode.WriteSchema);
         Print(ds);
