@@ -1,6 +1,7 @@
 #!/bin/bash
 # Stand-in for the real FTP server (outside code, not rebuilt): installs Debian's python3-pyftpdlib if needed,
-# points the server host names at 127.0.0.1 and starts ftpserver.py in the background (FTP_ROOT, default /tmp/bonssav-ftp).
+# points the server host names at 127.0.0.1 and starts ftpserver.py in the background (FTP_ROOT, default /tmp/bonssav-ftp),
+# from its root folder, which stays when the folder it was called from is deleted.
 # Does nothing when the port already answers.
 set -e
 DIR="$(cd "$(dirname "$0")" && pwd)"
@@ -15,6 +16,7 @@ if ! /usr/bin/python3 -c 'import pyftpdlib' 2>/dev/null; then
 fi
 
 mkdir -p "$FTP_ROOT"
+cd "$FTP_ROOT"
 nohup /usr/bin/python3 "$DIR/ftpserver.py" >"$FTP_ROOT.log" 2>&1 &
 echo $! >"$FTP_ROOT.pid"
 for i in $(seq 1 50); do answers && exit 0; sleep 0.2; done
