@@ -127,8 +127,8 @@ namespace AlteBex.ViewModel
 
 
         /// <summary>
-        /// Checks only that some mileage row exists for the current month; an alert is shown when
-        /// the query returns an empty list.
+        /// Checks that a mileage reading above 0 exists for the current month (as vwKilometrage
+        /// does); an alert is shown when the query returns an empty list.
         /// </summary>
         private async void VerificationKilometrage()
         {
