@@ -190,28 +190,36 @@ namespace Tests
         }
 
         [Fact]
-        public void ACorruptDatabaseAtStartIsReportedToTheServerWithTheLogAndTheDatabase()
+        public void ACorruptDatabaseAtStartIsReportedWithTheLogAndTheDatabaseAndIsReinitialisedFromTheLoginPage()
         {
             string login = AppSession.NewLogin(), appData;
             using (var first = LoggedIn(login))
-            {
                 appData = first.AppData;
-                ((AlteBex.App)Application.Current).connexion().Execute("CREATE TABLE Junk AS WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i+1 FROM n WHERE i<50) SELECT i, randomblob(2000) AS b FROM n");
-            }
             BackOffice("read", login);
-            using (var f = File.OpenWrite(Path.Combine(appData, "files", "BonsSAV.db")))
+            File.WriteAllBytes(Path.Combine(appData, "files", "BonsSAV.db"), Enumerable.Range(0, 20000).Select(i => (byte)Random.Shared.Next(256)).ToArray());
+            NewProcess();
+            using (var again = new AppSession(appData))
             {
-                f.Seek(-4096, SeekOrigin.End); // the last page, one of Junk's
-                f.Write(Enumerable.Repeat((byte)0xFF, 4096).ToArray());
+                again.Alert("Vérification de la base");
+                string read = BackOffice("read", login);
+                Assert.Contains("CORRUPTED reçu", read);
+                Assert.Contains("NOTIF reçue", read);
+                Assert.Matches("support : " + login + "_CORRUPTED_[0-9_]+\\.log\\.gz", read);
+                Assert.Matches("support : " + login + "_CORRUPTED_[0-9_]+_BonsSAV\\.db\\.gz", read);
+
+                // The login page lets the user reinitialise the data, as the alert asks.
+                again.Type(login, "secret");
+                again.Tap("Paramètres");
+                again.Until(() => again.Page is LoginParametrage);
+                again.Tap("Réinitialiser les données");
+                again.Alert("Confirmation de réinitialisation", "Oui");
+                again.Alert("Réinitialisation");
+                again.Until(() => again.Killed);
             }
             NewProcess();
-            using var again = new AppSession(appData);
-            again.Alert("Vérification de la base");
-            string read = BackOffice("read", login);
-            Assert.Contains("CORRUPTED reçu", read);
-            Assert.Contains("NOTIF reçue", read);
-            Assert.Matches("support : " + login + "_CORRUPTED_[0-9_]+\\.log\\.gz", read);
-            Assert.Matches("support : " + login + "_CORRUPTED_[0-9_]+_BonsSAV\\.db\\.gz", read);
+            using var clean = new AppSession(appData);
+            Assert.Empty(Host.PendingAlerts);
+            Assert.Equal("0", Sql("SELECT COUNT(*) FROM Appels"));
         }
     }
 }
