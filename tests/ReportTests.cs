@@ -124,8 +124,10 @@ namespace Tests
 
             long first = report.MonModeleBonSAV.Id;
             app.Tap("Enregistrer et ajouter une machine");
-            Assert.Equal((first + 1, "", "SN-100 45"), (report.MonModeleBonSAV.Id, app.Named<SearchBar>("SBnoSerie").Text, Sql("SELECT NoSerie||' '||Mom FROM BonSAVMachine WHERE IdBonSAV=" + first)));
+            Assert.Equal((first + 1, "", 0, 0, "SN-100 45"), (report.MonModeleBonSAV.Id, app.Named<SearchBar>("SBnoSerie").Text,
+                app.Named<Picker>("InterventionPicker").SelectedIndex, app.Named<Picker>("MachinePicker").SelectedIndex, Sql("SELECT NoSerie||' '||Mom FROM BonSAVMachine WHERE IdBonSAV=" + first)));
             Assert.StartsWith("Champs Obligatoire non renseigné", Tapped(app, "Enregistrer et ajouter une machine", "Attention", "Oui"));
+            Assert.DoesNotContain("ElementAt", File.ReadAllText(SylaTor.LanveTra.LogFile));
             Tapped(app, "Retour", "Confirmation", "Non");
             Assert.IsType<vwBonSAV>(app.Page);
             Tapped(app, "Retour", "Confirmation", "Oui");
