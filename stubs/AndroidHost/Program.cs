@@ -54,7 +54,8 @@ static TabbedPage Tabs()
     return page as TabbedPage;
 }
 
-static IEnumerable<Element> All(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
+// The element and all it holds, a list's header too.
+static IEnumerable<Element> All(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.Concat(e is ListView l && l.Header is View h ? new[] { h } : new Element[0]).SelectMany(All));
 
 // On screen: the element and each of its parents visible.
 static bool Shown(Element e) => e == null || (!(e is VisualElement v) || v.IsVisible) && Shown(e.Parent);
