@@ -51,15 +51,17 @@ namespace Tests
             var alert = Host.PendingAlerts.Last();
             Assert.Contains(title, alert.Title);
             Assert.True(answer == null ? Host.Answer(true) : Host.Answer(answer));
+            Host.RunPending(); // what awaited the answer goes on
             return alert;
         }
 
-        /// <summary>Taps the visible button or the toolbar item of the current page with this text.</summary>
+        /// <summary>Taps the visible button or the toolbar item of the current page with this text, on the main
+        /// thread as a finger does (what the tap awaits goes on there, not on the test's thread).</summary>
         public void Tap(string text)
         {
             var button = Page.LogicalChildren.SelectMany(Descendants).OfType<Button>().FirstOrDefault(b => b.Text == text && b.IsVisible);
-            if (button != null) ((IButtonController)button).SendClicked();
-            else ((IMenuItemController)Page.ToolbarItems.First(t => t.Text == text)).Activate();
+            if (button != null) Host.Post(((IButtonController)button).SendClicked);
+            else Host.Post(((IMenuItemController)Page.ToolbarItems.First(t => t.Text == text)).Activate);
             Host.RunPending();
         }
 
