@@ -26,7 +26,6 @@ namespace Tests
             app.Tap("Connexion");
             app.Until(() => app.Page is EcranSelectionEtatsAppels, 60000);
             Assert.Contains("kilométrage", app.Alert("ATTENTION !").Message);
-            Host.RunPending();
             Assert.Empty(Host.PendingAlerts);
 
             Assert.True(File.Exists(Ftp + SHA1(login + "-SERVER", false) + "/" + SHA1("de:" + login + ":HK", false)));

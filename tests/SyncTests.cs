@@ -93,7 +93,7 @@ namespace Tests
                 Assert.All(new[] { "APPELS", "ARTICLES", "CONGES", "DEMANDESREAPPRO", "RESTORE", "CHECKLISTPARAMS" }, t => Assert.Contains(t + ":LASTSYNC reçu : ", read));
 
                 // A later APPELS updates by key, adds, and deletes the calls without report (logged as DELETE): 503 has one.
-                ((AlteBex.App)Application.Current).connexion().Execute("INSERT INTO BonsSAV (Id, CallID, StatutSynchro) VALUES (9001, 503, 'Ok')");
+                Sql("INSERT INTO BonsSAV (Id, CallID, StatutSynchro) VALUES (9001, 503, 'Ok')");
                 Publish("APPELS", Call(501, "Boulangerie Martin et Fils") + Call(504, "Mairie") + Row("AppelsASupprimer", "CallID", 502) + Row("AppelsASupprimer", "CallID", 503));
                 LT.ScanDownloadAndRunDataUpdate();
                 Assert.Equal("", LT.LastErrorMessage ?? "");
@@ -196,7 +196,7 @@ namespace Tests
             using (var first = LoggedIn(login))
                 appData = first.AppData;
             BackOffice("read", login);
-            File.WriteAllBytes(Path.Combine(appData, "files", "BonsSAV.db"), Enumerable.Range(0, 20000).Select(i => (byte)Random.Shared.Next(256)).ToArray());
+            File.WriteAllBytes(Path.Combine(appData, "files", "BonsSAV.db"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(20000));
             NewProcess();
             using (var again = new AppSession(appData))
             {

@@ -80,12 +80,13 @@ static bool Touch(string command)
     var page = Current();
     if (words.Length == 0 || page == null) return false;
     var views = All(page).ToList();
+    var tabs = Tabs();
     switch (words[0])
     {
         case "back": return Host.PressHome();
         case "show":
             views = views.Where(Shown).ToList();
-            foreach (var t in Tabs()?.Children ?? new List<Page>()) Console.WriteLine("  tab " + t.Title + (t == Tabs().CurrentPage ? " (shown)" : ""));
+            foreach (var t in tabs?.Children ?? new List<Page>()) Console.WriteLine("  tab " + t.Title + (t == tabs.CurrentPage ? " (shown)" : ""));
             foreach (var v in views.OfType<InputView>()) Console.WriteLine("  entry " + v.StyleId + " = " + v.Text);
             foreach (var b in views.OfType<Button>()) Console.WriteLine("  button " + b.Text);
             foreach (var t in page.ToolbarItems) Console.WriteLine("  button " + t.Text);
@@ -125,8 +126,8 @@ static bool Touch(string command)
             if (button != null) { ((IButtonController)button).SendClicked(); return true; }
             var item = page.ToolbarItems.FirstOrDefault(t => t.Text == text);
             if (item != null) { ((IMenuItemController)item).Activate(); return true; }
-            var tab = Tabs()?.Children.FirstOrDefault(t => t.Title == text);
-            if (tab != null) { Tabs().CurrentPage = tab; return true; }
+            var tab = tabs?.Children.FirstOrDefault(t => t.Title == text);
+            if (tab != null) { tabs.CurrentPage = tab; return true; }
             if (page.FindByName<Element>(text) is View image && image.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap) { tap.SendTapped(image); return true; }
             return false;
         case "check" when words.Length == 3 && int.TryParse(words[2], out int row) && page.FindByName<Element>(words[1]) is ListView rows:
