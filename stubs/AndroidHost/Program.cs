@@ -63,6 +63,9 @@ static bool Shown(Element e) => e == null || (!(e is VisualElement v) || v.IsVis
 // The cells of a list's rows, made from its row template as a renderer gets them.
 static Cell Row(ListView list, int n) => list.TemplatedItems[n];
 
+// Whether a list, picker or radio group has an item N: a finger can't touch a row that isn't there.
+static bool Has(Element e, int n) => n >= 0 && n < (e switch { ListView l => l.TemplatedItems.Count, Picker p => p.Items.Count, XLabs.Forms.Controls.BindableRadioGroup r => r.Items.Count, _ => 0 });
+
 // What a row shows: its texts (with their colour when set), entries [text], check boxes [x], buttons <text>, backgrounds.
 static string Shows(Cell cell) => cell is TextCell t ? t.Text + " " + t.Detail : string.Join(" ", All(((ViewCell)cell).View).Where(Shown).Select(v => v switch
 {
@@ -115,13 +118,12 @@ static bool Touch(string command)
         case "tap" when words.Length >= 2:
             string text = command.Substring(4).Trim();
             Button button;
-            if (words.Length == 3 && page.FindByName<Element>(words[1]) is ListView inList && Regex.Match(words[2], @"^(\d+) (.+)$") is Match inRow && inRow.Success)
+            if (words.Length == 3 && page.FindByName<Element>(words[1]) is ListView inList && Regex.Match(words[2], @"^(\d+) (.+)$") is Match inRow && inRow.Success && Has(inList, int.Parse(inRow.Groups[1].Value)))
                 button = All(((ViewCell)Row(inList, int.Parse(inRow.Groups[1].Value))).View).OfType<Button>().FirstOrDefault(b => b.Text == inRow.Groups[2].Value && Shown(b));
             else
             {
                 var nth = Regex.Match(text, @"^(.+) #(\d+)$");
-                if (nth.Success) text = nth.Groups[1].Value;
-                button = views.OfType<Button>().Where(b => b.Text == text && Shown(b)).ElementAtOrDefault(nth.Success ? int.Parse(nth.Groups[2].Value) : 0);
+                button = views.OfType<Button>().Where(b => b.Text == (nth.Success ? nth.Groups[1].Value : text) && Shown(b)).ElementAtOrDefault(nth.Success ? int.Parse(nth.Groups[2].Value) : 0);
             }
             if (button != null) { ((IButtonController)button).SendClicked(); return true; }
             var item = page.ToolbarItems.FirstOrDefault(t => t.Text == text);
@@ -130,12 +132,13 @@ static bool Touch(string command)
             if (tab != null) { tabs.CurrentPage = tab; return true; }
             if (page.FindByName<Element>(text) is View image && image.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap) { tap.SendTapped(image); return true; }
             return false;
-        case "check" when words.Length == 3 && int.TryParse(words[2], out int row) && page.FindByName<Element>(words[1]) is ListView rows:
+        case "check" when words.Length == 3 && int.TryParse(words[2], out int row) && page.FindByName<Element>(words[1]) is ListView rows && Has(rows, row):
             var box = All(((ViewCell)Row(rows, row)).View).OfType<XLabs.Forms.Controls.CheckBox>().First();
             box.Checked = !box.Checked;
             return true;
         case "pick" when words.Length == 3 && int.TryParse(words[2], out int n):
             var found = page.FindByName<Element>(words[1]);
+            if (!Has(found, n)) return false;
             if (found is ListView list) list.SelectedItem = list.ItemsSource.Cast<object>().ElementAt(n);
             else if (found is Picker picker) picker.SelectedIndex = n;
             else if (found is XLabs.Forms.Controls.BindableRadioGroup radio) radio.Items[n].Checked = true;
