@@ -28,6 +28,14 @@ namespace Tests
             app.Until(() => !(app.Page is vwMenuSocial));
         }
 
+        static void SaveMileage(AppSession app, string reading)
+        {
+            app.Named<Entry>("tKilometrage").Text = reading;
+            app.Tap("Sauvegarder");
+            app.Alert("Information");
+            app.Until(() => app.Page is vwMenuSocial);
+        }
+
         static void Time(AppSession app, string picker, string time) => app.Named<TimePicker>(picker).Time = TimeSpan.Parse(time);
 
         static void Arrow(AppSession app, string image)
@@ -153,10 +161,7 @@ namespace Tests
                 appData = app.AppData;
                 Open(app, "Véhicule");
                 Assert.Equal("Non renseigné", app.Named<Label>("lNbKilometragePrecedent").Text);
-                app.Named<Entry>("tKilometrage").Text = "0";
-                app.Tap("Sauvegarder");
-                app.Alert("Information");
-                app.Until(() => app.Page is vwMenuSocial);
+                SaveMileage(app, "0");
             }
             Assert.True(MileageReminderAtLogin(appData, login));
 
@@ -164,10 +169,7 @@ namespace Tests
             {
                 Open(app, "Véhicule");
                 Assert.True(app.Named<Entry>("tKilometrage").IsVisible);
-                app.Named<Entry>("tKilometrage").Text = "45230";
-                app.Tap("Sauvegarder");
-                app.Alert("Information");
-                app.Until(() => app.Page is vwMenuSocial);
+                SaveMileage(app, "45230");
             }
             Assert.False(MileageReminderAtLogin(appData, login));
 
