@@ -118,8 +118,8 @@ static bool Touch(string command)
         case "tap" when words.Length >= 2:
             string text = command.Substring(4).Trim();
             Button button;
-            if (words.Length == 3 && page.FindByName<Element>(words[1]) is ListView inList && Regex.Match(words[2], @"^(\d+) (.+)$") is Match inRow && inRow.Success && Has(inList, int.Parse(inRow.Groups[1].Value)))
-                button = All(((ViewCell)Row(inList, int.Parse(inRow.Groups[1].Value))).View).OfType<Button>().FirstOrDefault(b => b.Text == inRow.Groups[2].Value && Shown(b));
+            if (words.Length == 3 && page.FindByName<Element>(words[1]) is ListView inList && Regex.Match(words[2], @"^(\d+) (.+)$") is Match inRow && inRow.Success && int.TryParse(inRow.Groups[1].Value, out int at) && Has(inList, at))
+                button = All(((ViewCell)Row(inList, at)).View).OfType<Button>().FirstOrDefault(b => b.Text == inRow.Groups[2].Value && Shown(b));
             else
             {
                 var nth = Regex.Match(text, @"^(.+) #(\d+)$");
