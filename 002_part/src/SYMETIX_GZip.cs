@@ -4,6 +4,7 @@ using System.Text;
 using System.IO.Compression;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Formats.Nrbf;
 using System.Security.Cryptography;
 
  
@@ -28,12 +29,12 @@ public class SYMETIX_GZip
         oInFile = new FileStream(NomFichierACompresser, FileMode.Open, FileAccess.Read, FileShare.Read);
         buffer = new byte[Convert.ToInt32(oInFile.Length)];
         oInFile.Read(buffer, 0, buffer.Length);
+        oInFile.Close();
 
         oOutStream = new FileStream(NomFichierCompresse, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
 
         oGZipStream = new GZipStream(oOutStream, CompressionMode.Compress);
         oGZipStream.Write(buffer, 0, buffer.Length);
-        if ( oInFile != null ) { oInFile.Close(); }
         if ( oGZipStream != null ) { oGZipStream.Close(); }
         if ( oOutStream != null ) { oOutStream.Close(); }
     }
@@ -51,17 +52,20 @@ public class SYMETIX_GZip
         byte[] bytesDecompressed = null;
         int nbBytesDecompressed = 0;
 
-        oInFile = new FileStream(sArchiveFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-        oGZipStream = new GZipStream(oInFile, CompressionMode.Decompress);
+        try {
+            oInFile = new FileStream(sArchiveFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+            oGZipStream = new GZipStream(oInFile, CompressionMode.Decompress);
 
-        bytesDecompressed = new byte[Convert.ToInt32(new FileInfo(sArchiveFile).Length) * 20 + 1]; // On met comme taille de tableau temporaire, 20 fois le fichier d'origine (ce qui doit être énormément)
-        nbBytesDecompressed = ReadAllBytesFromStream(oGZipStream, ref bytesDecompressed);
+            bytesDecompressed = new byte[Math.Min(new FileInfo(sArchiveFile).Length * 20 + 1, Array.MaxLength)]; // On met comme taille de tableau temporaire, 20 fois le fichier d'origine (ce qui doit être énormément), dans la limite d'un tableau
+            nbBytesDecompressed = ReadAllBytesFromStream(oGZipStream, ref bytesDecompressed);
 
-        oOutStream = new FileStream(sDecompressedFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
-        oOutStream.Write(bytesDecompressed, 0, nbBytesDecompressed);
-        if ( oInFile != null ) { oInFile.Close(); }
-        if ( oGZipStream != null ) { oGZipStream.Close(); }
-        if ( oOutStream != null ) { oOutStream.Close(); }
+            oOutStream = new FileStream(sDecompressedFile, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
+            oOutStream.Write(bytesDecompressed, 0, nbBytesDecompressed);
+        } finally {
+            if ( oInFile != null ) { oInFile.Close(); }
+            if ( oGZipStream != null ) { oGZipStream.Close(); }
+            if ( oOutStream != null ) { oOutStream.Close(); }
+        }
     }
 
     /// <summary>
@@ -155,7 +159,7 @@ public class SYMETIX_GZip
                 pStream = new FileStream(pSourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 pZip = new GZipStream(pStream, CompressionMode.Decompress);
 
-                pBytes = new byte[Convert.ToInt32(new FileInfo(pSourceFile).Length) * 20 + 1]; // On met comme taille de tableau temporaire, 20 fois le fichier d'origine (ce qui doit être énormément)
+                pBytes = new byte[Math.Min(new FileInfo(pSourceFile).Length * 20 + 1, Array.MaxLength)]; // On met comme taille de tableau temporaire, 20 fois le fichier d'origine (ce qui doit être énormément), dans la limite d'un tableau
                 ReadAllBytesFromStream(pZip, ref pBytes);
                 if ( pStream != null )
                     pStream.Close();
@@ -378,6 +382,11 @@ public class SYMETIX_GZipMultiFiles {
 
         foreach ( File f_loopVariable in Files ) {
             f = f_loopVariable;
+            // Un nom de l'archive reste dans le répertoire de destination
+            string sRelatif = Path.GetRelativePath(pDestinationPath, Path.Combine(pDestinationPath, f.FileName));
+            if ( Path.IsPathRooted(sRelatif) || sRelatif == ".." || sRelatif.StartsWith(".." + Path.DirectorySeparatorChar) ) {
+                throw new Exception("Fichier " + f.FileName + " hors du répertoire " + pDestinationPath + " dans l'archive SYMETIX_GZipMultiFiles");
+            }
             fDis = new FileStream(Path.Combine(pDestinationPath, f.FileName), FileMode.Create);
             fDis.Write(f.Data, 0, f.Data.Length);
             fDis.Close();
@@ -446,11 +455,11 @@ public class SYMETIX_GZipMultiFiles {
     /// <remarks></remarks>
     public void ReadFromGz(string pGzFileName, string DecryptPassword = "") {
         //Charge l'archive à partir du fichier GZ
-        FileStream oFile = new FileStream(pGzFileName, FileMode.Open);
+        using FileStream oFile = new FileStream(pGzFileName, FileMode.Open, FileAccess.Read, FileShare.Read); // fermé aussi si la lecture échoue
         MemoryStream oMemStream = new MemoryStream();
         byte[] abData = null;
         long nbBytesDecompressed = 0L;
-        BinaryFormatter oBinaryFormatter;
+        ClassRecord oListe;
 
         // On a déjà l'archive, on la décompresse
         if ( !string.IsNullOrEmpty(DecryptPassword) ) {
@@ -482,7 +491,7 @@ public class SYMETIX_GZipMultiFiles {
             // On décompresse le fichier
             msEncrypt.Position = 0;
             GZipStream oGZip = new GZipStream(msEncrypt, CompressionMode.Decompress);
-            abData = new byte[abData.Length * 20 + 1];
+            abData = new byte[Math.Min(abData.Length * 20L + 1, Array.MaxLength)];
             nbBytesDecompressed = SYMETIX_GZip.ReadAllBytesFromStream(oGZip, ref abData);
 
             // Fermeture des flux
@@ -491,7 +500,7 @@ public class SYMETIX_GZipMultiFiles {
 
         } else {
             GZipStream oGZip = new GZipStream(oFile, CompressionMode.Decompress);
-            abData = new byte[oFile.Length * 20 + 1];
+            abData = new byte[Math.Min(oFile.Length * 20 + 1, Array.MaxLength)];
             nbBytesDecompressed = SYMETIX_GZip.ReadAllBytesFromStream(oGZip, ref abData);
             oGZip.Close();
         }
@@ -500,9 +509,14 @@ public class SYMETIX_GZipMultiFiles {
 
         oMemStream.Write(abData, 0, (int)nbBytesDecompressed);
 
-        //On désérialise l'archive
-        oBinaryFormatter = new BinaryFormatter();
+        //On lit l'archive sans instancier d'autre type que ses fichiers
         oMemStream.Position = 0;
-        Files = (List<File>)oBinaryFormatter.Deserialize(oMemStream);
+        oListe = NrbfDecoder.DecodeClassRecord(oMemStream);
+        SerializationRecord[] oItems = (SerializationRecord[])oListe.GetArrayRecord("_items").GetArray(typeof(File[]));
+        Files = new List<File>();
+        for ( int i = 0; i < oListe.GetInt32("_size"); i++ ) {
+            ClassRecord oFichier = (ClassRecord)oItems[i];
+            Files.Add(new File { FileName = oFichier.GetString("FileName"), Data = ((SZArrayRecord<byte>)oFichier.GetArrayRecord("Data")).GetArray() });
+        }
     }
 }
