@@ -48,11 +48,11 @@ namespace SYMETIX_SQLiteTools
             return Convert.ToString(dt.Rows[0][0], CultureInfo.InvariantCulture);
         }
 
-        /// <summary>Exécute la requête et retourne le nombre de lignes touchées.</summary>
-        public int ExecuteQuery(string pReqSql)
+        /// <summary>Exécute la requête (paramètres ? : pArgs) et retourne le nombre de lignes touchées.</summary>
+        public int ExecuteQuery(string pReqSql, params object[] pArgs)
         {
             LastQuery = pReqSql;
-            return cn.Execute(pReqSql);
+            return cn.Execute(pReqSql, pArgs);
         }
 
         public bool TableExists(string pTableName)

@@ -36,7 +36,7 @@ namespace Tests
         }
 
         [Fact]
-        public void WrongPasswordAndFirstConnectionOfflineAreRefusedAndALaterLoginWorksOfflineWithTheStoredHashAndDueReminders()
+        public void WrongOrChangedPasswordAndFirstConnectionOfflineAreRefusedAndALaterLoginWorksOfflineWithTheStoredHashAndDueReminders()
         {
             string login = AppSession.NewLogin(), appData;
             using (var first = new AppSession())
@@ -47,7 +47,15 @@ namespace Tests
                 first.Type(login, "faux");
                 first.Tap("Connexion");
                 first.Alert("Identification incorrecte");
-                first.LogIn(login);
+                first.LogIn(login, "ancien");
+            }
+            // The password was changed on the server since: online, the old one is refused.
+            using (var changed = new AppSession(appData))
+            {
+                AppSession.BackOffice("params", login, "secret", "Jean Dupont", "12", "1", "100");
+                changed.Type(login, "ancien");
+                changed.Tap("Connexion");
+                changed.Alert("Identification incorrecte");
             }
             // Entered on the social screens since: a mileage saved empty this month, a day clocked in but not out.
             using (var db = new SQLite.SQLiteConnection(Path.Combine(appData, "files/BonsSAV.db")))

@@ -113,8 +113,11 @@ namespace Tests
             using var app = LoggedIn(login);
             Saved("A envoyer");
             Saved("ERREUR : refusé", 602, "999");
-            LT.SendDatas();
-            Assert.Equal(Each(t => "Envoyé,ERREUR : refusé"), Statuses());
+            // A report saved while the reports are on their way stays to be sent.
+            using (new OnLog("SendDatas_BonsSAV : envoi de la notification", () => ((AlteBex.App)Application.Current).connexion().Execute("INSERT INTO BonsSAV (Id, CallID, StatutSynchro) VALUES (9700, 601, 'A envoyer')")))
+                LT.SendDatas();
+            string sent = Each(t => t == "BonsSAV" ? "Envoyé,ERREUR : refusé,A envoyer" : "Envoyé,ERREUR : refusé");
+            Assert.Equal(sent, Statuses());
             Assert.All(Flux, f => Assert.True(File.Exists(Path.Combine(send, SHA1("de:" + login + ":" + f + ":XSD", false)))));
             string read = BackOffice("read", login);
             Assert.Contains("NOTIF reçue", read);
@@ -123,7 +126,7 @@ namespace Tests
             Assert.DoesNotContain("kilometrage=999", read);
 
             LT.SendDatas(null, true);
-            Assert.Equal(Each(t => "Envoyé,ERREUR : refusé"), Statuses());
+            Assert.Equal(sent, Statuses());
             read = BackOffice("read", login);
             Assert.Equal(Flux.Length, Received(read));
             Assert.Contains("kilometrage=12345 ; StatutSynchro=Envoyé", read);
@@ -180,6 +183,18 @@ namespace Tests
             Assert.Equal("Mairie", Sql("SELECT NomClient FROM Appels WHERE CallID=701"));
             LT.SendDatas();
             Assert.Contains("LOGSINTEGRATIONS reçu (clé HK) :", BackOffice("read", login));
+        }
+
+        /// <summary>Runs the action on the app's thread when the app logs a line that holds the text, as the user's hand would act at that moment.</summary>
+        sealed class OnLog : TextWriter
+        {
+            readonly TextWriter console = Console.Out;
+            readonly string text;
+            readonly Action action;
+            public OnLog(string text, Action action) { (this.text, this.action) = (text, action); Console.SetOut(this); }
+            public override System.Text.Encoding Encoding => console.Encoding;
+            public override void WriteLine(string line) { console.WriteLine(line); if (line.Contains(text)) action(); }
+            protected override void Dispose(bool disposing) => Console.SetOut(console);
         }
 
         /// <summary>Clears what the process keeps between two starts of the app, as a new process of it would.</summary>

@@ -84,6 +84,8 @@ namespace SylaTor
         static private int LogLevel = 5;
         public static string LogFile = "";
         private static object lockLogFile = new Object();
+        private static object lockSendLogs = new Object(); // un envoi des logs à la fois ; lockLogFile n'est pris que pour copier et vider le journal, les logs ne bloquent pas pendant l'envoi
+        private static object lockAlreadyRunning = new Object(); // test et marque des indicateurs _AlreadyRunning d'un seul tenant : deux synchros ne démarrent pas ensemble
 
         public static string TEMP
         {
@@ -373,9 +375,8 @@ namespace SylaTor
                         LocalSaveSetting(AppName, B1MLogin, "LastIdBonSAV", Authentification[4]);
                     }
 
-                    // PUIS ON VERIFIE LE PWD
-                    if (SHA1(pPassword,false) == Password)
-                        LocalSaveSetting(AppName, B1MLogin, "Password", Password);
+                    // PUIS ON GARDE LE PWD DU SERVEUR (vérifié ci-dessous) : un mot de passe changé sur le serveur remplace l'ancien
+                    LocalSaveSetting(AppName, B1MLogin, "Password", Password);
 
                     FTP.Disconnect();
                 }
@@ -603,31 +604,42 @@ namespace SylaTor
         static public bool SendLogs_static(string pLogin, int nRetry = FTPNbAutoRetry2)
         {
             int fileCnt = 0;
-            lock (lockLogFile)
+            long sentLength;
+            bool sent;
+            lock (lockSendLogs)
             {
                 try
                 {
                     AddLog("Envoi des logs au support", 3);
                     var LogFileGZipName = LogFile + ".gz";
-                    try
+                    lock (lockLogFile)
                     {
-                        System.IO.File.Delete(LogFileGZipName);
+                        try
+                        {
+                            System.IO.File.Delete(LogFileGZipName);
+                        }
+                        catch (Exception) { }
+                        SYMETIX_GZip.FileCompress(LogFile, LogFileGZipName);
+                        sentLength = new FileInfo(LogFile).Length;
                     }
-                    catch (Exception) { }
-                    SYMETIX_GZip.FileCompress(LogFile, LogFileGZipName);
 
-                    while (!FTP.FTPSend(LogFileGZipName, "/support", null, true, pLogin + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log.gz", true, null, DownloadAppTimeout) && (fileCnt < nRetry))
+                    while (!(sent = FTP.FTPSend(LogFileGZipName, "/support", null, true, pLogin + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log.gz", true, null, DownloadAppTimeout)) && (fileCnt < nRetry))
                     {
                         AddLog("Envoi des logs au support échoué : Tentative " + fileCnt + "/" + nRetry, 2);
                         Thread.Sleep(10000);
                         fileCnt++;
                     }
 
-                    if (fileCnt < nRetry)
+                    if (sent)
                     {
-                        System.IO.File.Delete(LogFile);
+                        lock (lockLogFile)
+                        {
+                            // On garde les lignes écrites pendant l'envoi
+                            byte[] logs = System.IO.File.ReadAllBytes(LogFile);
+                            System.IO.File.WriteAllBytes(LogFile, logs[(int)sentLength..]);
+                        }
                     }
-                    return true;
+                    return sent;
                 }
 
                 catch (Exception e)
@@ -997,11 +1009,14 @@ namespace SylaTor
                 // S'il on a déjà reçu l'accusé de réception la clé pour le décryptage est le HK.
                 hk = HK;
             }
-            if (GetACK_AlreadyRunning)
+            lock (lockAlreadyRunning)
             {
-                return;
+                if (GetACK_AlreadyRunning)
+                {
+                    return;
+                }
+                GetACK_AlreadyRunning = true;
             }
-            GetACK_AlreadyRunning = true;
 
             try
             {
@@ -1094,11 +1109,14 @@ namespace SylaTor
             string[] TablesCIBLES = new string[] { "LogsIntegrations" };
             string[] Trouvers = new string[] { "Id" };
 
-            if (GetACK_AlreadyRunning)
+            lock (lockAlreadyRunning)
             {
-                return;
+                if (GetACK_AlreadyRunning)
+                {
+                    return;
+                }
+                GetACK_AlreadyRunning = true;
             }
-            GetACK_AlreadyRunning = true;
 
             try
             {
@@ -1214,11 +1232,14 @@ namespace SylaTor
         {
             AddLog("DirectDownloadAppels : start", 4);
 
-            if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
+            lock (lockAlreadyRunning)
             {
-                return;
+                if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
+                {
+                    return;
+                }
+                ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
             }
-            ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
             try
             {
                 DownloadAndRunDataUpdate(new clsGetterAppels(), "APPELS");
@@ -1237,11 +1258,14 @@ namespace SylaTor
         {
             AddLog("DirectDownloadCheckListParams : start", 4);
 
-            if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
+            lock (lockAlreadyRunning)
             {
-                return;
+                if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
+                {
+                    return;
+                }
+                ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
             }
-            ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
             try
             {
                 DownloadAndRunDataUpdate(new clsGetterCheckListParams(), "CHECKLISTPARAMS", false);
@@ -1260,12 +1284,15 @@ namespace SylaTor
         {
             AddLog("ScanDownloadAndRunDataUpdate : Start", 5);
 
-            if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
+            lock (lockAlreadyRunning)
             {
-                // Si on a déjà une tache de type ScanDownloadAndRunDataUpdate qui tourne, on ne fait rien.
-                return;
+                if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
+                {
+                    // Si on a déjà une tache de type ScanDownloadAndRunDataUpdate qui tourne, on ne fait rien.
+                    return;
+                }
+                ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
             }
-            ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
 
             List<String> ftp = new List<string>();
             if (FileNameHKACK != SYMETIX_ClassLib.Objets.SHA1("pour:" + B1MLogin + ":HKACK", false))
@@ -1572,7 +1599,7 @@ namespace SylaTor
                 AddLog("SendDatas_DemandeConges : Préparation des données", 5);
                 AddLog("SendDatas_DemandeConges : Préparation des données : En-tête", 5);
                 DataTable dtConges;
-                dtConges = sqlTools.QueryToDataTable("SELECT CAST(idDemande AS VARCHAR(50)) AS idDemande, typeConge, congeAutres, nbJoursConge, dateDebConge, dateFinConge, comConge, dateDemandeConge, StatutSynchro, StatutConge FROM SYMETIX_M2M_CONGES WHERE " + statutSynchroWhere);
+                dtConges = sqlTools.QueryToDataTable("SELECT rowid AS RowIdEnvoi, CAST(idDemande AS VARCHAR(50)) AS idDemande, typeConge, congeAutres, nbJoursConge, dateDebConge, dateFinConge, comConge, dateDemandeConge, StatutSynchro, StatutConge FROM SYMETIX_M2M_CONGES WHERE " + statutSynchroWhere);
                 dtConges.TableName = "SYMETIX_M2M_CONGES";
                 DS.Tables.Add(dtConges);
 
@@ -1581,12 +1608,13 @@ namespace SylaTor
                     AddLog("SendDatas_DemandeConges : Aucune données à envoyer -> sortie de l'envoi des données", 4);
                     return;
                 }
+                string rowIds = RowIdsEnvoyes(dtConges);
                 SendDataSet(DS, "Conges");
 
                 if (!pReSend)
                 {
                     AddLog("SendDatas_DemandeConges : mise à jour des demandes de congés (" + statutSynchroWhere + ") -> 'Envoyé' ", 5);
-                    sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_CONGES SET StatutSynchro='Envoyé' WHERE " + statutSynchroWhere);
+                    sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_CONGES SET StatutSynchro='Envoyé' WHERE (" + statutSynchroWhere + ") AND rowid IN (SELECT value FROM json_each(?))", rowIds);
                 }
                 AddLog("SendDatas_DemandeConges : End", 4);
             }
@@ -1624,7 +1652,7 @@ namespace SylaTor
                 AddLog("SendDatas_DemandeReappro : Préparation des données", 5);
                 AddLog("SendDatas_DemandeReappro : Préparation des données : En-tête", 5);
                 DataTable dtDemandeReappro;
-                dtDemandeReappro = sqlTools.QueryToDataTable("SELECT CAST(idDemande AS VARCHAR(50)) AS idDemande, dateDemande, QuantiteArticles, StatutSynchro, Commentaires, estCommande, statutDemande FROM SYMETIX_M2M_DMDREAPENT WHERE " + statutSynchroWhere);
+                dtDemandeReappro = sqlTools.QueryToDataTable("SELECT rowid AS RowIdEnvoi, CAST(idDemande AS VARCHAR(50)) AS idDemande, dateDemande, QuantiteArticles, StatutSynchro, Commentaires, estCommande, statutDemande FROM SYMETIX_M2M_DMDREAPENT WHERE " + statutSynchroWhere);
                 dtDemandeReappro.TableName = "SYMETIX_M2M_DMDREAPENT";
                 DS.Tables.Add(dtDemandeReappro);
 
@@ -1636,19 +1664,20 @@ namespace SylaTor
 
                 AddLog("SendDatas_DemandeReappro : Préparation des données : Articles", 5);
                 DataTable dtDemandeReapproArticle;
-                dtDemandeReapproArticle = sqlTools.QueryToDataTable("SELECT ReferenceArticle, Designation, Quantite, StatutSynchro, CAST(idDemande AS VARCHAR(50)) AS idDemande, idDemandeArticle, Commentaires, estCommande, qteRestante FROM SYMETIX_M2M_DMDREAPLIG WHERE " + statutSynchroWhere);
+                dtDemandeReapproArticle = sqlTools.QueryToDataTable("SELECT rowid AS RowIdEnvoi, ReferenceArticle, Designation, Quantite, StatutSynchro, CAST(idDemande AS VARCHAR(50)) AS idDemande, idDemandeArticle, Commentaires, estCommande, qteRestante FROM SYMETIX_M2M_DMDREAPLIG WHERE " + statutSynchroWhere);
                 dtDemandeReapproArticle.TableName = "SYMETIX_M2M_DMDREAPLIG";
                 DS.Tables.Add(dtDemandeReapproArticle);
 
+                string rowIds = RowIdsEnvoyes(dtDemandeReappro), rowIdsArticles = RowIdsEnvoyes(dtDemandeReapproArticle);
                 SendDataSet(DS, "DemandesReappro");
 
                 if (!pReSend)
                 {
                     AddLog("SendDatas_DemandeReappro : mise à jour des demandes de réappro (" + statutSynchroWhere + ") -> 'Envoyé' ", 5);
-                    sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_DMDREAPENT SET StatutSynchro='Envoyé' WHERE " + statutSynchroWhere);
+                    sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_DMDREAPENT SET StatutSynchro='Envoyé' WHERE (" + statutSynchroWhere + ") AND rowid IN (SELECT value FROM json_each(?))", rowIds);
 
                     AddLog("SendDatas_DemandeReappro : mise à jour des demandes de réappro articles (" + statutSynchroWhere + ") -> 'Envoyé' ", 5);
-                    sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_DMDREAPLIG SET StatutSynchro='Envoyé' WHERE " + statutSynchroWhere);
+                    sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_DMDREAPLIG SET StatutSynchro='Envoyé' WHERE (" + statutSynchroWhere + ") AND rowid IN (SELECT value FROM json_each(?))", rowIdsArticles);
                 }
                 AddLog("SendDatas_DemandeReappro : End", 4);
                 {
@@ -1708,7 +1737,7 @@ namespace SylaTor
 
                 AddLog("SendDatas_BonsSAV : Préparation des données : BonsSAV", 5);
                 DataTable dtBonsSAV;
-                dtBonsSAV = sqlTools.QueryToDataTable("SELECT * FROM BonsSAV WHERE " + statutSynchroWhere);
+                dtBonsSAV = sqlTools.QueryToDataTable("SELECT rowid AS RowIdEnvoi, * FROM BonsSAV WHERE " + statutSynchroWhere);
                 dtBonsSAV.TableName = "BonsSAV";
                 DS.Tables.Add(dtBonsSAV);
 
@@ -1757,12 +1786,13 @@ namespace SylaTor
                 dtSYMETIX_M2M_CHKLSTVAL.TableName = "SYMETIX_M2M_CHKLSTVAL";
                 DS.Tables.Add(dtSYMETIX_M2M_CHKLSTVAL);
 
+                string rowIds = RowIdsEnvoyes(dtBonsSAV);
                 SendDataSet(DS, "BonsSAV");
 
                 if (!pReSend)
                 {
                     AddLog("SendDatas_BonsSAV : mise à jour des bons (" + statutSynchroWhere + ") -> 'Envoyé' ", 5);
-                    sqlTools.ExecuteQuery("UPDATE BonsSAV SET StatutSynchro='Envoyé' WHERE " + statutSynchroWhere);
+                    sqlTools.ExecuteQuery("UPDATE BonsSAV SET StatutSynchro='Envoyé' WHERE (" + statutSynchroWhere + ") AND rowid IN (SELECT value FROM json_each(?))", rowIds);
                 }
                 AddLog("SendDatas_BonsSAV : End", 4);
                 FromOkForForce = true;
@@ -1824,7 +1854,7 @@ namespace SylaTor
 
                 AddLog("SendDatas_" + pFluxName + " : Préparation des données : " + pFluxName, 5);
                 DataTable dtX;
-                dtX = sqlTools.QueryToDataTable("SELECT * FROM " + pTableName + " WHERE " + statutSynchroWhere);
+                dtX = sqlTools.QueryToDataTable("SELECT rowid AS RowIdEnvoi, * FROM " + pTableName + " WHERE " + statutSynchroWhere);
                 dtX.TableName = pTableName;
                 DS.Tables.Add(dtX);
 
@@ -1833,12 +1863,13 @@ namespace SylaTor
                     AddLog("SendDatas_" + pFluxName + " : Aucune données à envoyer -> sortie de l'envoi des données", 4);
                     return;
                 }
+                string rowIds = RowIdsEnvoyes(dtX);
                 SendDataSet(DS, pFluxName);
 
                 if (!pReSend)
                 {
                     AddLog("SendDatas_" + pFluxName + " : mise à jour -> 'Envoyé' ", 5);
-                    sqlTools.ExecuteQuery("UPDATE " + pTableName + " SET StatutSynchro='Envoyé' WHERE " + statutSynchroWhere);
+                    sqlTools.ExecuteQuery("UPDATE " + pTableName + " SET StatutSynchro='Envoyé' WHERE (" + statutSynchroWhere + ") AND rowid IN (SELECT value FROM json_each(?))", rowIds);
                     AddLog("SendDatas_" + pFluxName + " : End", 4);
                 }
             }
@@ -1848,6 +1879,17 @@ namespace SylaTor
                 throw;
             }
         } // Send_Table
+
+        /// <summary>
+        /// Retire des données à envoyer la colonne RowIdEnvoi (le rowid lu avec elles) et retourne ces rowid en liste JSON :
+        /// seules ces lignes passent en 'Envoyé', une ligne enregistrée pendant l'envoi reste à envoyer.
+        /// </summary>
+        private static string RowIdsEnvoyes(DataTable dt)
+        {
+            string rowIds = "[" + string.Join(",", dt.Rows.Cast<DataRow>().Select(r => r["RowIdEnvoi"])) + "]";
+            dt.Columns.Remove("RowIdEnvoi");
+            return rowIds;
+        }
         #region clsDefaultSender
         private abstract class clsDefaultSender
         {
