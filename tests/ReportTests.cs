@@ -144,6 +144,14 @@ namespace Tests
             app.Tap("Enregistrer");
             app.Until(() => app.Page is vwAppel);
             Assert.Equal("OLD-9 5 0", Sql($"SELECT MAX(ReferenceArticle)||' '||COUNT(*)||' '||(SELECT COUNT(*) FROM SYMETIX_M2M_DMDREAPLIG) FROM BonSAVArticles WHERE idBonSAV={first}"));
+
+            // A save that fails half-way (here the restocking table is gone) is told, and the page stays.
+            Host.RunPending();
+            Pick(app, "ListeMachines", m => true);
+            app.Until(() => app.Page is vwBonSAV);
+            Sql("ALTER TABLE SYMETIX_M2M_DMDREAPLIG RENAME TO DMDREAPLIG_OLD");
+            Tapped(app, "Enregistrer", "Erreur");
+            Assert.IsType<vwBonSAV>(app.Page);
         }
     }
 }

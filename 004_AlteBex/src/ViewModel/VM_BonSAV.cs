@@ -636,6 +636,7 @@ namespace AlteBex.ViewModel
                 catch (Exception e)
                 {
                     MSG.AddLog_static("Exception : " + e.Message + e.StackTrace);
+                    await View.DisplayAlert("Erreur", "Erreur lors de la sauvegarde du bon \n\n" + e.Message, "OK");
 
                     this.LoadCurrentBonSAV();
                 }
