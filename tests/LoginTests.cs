@@ -72,7 +72,12 @@ namespace Tests
             again.Tap("Connexion");
             again.Alert("Identification incorrecte");
             Assert.IsType<Login>(again.Page);
+            AppSession.Sql("ALTER TABLE Appels RENAME TO AppelsOld"); // a step after the check fails: the waiter goes
             again.Type(login, "secret");
+            again.Tap("Connexion");
+            again.Alert("ERREUR");
+            Assert.False(again.Named<ActivityIndicator>("waiter").IsVisible);
+            AppSession.Sql("ALTER TABLE AppelsOld RENAME TO Appels");
             again.Tap("Connexion");
             again.Until(() => again.Page is EcranSelectionEtatsAppels && Host.PendingAlerts.Count == 2);
             string reminders = again.Alert("ATTENTION !").Message + again.Alert("ATTENTION !").Message;

@@ -342,6 +342,7 @@ namespace AlteBex.ViewModel
             }
             catch(Exception e)
             {
+                HideWaiterLogin();
                 App.ShowException(LoginView, e);
             }
             
