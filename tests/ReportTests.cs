@@ -29,7 +29,7 @@ namespace Tests
         {
             app.Named<SearchBar>("SBarticle").Text = search;
             if (reference != null) Pick(app, "ArticlesFiltre", a => a.Reference == reference);
-            app.Named<Entry>("Quantite").Text = quantity;
+            if (quantity != null) app.Named<Entry>("Quantite").Text = quantity;
             app.Tap("Valider");
         }
 
@@ -55,7 +55,10 @@ namespace Tests
                 Assert.True(works.IsVisible); // shown by "Devis"
                 works.Items[1].Checked = true;
                 foreach (var work in report.Prestravaux.Where(w => w.IdTravaux == 1 || w.IdTravaux == 5)) work.IsCheck = true;
-                Part(app, "REF", "REF-2", "1.5");
+                // The quantity typed first, with a dot on this comma-decimal device, then the part searched and picked.
+                app.Named<Entry>("Quantite").Text = "1.5";
+                ((IElementController)app.Named<SearchBar>("SBarticle")).SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+                Part(app, "REF", "REF-2", null);
                 Part(app, "REF", "REF-1", "2");
                 app.Named<ListView>("ListeArticles").SelectedItem = report.OCBonSAVArticles[1];
                 app.Tap("Supprimer la ligne");

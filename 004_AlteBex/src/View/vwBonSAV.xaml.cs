@@ -300,9 +300,8 @@ namespace AlteBex.View
             MonVM_BonSAV.LigneDeSaisieDevis.Designation = Designation.Text;
             try
             {
-                // Parsed with the current culture, while OnQuantiteTextChanged swaps '.' for ',';
-                // an unparsable quantity is kept as 0.
-                MonVM_BonSAV.LigneDeSaisieDevis.Quantite = Double.Parse(Quantite.Text);
+                // Parsed as OnQuantiteTextChanged does; an unparsable quantity is kept as 0.
+                MonVM_BonSAV.LigneDeSaisieDevis.Quantite = Double.Parse(Quantite.Text.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -322,9 +321,9 @@ namespace AlteBex.View
         {
             try
             {
-                // A dot becomes a comma before parsing, so "1.5" gives 1.5 under a comma-decimal
-                // culture. Unparsable text sets the quantity to 0 and empties the field.
-                MonVM_BonSAV.LigneDeSaisieDevis.Quantite = Double.Parse(Quantite.Text.Replace('.', ','));
+                // A comma becomes a dot before parsing, so "1,5" and "1.5" give 1.5 whatever the
+                // device culture. Unparsable text sets the quantity to 0 and empties the field.
+                MonVM_BonSAV.LigneDeSaisieDevis.Quantite = Double.Parse(Quantite.Text.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -360,7 +359,7 @@ namespace AlteBex.View
             MonVM_BonSAV.LigneDeSaisieDevis.Designation = Designation.Text;
             try
             {
-                MonVM_BonSAV.LigneDeSaisieDevis.Quantite = Double.Parse(Quantite.Text);
+                MonVM_BonSAV.LigneDeSaisieDevis.Quantite = Double.Parse(Quantite.Text.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
