@@ -188,7 +188,9 @@ namespace Tests
         [Fact]
         public void CallPageRefusesStatusButtonsOutOfOrderAndIncompleteSendsAndDeletesAReport()
         {
+            Environment.SetEnvironmentVariable("ANDROID_LOCALE", "en-US"); // a month-first device
             using var app = Start("RESTORE", Restore);
+            Environment.SetEnvironmentVariable("ANDROID_LOCALE", null);
             app.Tap("A Traiter  (2)");
             app.Until(() => app.Page is ListeAppels);
             var call = Open(app, "MyListeAppels", 2002);
@@ -213,6 +215,7 @@ namespace Tests
             app.Named<Entry>("DateIntervention").Text = "01/01/2020";
             app.Tap("Maintenant");
             Assert.Equal((DateTime.Now.ToString("dd/MM/yyyy"), AlteBex.modAlteBex.getHeure()), (call.DateIntervention, call.PresHeureDebut.Text));
+            app.Named<Entry>("DateIntervention").Text = "25/03/2025";
             app.Named<Entry>("hfin").Text = call.PresHeureDebut.Text;
             Assert.Equal("Heure de fin d'intervention égale à l'heure de départ", Tapped(app, "Envoyer", "Enregistrement impossible"));
             app.Named<Entry>("hdep").Text = "10:00";

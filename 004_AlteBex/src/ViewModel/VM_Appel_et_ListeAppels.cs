@@ -511,7 +511,7 @@ namespace AlteBex.ViewModel
         /// </summary>
         public string DateIntervention
         {
-            get => _DateIntervention.ToString("dd/MM/yyyy");
+            get => _DateIntervention.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
             set
             {
                 CultureInfo ci = CultureInfo.InvariantCulture;
@@ -1100,13 +1100,13 @@ namespace AlteBex.ViewModel
         public async void SauvegarderEtEnvoyer(int pCallId)
         {
             iln.AddLog_nonstatic("SauvegarderEtEnvoyer() start:" + pCallId.ToString(), 5, "M2MAppel");
-            // b stays false if the date cannot be parsed. TryParse here uses the current culture,
-            // while DateIntervention itself is always formatted as dd/MM/yyyy.
+            // b stays false if the date cannot be parsed as dd/MM/yyyy, the form DateIntervention
+            // always has, whatever the device culture.
             bool b = false;
             try
             {
                 DateTime d;
-                b = (DateTime.TryParse(DateIntervention, out d));
+                b = (DateTime.TryParseExact(DateIntervention, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out d));
             }
             catch { }
 
