@@ -44,7 +44,7 @@ namespace AlteBex.View
             // connexion à la base de donnée
             cnx = app.connexion(); 
 
-            now = dateJour.ToString("dd/MM/yyyy");
+            now = dateJour.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             // Pads the month to two digits so the pattern "/MM/YYYY" matches the middle of a
             // stored "dd/MM/yyyy" date, e.g. 3 March 2024 gives "/03/2024".
             if (dateJour.Month < 10)
