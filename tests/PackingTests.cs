@@ -60,11 +60,12 @@ namespace Tests
             var t = ds.Tables.Add("Articles");
             t.Columns.Add("Reference", typeof(string));
             t.Columns.Add("Prix", typeof(double));
-            t.Rows.Add("L'écrou", 2.5);
+            t.Columns.Add("Livraison", typeof(DateTime));
+            t.Rows.Add("L'écrou", 2.5, new DateTime(2025, 3, 25, 14, 5, 9, 250));
             var sql = string.Join("\n", ZenviTo.ZenviTo.DataSetToDB(ds, pDeleteBefore: true));
             Assert.Contains("DELETE FROM [Articles]", sql);
             Assert.Contains("'L''écrou'", sql);
-            Assert.Contains("2.5", sql);
+            Assert.Contains("2.5,'2025-03-25 14:05:09.250'", sql);
         }
     }
 }

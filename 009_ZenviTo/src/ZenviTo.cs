@@ -274,9 +274,9 @@ namespace ZenviTo
                                 {
                                     try
                                     {
-                                        // Dates go out as the row value's text form; an empty
-                                        // value, which includes DBNull, becomes SQL NULL.
-                                        string lc_date = Objets.StrClean(lRows[j][lcType].ToString());
+                                        // Dates go out as ISO text with milliseconds, whatever the
+                                        // culture; DBNull becomes SQL NULL.
+                                        string lc_date = lRows[j][lcType] is DateTime lDate ? lDate.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) : "";
 
                                         if (!string.IsNullOrEmpty(lc_date))
                                         {
