@@ -292,9 +292,9 @@ namespace AlteBex.View
                     cnx.Execute("UPDATE SYMETIX_M2M_DMDREAPLIG SET Quantite='" + Objets.ValClean(articleAUpdate.Quantite) + "', qteRestante ='" + Objets.ValClean(articleAUpdate.Quantite)+"', StatutSynchro='A envoyer', idDemande = " + idDemande.ToString() + ", Commentaires = '" + Objets.StrClean(articleAUpdate.Commentaires) + "' WHERE idDemande = ' " + Objets.StrClean(idDemandeSelectionnee.ToString()) + "' AND idDemandeArticle = '" + Objets.StrClean(articleAUpdate.idDemandeArticle.ToString()) + "' AND COALESCE(estCommande,'0')='" + strCommande + "' ;");
                 }
 
-                // A request with id 0 is new. It gets its header row under the timestamp id, and
-                // then any header left under id 0 of the same type is deleted.
-                if(idDemandeSelectionnee == 0)
+                // A request with id 0 or -1 is new. It gets its header row under the timestamp id,
+                // and then any header left under id 0 of the same type is deleted.
+                if((idDemandeSelectionnee == 0)||(idDemandeSelectionnee == -1))
                 {
                     cnx.Execute("INSERT INTO SYMETIX_M2M_DMDREAPENT (idDemande, dateDemande, QuantiteArticles, StatutSynchro, Commentaires, estCommande, statutDemande) VALUES (" + idDemande.ToString() + ", '" + DateTime.Now.ToString("dd/MM/yyyy") + "'," + qteReappro + ",'A envoyer','" + Objets.StrClean(eCommentaires.Text) + "','" + strCommande + "','En cours')");
                     cnx.Execute("DELETE FROM SYMETIX_M2M_DMDREAPENT WHERE idDemande = 0 AND estCommande='"+ strCommande + "';");
