@@ -139,14 +139,14 @@ namespace AlteBex.Service
                 case "Archive":
 
                     // EXCEPT drops any call that still has a voucher whose status is set and is
-                    // not 'OK'. A call is archived only when all of its non-null voucher statuses
-                    // are 'OK'.
+                    // not 'Ok'. A call is archived only when all of its non-null voucher statuses
+                    // are 'Ok'.
                     List<Model.Appels> roques3 = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
                     + "LEFT JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
-                    + "WHERE [BonsSAV].StatutSynchro = 'OK' "
+                    + "WHERE [BonsSAV].StatutSynchro = 'Ok' "
                     + "EXCEPT SELECT [Appels].* "
                     + " FROM [Appels] LEFT JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
-                    + " WHERE[BonsSAV].StatutSynchro IS NOT NULL AND [BonsSAV].StatutSynchro IS NOT 'OK'; "
+                    + " WHERE[BonsSAV].StatutSynchro IS NOT NULL AND [BonsSAV].StatutSynchro IS NOT 'Ok'; "
                     );
                     foreach (Model.Appels oA in roques3)
                     {
