@@ -8,9 +8,8 @@ namespace My
             {
                 get
                 {
-                    // CodeBase is a URI string, so the result keeps the URI scheme prefix rather
-                    // than being a plain file path.
-                    return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
+                    // Location is the assembly's file path, so the result is a plain directory.
+                    return System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 }
             }
             public static string ProductName
