@@ -85,7 +85,8 @@ namespace My
             {
                 // Any status other than Success, including a timeout, yields false; an
                 // unresolvable host name throws instead of returning false.
-                return (new System.Net.NetworkInformation.Ping()).Send(pHostName, pTimeOut).Status == System.Net.NetworkInformation.IPStatus.Success;
+                using (var ping = new System.Net.NetworkInformation.Ping())
+                    return ping.Send(pHostName, pTimeOut).Status == System.Net.NetworkInformation.IPStatus.Success;
             }
         }
     }
