@@ -12,10 +12,10 @@ namespace AlteBex.Test.Control
     public partial class GalleriePhoto : ScrollView
     {
         /// <summary>
-        /// The default collection instance is created once and shared by every GalleriePhoto that
-        /// never sets MyListe, so adding to it in one gallery shows in all of them.
+        /// Each GalleriePhoto that never sets MyListe gets a default collection of its own, so
+        /// adding to it in one gallery shows in that gallery only.
         /// </summary>
-        public static readonly BindableProperty MyListeProperty = BindableProperty.Create<GalleriePhoto, ObservableCollection<Image>>(p => p.MyListe, new ObservableCollection<Image>(), BindingMode.TwoWay);
+        public static readonly BindableProperty MyListeProperty = BindableProperty.Create<GalleriePhoto, ObservableCollection<Image>>(p => p.MyListe, new ObservableCollection<Image>(), BindingMode.TwoWay, defaultValueCreator: g => new ObservableCollection<Image>());
         private Image _current;
 
         public ObservableCollection<Image> MyListe
