@@ -50,7 +50,7 @@ namespace AlteBex.Test.Control
             PopupLayout l = new PopupLayout();
 
             PopupLayout v = l;
-            v.Content = new StackLayout()
+            StackLayout big = new StackLayout()
             {
                 VerticalOptions = LayoutOptions.Center,
                 HeightRequest = 600,
@@ -60,9 +60,8 @@ namespace AlteBex.Test.Control
                     (MyListe.First())
     }};
 
-            // The popup shows this label, so the StackLayout assigned to Content above is replaced
-            // by whatever ShowPopup displays.
-            l.ShowPopup(new Label { Text = "image big size" });
+            // The popup shows the StackLayout built above, with the image.
+            l.ShowPopup(big);
 
          }
 
