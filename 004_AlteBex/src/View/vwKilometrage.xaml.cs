@@ -69,8 +69,8 @@ namespace AlteBex.View
                 lNbDateAncienKilometrage.Text = testKilometrage[0].date;
             }
 
-            // InitChamps runs after this block and rewrites both labels, using the first row of
-            // the month even when its mileage is zero.
+            // InitChamps runs after this block and rewrites both labels, with the first reading
+            // above 0 of the month, as here.
             InitChamps();
             initEvents();
         }
@@ -141,8 +141,8 @@ namespace AlteBex.View
             else
                 dateMoisPrecedent = "/0" + moisValeurJour.ToString() + "/" + anneeValeurJour.ToString();
 
-            // Unlike the check above, this query does not filter on kilometrage > 0.
-            var query2 = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + dateMoisEnCours + "%';");
+            // As the check in initPage, this query keeps the readings above 0 only.
+            var query2 = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + dateMoisEnCours + "%' AND kilometrage > 0;");
 
             // Init des champs des données par défaut
             lNbKilometragePrecedent.Text = "Non renseigné";
