@@ -200,7 +200,8 @@ namespace AlteBex.ViewModel
 
             /// <summary>
             /// Pads short entries into HH:MM form: "9" gives "09:00", "14" gives "14:00", "930" is
-            /// padded to "0930" and then gives "09:30", "9:30" gives "09:30", "1430" gives "14:30".
+            /// padded to "0930" and then gives "09:30", "9:30" gives "09:30", "14:5" gives "14:05",
+            /// "9:5" gives "09:05", "1430" gives "14:30".
             /// Anything of any other length is returned unchanged. A null value throws inside the
             /// try, is logged and is returned as null.
             /// </summary>
@@ -222,7 +223,7 @@ namespace AlteBex.ViewModel
                     }
                     else if (pHeure.Length == 4 && pHeure.Contains(":"))
                     {
-                        return '0' + pHeure;
+                        return pHeure.IndexOf(':') == 1 ? '0' + pHeure : pHeure.Insert(3, "0");
                     }
                     else if (pHeure.Length == 4 && !pHeure.Contains(":"))
                     {
