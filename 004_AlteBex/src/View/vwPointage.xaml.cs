@@ -37,7 +37,7 @@ namespace AlteBex.View
         }
         public void initPage()
         {
-            now = dateJour.ToString("dd/MM/yyyy");
+            now = dateJour.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             now3 = dateJour.ToString("dddd dd MMMM");
             app = (App)App.Current;
             iln = app.LibNative;

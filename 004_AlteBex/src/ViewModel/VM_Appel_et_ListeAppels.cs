@@ -682,7 +682,7 @@ namespace AlteBex.ViewModel
             logAppel.typeBouton = pBouton;
             logAppel.heureAppuie = pHeure;
             logAppel.idLog = this.nombreDemandes;
-            string dateLog = DateTime.Now.ToString("dd/MM/yyyy");
+            string dateLog = DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
             // The login and button label go through StrClean before the SQL text is built. The
             // time and the date are inserted as they are, with the date in dd/MM/yyyy form.
             connexion.Execute("INSERT INTO SYMETIX_M2M_LOG_ETAT_APPEL (numAppel, loginTech, typeBouton, heureAppuie, idLog, StatutSynchro, dateLog) VALUES(" + logAppel.numAppel.ToString() + ",'" + SYMETIX_ClassLib.Objets.StrClean(logAppel.loginTech) + "','" + SYMETIX_ClassLib.Objets.StrClean(logAppel.typeBouton) + "','" + logAppel.heureAppuie + "'," + logAppel.idLog.ToString() + ",'A envoyer','" + dateLog + "')");

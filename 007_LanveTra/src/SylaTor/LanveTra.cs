@@ -829,7 +829,7 @@ namespace SylaTor
 
         static public void RenseignePointageDepuisInters_static()
         {
-            string trd = DateTime.Now.ToString("dd/MM/yyyy");
+            string trd = DateTime.Now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             string today = DateTime.Now.ToString("yyyy-MM-dd");
 
             string aQuery = "SELECT hDebutInter, hFinInter FROM SYMETIX_M2M_POINTAGE WHERE date = '" + trd + "';";
@@ -889,7 +889,7 @@ namespace SylaTor
             string aTEST = "SELECT hDebutInter, hDebutPause, hFinPause, hFinInter,";
             aTEST = aTEST + "hDebutJournee, hFinJournee, hDebutPause1, hFinPause1, hDebutPause2,";
             aTEST = aTEST + " hFinPause2, hDebutPause3, hFinPause3";
-            aTEST = aTEST + " FROM SYMETIX_M2M_POINTAGE WHERE date = '" + now.ToString("dd/MM/yyyy") + "';";
+            aTEST = aTEST + " FROM SYMETIX_M2M_POINTAGE WHERE date = '" + now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) + "';";
 
             DataTable dt = sqlTools.QueryToDataTable(aTEST);
             if (dt != null && dt.Rows != null && dt.Rows.Count > 0)
