@@ -57,11 +57,11 @@ namespace Tests
                 changed.Tap("Connexion");
                 changed.Alert("Identification incorrecte");
             }
-            // Entered on the social screens since: a mileage saved empty this month, a day clocked in but not out.
+            // Entered on the social screens since: a mileage saved empty this month, a day clocked in but not out (the page saves an untouched time as 00:00:00).
             using (var db = new SQLite.SQLiteConnection(Path.Combine(appData, "files/BonsSAV.db")))
             {
                 db.Execute("INSERT INTO SYMETIX_M2M_KILOMETRAGE (date, kilometrage, StatutSynchro) VALUES (?, '', 'A envoyer')", Day(0));
-                db.Execute("INSERT INTO SYMETIX_M2M_POINTAGE (date, hDebutJournee, StatutSynchro) VALUES (?, '08:00:00', 'A envoyer')", Day(-1));
+                db.Execute("INSERT INTO SYMETIX_M2M_POINTAGE (date, hDebutJournee, hDebutPause, hFinPause, hFinJournee, StatutSynchro) VALUES (?, '08:00:00', '12:00:00', '13:00:00', '00:00:00', 'A envoyer')", Day(-1));
             }
 
             using var again = new AppSession(appData, online: false);
@@ -82,7 +82,7 @@ namespace Tests
             again.Until(() => again.Page is EcranSelectionEtatsAppels && Host.PendingAlerts.Count == 2);
             string reminders = again.Alert("ATTENTION !").Message + again.Alert("ATTENTION !").Message;
             Assert.Contains("kilométrage", reminders);
-            Assert.Contains("journée du " + Day(-1), reminders);
+            Assert.Contains("journée du " + Day(-1) + " : \r\n\r\nL'heure de fin de journée est manquante.", reminders);
         }
 
         [Fact]

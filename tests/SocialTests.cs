@@ -122,6 +122,10 @@ namespace Tests
             // the untouched intervention times are written as the rest of the code reads them
             Assert.Equal("00:00:00|00:00:00|10:00:00|10:15:00", Row("hDebutInter,hFinInter,hDebutPause2,hFinPause2", "SYMETIX_M2M_POINTAGE"));
             SylaTor.LanveTra.CheckAlertes();
+            // a call started later that day fills the intervention start left untouched
+            Db.Execute("INSERT INTO SYMETIX_M2M_LOG_ETAT_APPEL (numAppel, typeBouton, heureAppuie, idLog, StatutSynchro, dateLog) VALUES (7, 'Début d''intervention', '08:15:00', 1, 'A envoyer', ?)", Today);
+            SylaTor.LanveTra.RenseignePointageDepuisInters_static();
+            Assert.Equal("08:15:00", Row("hDebutInter", "SYMETIX_M2M_POINTAGE"));
 
             for (int back = 1; back <= 11; back++)
             {

@@ -104,7 +104,7 @@ namespace AlteBex
                 MonStack1.BackgroundColor = color;
                 MonStack1.Children.Add(MonLabel);
 
-                // ToString() throws if U_Commentaire comes back null.
+                // A NULL U_Commentaire comes back as DBNull, whose ToString() is "".
                 Label MonLabel2 = new Label { Text = (l["U_Commentaire"]).ToString() };
                 StackLayout MonStack2 = new StackLayout();
                 MonStack2.Children.Add(MonLabel2);

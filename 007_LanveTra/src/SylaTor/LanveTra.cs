@@ -729,16 +729,16 @@ namespace SylaTor
                 if (dt.Rows.Count > 0)
                 {
                     DataRow dr = dt.Rows[0];
-                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hDebutJournee"]) == "")
+                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hDebutJournee"]) is "" or "00:00:00") // 00:00:00 : heure jamais saisie sur la page
                         err = err + "\r\n" + "L'heure de début de journée est manquante.";
 
-                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hFinJournee"]) == "")
+                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hFinJournee"]) is "" or "00:00:00")
                         err = err + "\r\n" + "L'heure de fin de journée est manquante.";
 
-                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hDebutPause"]) == "")
+                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hDebutPause"]) is "" or "00:00:00")
                         err = err + "\r\n" + "L'heure de début de la pause déjeuner est manquante.";
 
-                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hFinPause"]) == "")
+                    if (SYMETIX_ClassLib.Objets.GetStr(dr["hFinPause"]) is "" or "00:00:00")
                         err = err + "\r\n" + "L'heure de fin de la pause déjeuner est manquante.";
 
                     if (err != "")
@@ -858,7 +858,8 @@ namespace SylaTor
                     }
                     else
                     {
-                        if (string.Compare(MinDebutInter, GetStr(aTable.Rows[0]["hDebutInter"])) == -1)
+                        // Une heure jamais saisie (00:00:00, vide) est remplacée, sinon on garde la plus tôt
+                        if (GetStr(aTable.Rows[0]["hDebutInter"]) is "" or "00:00:00" || string.Compare(MinDebutInter, GetStr(aTable.Rows[0]["hDebutInter"])) == -1)
                         {
                             sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_POINTAGE SET hDebutInter='" + MinDebutInter + "', StatutSynchro='A envoyer' WHERE date LIKE '" + trd + "';");
                         }
@@ -1097,7 +1098,10 @@ namespace SylaTor
                 AddLog("Echec de prise en compte des retours d'import du serveur (GETACK_simple). Nouvel envoi de données. : " + e.Message + e.StackTrace, 2);
                 SendDatas(null, true);
             }
-            GetACK_AlreadyRunning = false;
+            finally
+            {
+                GetACK_AlreadyRunning = false;
+            }
             AddLog("GetACK_simple : Done.", 5);
 
         }
@@ -1157,7 +1161,10 @@ namespace SylaTor
                 AddLog("Echec de prise en compte des retours d'import du serveur (GETACK_multi). Nouvel envoi de données. : " + e.Message + e.StackTrace, 2);
                 SendDatas(null, true);
             }
-            GetACK_AlreadyRunning = false;
+            finally
+            {
+                GetACK_AlreadyRunning = false;
+            }
             AddLog("GetACK_multi : Done.", 5);
 
         }
@@ -1322,6 +1329,8 @@ namespace SylaTor
             catch (System.Exception exx)
             {
                 AddLog("ScanDownloadAndRunDataUpdate : Echec de la récupération de la liste des fichiers : " + exx.Message + exx.StackTrace + FTP.LastErrorMessage, 1);
+                if (!FTP.LastErrorMessage.Contains("(550)")) // un répertoire absent : rien à télécharger
+                    LastErrorMessage = "Echec de la récupération de la liste des fichiers : " + FTP.LastErrorMessage;
                 ftp = new List<string>();
             }
             FTP.AutoRetry = oldretry;
