@@ -129,12 +129,12 @@ namespace Tests
             }
             Assert.Equal(5, l.AppelsTout.Count);
 
-            // Editable from "A traiter" and "En erreur" only; a call of the full list is in no state of its own.
-            foreach (var (list, id, editable, type) in new[] { ("MyListeAppels", 2002, true, "A Valider"), ("ListeElementsEnvoyes", 2004, false, "Elément envoyé"),
+            // Editable from "A traiter" and "En erreur" only, whatever was opened before; a call of the full list is in no state of its own.
+            foreach (var (list, id, editable, type) in new[] { ("ListeElementsEnvoyes", 2004, false, "Elément envoyé"), ("MyListeAppels", 2002, true, "A Valider"),
                 ("ListeEnErreur", 2003, true, "En erreur"), ("ListeArchives", 2005, false, "Archives"), ("ListeTout", 2001, false, "") })
             {
                 var call = Open(app, list, id);
-                Assert.Equal((id, editable, type, type != "Archives"), (call.CallID, call.IsNotReadOnly, call.TypeBon, call.IsBoutonEnvoieVisible));
+                Assert.Equal((id, editable, type, type != "Archives", editable), (call.CallID, call.IsNotReadOnly, call.TypeBon, call.IsBoutonEnvoieVisible, app.Named<RadioGroup>("RadioGroupDeplacement").IsEnabled));
                 Back<ListeAppels>(app);
             }
         }

@@ -129,6 +129,7 @@ namespace Tests
             app.Tap("Enregistrer et ajouter une machine");
             Assert.Equal((first + 1, "", 0, 0, "SN-100 45"), (report.MonModeleBonSAV.Id, app.Named<SearchBar>("SBnoSerie").Text,
                 app.Named<Picker>("InterventionPicker").SelectedIndex, app.Named<Picker>("MachinePicker").SelectedIndex, Sql("SELECT NoSerie||' '||Mom FROM BonSAVMachine WHERE IdBonSAV=" + first)));
+            Assert.Equal("En cours En fonctionnement", Sql("SELECT i.libelle||' '||m.libelle FROM BonsSAV b JOIN StatutsIntervention i ON i.id=b.StatutIntervention JOIN StatutsMachine m ON m.id=b.StatutMachine WHERE b.Id=" + first));
             Assert.StartsWith("Champs Obligatoire non renseigné", Tapped(app, "Enregistrer et ajouter une machine", "Attention", "Oui"));
             Assert.DoesNotContain("ElementAt", File.ReadAllText(SylaTor.LanveTra.LogFile));
             Tapped(app, "Retour", "Confirmation", "Non");

@@ -368,8 +368,8 @@ namespace AlteBex.ViewModel
             {
                 manquants += "Main d'oeuvre, ";
             }
-            // Picker index 0 is treated as "not chosen", so the first status in the list can never
-            // satisfy this check.
+            // Picker index 0 is status 1, "Non renseigné", which a new report starts on: it counts
+            // as not chosen.
             if(this.View.getLigneStatutIntervention() <= 0)
             {
                 manquants += "Statut de l'intervention, ";
