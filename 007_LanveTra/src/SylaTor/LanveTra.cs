@@ -85,7 +85,7 @@ namespace SylaTor
         public static string LogFile = "";
         private static object lockLogFile = new Object();
         private static object lockSendLogs = new Object(); // un envoi des logs à la fois ; lockLogFile n'est pris que pour copier et vider le journal, les logs ne bloquent pas pendant l'envoi
-        private static object lockAlreadyRunning = new Object(); // test et marque des indicateurs _AlreadyRunning d'un seul tenant : deux synchros ne démarrent pas ensemble
+        private static object lockAlreadyRunning = new Object();
 
         public static string TEMP
         {
@@ -1010,13 +1010,9 @@ namespace SylaTor
                 // S'il on a déjà reçu l'accusé de réception la clé pour le décryptage est le HK.
                 hk = HK;
             }
-            lock (lockAlreadyRunning)
+            if (!DemarreSiLibre(ref GetACK_AlreadyRunning))
             {
-                if (GetACK_AlreadyRunning)
-                {
-                    return;
-                }
-                GetACK_AlreadyRunning = true;
+                return;
             }
 
             try
@@ -1113,13 +1109,9 @@ namespace SylaTor
             string[] TablesCIBLES = new string[] { "LogsIntegrations" };
             string[] Trouvers = new string[] { "Id" };
 
-            lock (lockAlreadyRunning)
+            if (!DemarreSiLibre(ref GetACK_AlreadyRunning))
             {
-                if (GetACK_AlreadyRunning)
-                {
-                    return;
-                }
-                GetACK_AlreadyRunning = true;
+                return;
             }
 
             try
@@ -1230,6 +1222,21 @@ namespace SylaTor
             LastErrorMessage = "";
         }
 
+        /// <summary>
+        /// Teste et pose l'indicateur _AlreadyRunning d'un seul tenant (deux synchros ne démarrent pas ensemble) :
+        /// false s'il était déjà posé.
+        /// </summary>
+        private static bool DemarreSiLibre(ref bool pAlreadyRunning)
+        {
+            lock (lockAlreadyRunning)
+            {
+                if (pAlreadyRunning)
+                    return false;
+                pAlreadyRunning = true;
+                return true;
+            }
+        }
+
         public void ScanDownloadAndRunDataUpdate_nonstatic()
         {
             ScanDownloadAndRunDataUpdate();
@@ -1239,13 +1246,9 @@ namespace SylaTor
         {
             AddLog("DirectDownloadAppels : start", 4);
 
-            lock (lockAlreadyRunning)
+            if (!DemarreSiLibre(ref ScanDownloadAndRunDataUpdate_AlreadyRunning))
             {
-                if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
-                {
-                    return;
-                }
-                ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
+                return;
             }
             try
             {
@@ -1265,13 +1268,9 @@ namespace SylaTor
         {
             AddLog("DirectDownloadCheckListParams : start", 4);
 
-            lock (lockAlreadyRunning)
+            if (!DemarreSiLibre(ref ScanDownloadAndRunDataUpdate_AlreadyRunning))
             {
-                if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
-                {
-                    return;
-                }
-                ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
+                return;
             }
             try
             {
@@ -1291,14 +1290,10 @@ namespace SylaTor
         {
             AddLog("ScanDownloadAndRunDataUpdate : Start", 5);
 
-            lock (lockAlreadyRunning)
+            if (!DemarreSiLibre(ref ScanDownloadAndRunDataUpdate_AlreadyRunning))
             {
-                if (ScanDownloadAndRunDataUpdate_AlreadyRunning)
-                {
-                    // Si on a déjà une tache de type ScanDownloadAndRunDataUpdate qui tourne, on ne fait rien.
-                    return;
-                }
-                ScanDownloadAndRunDataUpdate_AlreadyRunning = true;
+                // Si on a déjà une tache de type ScanDownloadAndRunDataUpdate qui tourne, on ne fait rien.
+                return;
             }
 
             List<String> ftp = new List<string>();
