@@ -42,6 +42,10 @@ namespace Tests
                 using var app = Start("CHECKLISTPARAMS", "<SYMETIX_M2M_CHKLSTCOL><Code>C1</Code><Name>Fait</Name></SYMETIX_M2M_CHKLSTCOL><SYMETIX_M2M_CHKLSTLIG><Code>L1</Code><Name>Courroie</Name>"
                     + "<U_Commentaire>-</U_Commentaire></SYMETIX_M2M_CHKLSTLIG>", "APPELS", Call(1001, "Boulangerie Martin", Today), "ARTICLES", Catalogue);
                 var report = NewReport(app);
+                // The shipped statuses, the not-chosen row first, then those that the login's schema step adds, under their own ids.
+                Assert.Equal("Non renseigné,En cours,Terminée,En attente de pièces,Devis à établir,Non réalisée,Prévoir suite de dépannage,Matériel inaccessible "
+                    + "Non renseigné,En fonctionnement,En panne,Fonctionnement dégradé,Arrêtée,Hors service,A remplacer,Inconnu",
+                    string.Join(",", app.Named<Picker>("InterventionPicker").Items) + " " + string.Join(",", app.Named<Picker>("MachinePicker").Items));
                 app.Named<SearchBar>("SBnoSerie").Text = "200";
                 Pick(app, "ListeNoSerie", m => true);
                 Assert.Equal(("SN-200", "Four B"), (app.Named<SearchBar>("SBnoSerie").Text, app.Named<Entry>("EintituleMachine").Text));
@@ -79,7 +83,7 @@ namespace Tests
                 app.Until(() => app.Page is vwAppel);
 
                 string id = report.MonModeleBonSAV.Id.ToString();
-                Assert.Equal("Nouveau 3 4 1 Client à rappeler", Sql("SELECT StatutSynchro||' '||StatutIntervention||' '||StatutMachine||' '||IdTypeTravaux||' '||InfosInternes FROM BonsSAV WHERE Id=" + id));
+                Assert.Equal("Nouveau 2 3 1 Client à rappeler", Sql("SELECT StatutSynchro||' '||StatutIntervention||' '||StatutMachine||' '||IdTypeTravaux||' '||InfosInternes FROM BonsSAV WHERE Id=" + id));
                 Assert.Equal("SN-200 Four B 2 15 3400.0 Présent", Sql("SELECT NoSerie||' '||Designation||' '||Moh||' '||Mom||' '||NbHeures||' '||EtatCompteur FROM BonSAVMachine WHERE IdBonSAV=" + id));
                 Assert.Equal("2,3 1,5 C1.L1", Sql($"SELECT (SELECT GROUP_CONCAT(idTypeVisites) FROM BonSAVTypeVisite WHERE idBonSAV={id})||' '||(SELECT GROUP_CONCAT(idTravaux) FROM BonSAVTravaux "
                     + $"WHERE idBonSAV={id})||' '||(SELECT U_Colonne||'.'||U_Ligne FROM SYMETIX_M2M_CHKLSTVAL WHERE U_BonSAV={id})"));

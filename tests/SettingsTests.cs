@@ -24,11 +24,15 @@ namespace Tests
             string login = AppSession.NewLogin(), send = Dev + SHA1(login + "-SERVER", false) + "/";
             using var app = new AppSession();
             AppSession.BackOffice("--root", Dev, "params", login, "secret", "Jean Dupont", "12", "1", "100");
-            AppSession.BackOffice("--root", Dev, "publish", login, "APPELS", AppSession.DataFile("<Appels><CallID>601</CallID></Appels>"));
             OpenSettings(app, login);
             app.Named<Picker>("pkServeur").SelectedItem = "Développement";
             app.Named<XLabs.Forms.Controls.CheckBox>("AutoSync").Checked = false;
             app.Named<Entry>("eLogLevel").Text = "5";
+            // Nothing published yet: the technician's folder is not on the server, nothing to download.
+            app.Tap("Synchronisation manuelle");
+            Assert.Equal("Synchronisation terminée.", app.Alert("Synchronisation manuelle").Message);
+            AppSession.BackOffice("--root", Dev, "publish", login, "APPELS", AppSession.DataFile("<Appels><CallID>601</CallID></Appels>"));
+            OpenSettings(app, login);
             app.Tap("Synchronisation manuelle");
             Assert.Equal("Synchronisation terminée.", app.Alert("Synchronisation manuelle").Message);
 

@@ -30,7 +30,7 @@ namespace Tests
             string files = Path.Combine(appData, "files");
             Assert.Contains("Starting", File.ReadAllText(Path.Combine(files, "MyApp.log")));
             using var db = new SQLite.SQLiteConnection(Path.Combine(files, "BonsSAV.db"));
-            Assert.Equal(6, db.ExecuteScalar<int>("SELECT COUNT(*) FROM StatutsIntervention"));
+            Assert.Equal("0,1,2,3,4,5", db.ExecuteScalar<string>("SELECT GROUP_CONCAT(id) FROM StatutsIntervention"));
         }
     }
 }

@@ -519,8 +519,8 @@ namespace AlteBex.Service
                     Id = l_id,
                     CallID = pCallID,
                     Observation = "",
-                    StatutMachine = 1,
-                    StatutIntervention = 1,
+                    StatutMachine = 0,
+                    StatutIntervention = 0,
                     StatutSynchro = "Nouveau",
                     Superviser = 0,
                     IdTypeTravaux = -1

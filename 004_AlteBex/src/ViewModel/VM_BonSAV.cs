@@ -368,7 +368,7 @@ namespace AlteBex.ViewModel
             {
                 manquants += "Main d'oeuvre, ";
             }
-            // Picker index 0 is status 1, "Non renseigné", which a new report starts on: it counts
+            // Picker index 0 is status 0, "Non renseigné", which a new report starts on: it counts
             // as not chosen.
             if(this.View.getLigneStatutIntervention() <= 0)
             {

@@ -1324,7 +1324,7 @@ namespace SylaTor
             catch (System.Exception exx)
             {
                 AddLog("ScanDownloadAndRunDataUpdate : Echec de la récupération de la liste des fichiers : " + exx.Message + exx.StackTrace + FTP.LastErrorMessage, 1);
-                if (!FTP.LastErrorMessage.Contains("(550)")) // un répertoire absent : rien à télécharger
+                if (!FTP.LastErrorMessage.Contains("(550)") && !FTP.LastErrorMessage.Contains("(501) No such directory")) // un répertoire absent : rien à télécharger
                     LastErrorMessage = "Echec de la récupération de la liste des fichiers : " + FTP.LastErrorMessage;
                 ftp = new List<string>();
             }
