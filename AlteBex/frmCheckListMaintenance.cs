@@ -29,13 +29,13 @@ namespace AlteBex
         private List<Dictionary<string, object>> tbColumns;
 
         private App app;
-        private SQLiteServices cnx;
+        private SQLiteServices connexionServices;
 
         public frmCheckListMaintenance(AlteBex.ViewModel.VM_BonSAV pVM_BonSAV)
         {
             app = (App)Xamarin.Forms.Application.Current;
 
-            cnx = app.connexionServices;
+            connexionServices = app.connexionServices;
             MonVM_BonSAV = pVM_BonSAV;
 
             MaScrollView = new ScrollView();
@@ -63,7 +63,7 @@ namespace AlteBex
             LaGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(250) });
             // Codes are sorted numerically, so "10" comes after "9"; a non-numeric code casts to 0
             // and sorts first.
-            tbColumns = cnx.QueryToListOfDictionary("SELECT Code, Name FROM SYMETIX_M2M_CHKLSTCOL ORDER BY CAST(Code AS INTEGER)");
+            tbColumns = connexionServices.QueryToListOfDictionary("SELECT Code, Name FROM SYMETIX_M2M_CHKLSTCOL ORDER BY CAST(Code AS INTEGER)");
             foreach (Dictionary<string, object> l in tbColumns)
             {
                 LaGrid.ColumnDefinitions.Add(new ColumnDefinition());
@@ -73,7 +73,7 @@ namespace AlteBex
 
             // Row 0 is the header row, so data rows start at index 1.
             LaGrid.RowDefinitions.Add(new RowDefinition { Height = 50 });
-            tbLignes = cnx.QueryToListOfDictionary("SELECT Code, Name, U_Commentaire FROM SYMETIX_M2M_CHKLSTLIG ORDER BY CAST(Code AS INTEGER)");
+            tbLignes = connexionServices.QueryToListOfDictionary("SELECT Code, Name, U_Commentaire FROM SYMETIX_M2M_CHKLSTLIG ORDER BY CAST(Code AS INTEGER)");
             foreach (Dictionary<string, object> l in tbLignes)
             {
                 LaGrid.RowDefinitions.Add(new RowDefinition());
@@ -121,16 +121,16 @@ namespace AlteBex
 
             // All the rest
             i = 1;
-            foreach (Dictionary<String, object> l in tbLignes)
+            foreach (Dictionary<String, object> ligne in tbLignes)
             {
 
                 j = 1;
-                foreach (Dictionary<String, object> k in tbColumns)
+                foreach (Dictionary<String, object> colonne in tbColumns)
                 {
 
                     // The cell key is "column.line", for example column 3 and line 12 give "3.12".
                     // Changing this format orphans values already saved.
-                    var myKey = k["Code"].ToString() + "." + l["Code"].ToString();
+                    var myKey = colonne["Code"].ToString() + "." + ligne["Code"].ToString();
 
                     string s;
                     // Only the value "Y" shows as ticked; a key holding any other value shows "_".

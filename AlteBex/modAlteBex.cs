@@ -81,8 +81,7 @@ namespace AlteBex
         /// </summary>
         public static void AddLog_static(string pMessage, int pLevel = 0)
         {
-            App app = (App)App.Current;
-            app.LibNative.AddLog_nonstatic(pMessage, pLevel, "M2M");
+            ((App)App.Current).LibNative.AddLog_nonstatic(pMessage, pLevel, "M2M");
 
         }
 

@@ -25,7 +25,7 @@ namespace AlteBex.Droid
         /// </summary>
         private static bool isStartedService;
         private static Context ctx;
-        private static long tTimer;
+        private static long delaiPremierLancement;
 
 
         public override void OnCreate()
@@ -49,7 +49,7 @@ namespace AlteBex.Droid
                 dFutur = dFutur.AddHours(-dDebut.Hour + 7);
                 dFutur = dFutur.AddMinutes(-dDebut.Minute);
                 dFutur = dFutur.AddSeconds(-dDebut.Second);
-                tTimer = (long)(dFutur - dDebut).TotalMilliseconds;
+                delaiPremierLancement = (long)(dFutur - dDebut).TotalMilliseconds;
             }
             else if (dDebut.DayOfWeek == System.DayOfWeek.Wednesday)
             {
@@ -57,7 +57,7 @@ namespace AlteBex.Droid
                 dFutur = dFutur.AddHours(-dDebut.Hour + 7);
                 dFutur = dFutur.AddMinutes(-dDebut.Minute);
                 dFutur = dFutur.AddSeconds(-dDebut.Second);
-                tTimer = (long)(dFutur - dDebut).TotalMilliseconds;
+                delaiPremierLancement = (long)(dFutur - dDebut).TotalMilliseconds;
             }
 
             else
@@ -66,7 +66,7 @@ namespace AlteBex.Droid
                 dFutur = dFutur.AddHours(-dDebut.Hour + 7);
                 dFutur = dFutur.AddMinutes(-dDebut.Minute);
                 dFutur = dFutur.AddSeconds(-dDebut.Second);
-                tTimer = (long)(dFutur - dDebut).TotalMilliseconds;
+                delaiPremierLancement = (long)(dFutur - dDebut).TotalMilliseconds;
             }
         }
 
@@ -108,7 +108,7 @@ namespace AlteBex.Droid
            
                 // Period of 86,400,000 ms (24 h), measured from the first run. It does not realign
                 // to 07:00 and it ignores the Tuesday and Wednesday skip.
-                timer.ScheduleAtFixedRate(new mainTask(), tTimer, 24 * 60 * 60 * 1000);               
+                timer.ScheduleAtFixedRate(new mainTask(), delaiPremierLancement, 24 * 60 * 60 * 1000);               
             }
 
             // This tells Android to restart the service if it is killed to reclaim resources.

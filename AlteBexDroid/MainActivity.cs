@@ -71,7 +71,7 @@ namespace AlteBex.Droid
         /// </summary>
         /// <param name="sender">Sender.</param>
         /// <param name="args">Arguments.</param>
-        private static void MyUnobservedTaskExceptionnHandler(object sender, UnobservedTaskExceptionEventArgs args)
+        private static void MyUnobservedTaskExceptionHandler(object sender, UnobservedTaskExceptionEventArgs args)
         {
             try
             {
@@ -100,7 +100,7 @@ namespace AlteBex.Droid
                 += new UnhandledExceptionEventHandler(MyUnhandledExceptionHandler);
 
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException
-                += new EventHandler<UnobservedTaskExceptionEventArgs>(MyUnobservedTaskExceptionnHandler);
+                += new EventHandler<UnobservedTaskExceptionEventArgs>(MyUnobservedTaskExceptionHandler);
 
             Android.Runtime.AndroidEnvironment.UnhandledExceptionRaiser += MyUnhandledAndroidExceptionHandler;
 
@@ -123,10 +123,10 @@ namespace AlteBex.Droid
 
                 MyLibNative.AddLog_nonstatic("Version Android : " + XLabs.Platform.Device.AndroidDevice.CurrentDevice.FirmwareVersion, 4);
 
-                MyLibNative.AddLog_nonstatic("RAM restante : " + logDemarrageApp() + " Mo",4);
+                MyLibNative.AddLog_nonstatic("RAM restante : " + getRamRestanteMo() + " Mo",4);
 
                 // This instance is never used after it is created.
-                NorraRa.ValraVia _NorraRa = new NorraRa.ValraVia();
+                new NorraRa.ValraVia();
                 var db = new SQLite_Android().GetConnection();
 
                 App app = new App(db,MyLibNative);
@@ -138,8 +138,8 @@ namespace AlteBex.Droid
 
                 // The extra is only present when AutoLaunch started the activity. A normal user
                 // launch skips this block.
-                string _phoneType = Intent.GetStringExtra("fromService");
-                if (_phoneType != null && _phoneType.Equals("true"))
+                string fromService = Intent.GetStringExtra("fromService");
+                if (fromService != null && fromService.Equals("true"))
                 {
                     // The stored login and sync preferences are loaded only after LoadApplication,
                     // once App exists.
@@ -171,7 +171,7 @@ namespace AlteBex.Droid
             }
         }
 
-        private double logDemarrageApp()
+        private double getRamRestanteMo()
         {
             Android.App.ActivityManager.MemoryInfo mi = new Android.App.ActivityManager.MemoryInfo();
             Android.App.ActivityManager activityManager = (Android.App.ActivityManager)GetSystemService(Android.Content.Context.ActivityService);

@@ -10,7 +10,7 @@ using LT = SylaTor.LanveTra;
 
 namespace Tests
 {
-    // Jobs 2 and 3: the 10-second background timer (ValraVia, made by MainActivity) and the daily relaunch (AutoLaunch).
+    // The 10-second background timer (ValraVia, made by MainActivity) and the daily relaunch (AutoLaunch).
     public class BackgroundTests
     {
         static void Exec(string sql, params object[] args) => ((AlteBex.App)Application.Current).connexion().Execute(sql, args);

@@ -13,7 +13,7 @@ using static Tests.AppSession;
 
 namespace Tests
 {
-    // Jobs 8, 9, 10 and 4: state screen, call lists, call page, toolbar back. Data from the back-office stand-in on the
+    // State screen, call lists, call page, toolbar back. Data from the back-office stand-in on the
     // "Démonstration" server, whose shared check-list file only these tests use.
     public class CallTests
     {

@@ -14,7 +14,7 @@ namespace Tests
         public FtpServerFixture() { FtpServer.Start(); }
     }
 
-    // Job 17-19: the FTP calls of the sync, against the server stand-in (account of the "Principal" server).
+    // The FTP calls of the sync, against the server stand-in (account of the "Principal" server).
     public class FtpClientHelperTests : IClassFixture<FtpServerFixture>, IDisposable
     {
         readonly FTPClientHelper ftp = new FTPClientHelper("ftp.example", "mobiledata_user", "<FTP_PASSWORD>", false, false, "", "/", false, false);

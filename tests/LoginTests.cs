@@ -9,7 +9,7 @@ using static SYMETIX_ClassLib.Objets;
 
 namespace Tests
 {
-    // Job 5: login, as the user does it from the start.
+    // Login, as the user does it from the start.
     public class LoginTests
     {
         internal const string Ftp = "/tmp/bonssav-ftp/ftp.example/", Dev = "/tmp/bonssav-ftp/ftp-test.example/";

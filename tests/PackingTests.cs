@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 20: the library calls the sync rests on (gzip + TripleDES packing, multi-file archive, DataSet to SQL).
+    // The library calls the sync rests on (gzip + TripleDES packing, multi-file archive, DataSet to SQL).
     public class PackingTests : IDisposable
     {
         readonly string dir = Directory.CreateTempSubdirectory("packing").FullName;

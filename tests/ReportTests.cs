@@ -11,7 +11,7 @@ using static Tests.CallTests;
 
 namespace Tests
 {
-    // Job 11: the report page of a started call.
+    // The report page of a started call.
     public class ReportTests
     {
         static VM_BonSAV NewReport(AppSession app)

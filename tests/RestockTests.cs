@@ -7,7 +7,7 @@ using static Tests.AppSession;
 
 namespace Tests
 {
-    // Job 16: restocking requests, from the state screen to the back office.
+    // Restocking requests, from the state screen to the back office.
     public class RestockTests
     {
         static AppSession Start(string login)
@@ -36,7 +36,7 @@ namespace Tests
             app.Tap("Ajouter");
         }
 
-        static object P(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
+        static object Prop(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
 
         static T Open<T>(AppSession app, string button) where T : Page
         {
@@ -92,7 +92,7 @@ namespace Tests
                 new[] { "bBoiteDEnvoi", "bElementEnvoye", "bEnErreur", "bArchives", "bTout" }.Select(b => app.Named<Button>(b).Text));
             var list = Open<vwListeDemandeReappro>(app, "Archives (2)").FindByName<ListView>("MyListReappro");
             var items = list.ItemsSource.Cast<object>().ToList();
-            Assert.Equal(new object[] { 102L, 2, "En cours", 101L, 2, "Traitée" }, items.SelectMany(i => new[] { P(i, "idDemande"), P(i, "QuantiteArticles"), P(i, "statutDemande") }));
+            Assert.Equal(new object[] { 102L, 2, "En cours", 101L, 2, "Traitée" }, items.SelectMany(i => new[] { Prop(i, "idDemande"), Prop(i, "QuantiteArticles"), Prop(i, "statutDemande") }));
             Pick(app, "MyListReappro", items[1]);
             app.Until(() => app.Page is vwListeDemandeReapproArticles);
             Assert.Equal("Servie", app.Named<Label>("lCommentaires").Text);
@@ -104,7 +104,7 @@ namespace Tests
             Open<vwEcranSelectionEtatDemandeReappro>(app, "Réappros spécifiques");
             Assert.Equal("Demandes de réapprovisionement spécifiques", app.Named<Label>("lTitre").Text);
             var specific = Open<vwListeDemandeReappro>(app, "Tout (1)").FindByName<ListView>("MyListReappro").ItemsSource.Cast<object>().Single();
-            Assert.Equal("Traitée", P(specific, "statutDemande"));
+            Assert.Equal("Traitée", Prop(specific, "statutDemande"));
         }
 
         [Fact]
@@ -161,7 +161,7 @@ namespace Tests
             app.Until(() => app.Named<Button>("bEnErreur")?.Text == "En erreur (1)");
 
             var list = Open<vwListeDemandeReappro>(app, "En erreur (1)").FindByName<ListView>("MyListReappro");
-            long id = (long)P(list.ItemsSource.Cast<object>().Single(), "idDemande");
+            long id = (long)Prop(list.ItemsSource.Cast<object>().Single(), "idDemande");
             Pick(app, "MyListReappro", list.ItemsSource.Cast<object>().Single());
             app.Until(() => app.Page is vwCreationListeDemandeReappro);
             var page = (vwCreationListeDemandeReappro)app.Page;

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 1 and 17: the SQLite helpers under LanveTra (start-up DB check, selects, integration of downloaded tables).
+    // The SQLite helpers under LanveTra (start-up DB check, selects, integration of downloaded tables).
     public class SQLiteToolsTests : IDisposable
     {
         readonly string dir = Directory.CreateTempSubdirectory("sqltools").FullName;

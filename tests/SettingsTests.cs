@@ -8,7 +8,7 @@ using static Tests.LoginTests;
 
 namespace Tests
 {
-    // Jobs 6 and 7: the settings page of the login screen, and closing the app.
+    // The settings page of the login screen, and closing the app.
     public class SettingsTests
     {
         static void OpenSettings(AppSession app, string login)
@@ -80,7 +80,7 @@ namespace Tests
             app.Alert("Envoi impossible");
             app.Tap("Synchronisation manuelle");
             app.Alert("Connexion impossible");
-            Assert.False(Directory.Exists("/tmp/bonssav-ftp/ftp.example/" + SHA1(login + "-SERVER", false)));
+            Assert.False(Directory.Exists(Ftp + SHA1(login + "-SERVER", false)));
         }
 
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 12 to 15: the social menu, time clocking, mileage and leave requests, up to the back office.
+    // The social menu, time clocking, mileage and leave requests, up to the back office.
     public class SocialTests
     {
         static readonly string Today = DateTime.Now.ToString("dd/MM/yyyy");

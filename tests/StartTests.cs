@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 1: the start, as the Android host runs it.
+    // The start, as the Android host runs it.
     public class StartTests
     {
         [Fact]

@@ -12,7 +12,7 @@ using static Tests.AppSession;
 
 namespace Tests
 {
-    // Jobs 17, 18, 19: downloads, uploads and the server's answers, with the FTP and back-office stand-ins.
+    // Downloads, uploads and the server's answers, with the FTP and back-office stand-ins.
     public class SyncTests
     {
         internal const string Principal = "/tmp/bonssav-ftp/ftp.example", Dev = "/tmp/bonssav-ftp/ftp-test.example";

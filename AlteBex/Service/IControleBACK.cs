@@ -6,6 +6,6 @@ namespace AlteBex.Service
     public interface IControleBACK
     {
         void retour();
-        void setApp(App page);
+        void setApp(App pApp);
     }
 }

@@ -36,9 +36,9 @@ namespace AlteBex.Service
         {
             ObservableCollection<Societe> cSocietes = new ObservableCollection<Societe>();
 
-            List<Societe> roques = cnx.Query<Societe>("SELECT * FROM [Societe] ;");
+            List<Societe> societes = cnx.Query<Societe>("SELECT * FROM [Societe] ;");
 
-            foreach (Societe oSOC in roques)
+            foreach (Societe oSOC in societes)
             {
                 cSocietes.Add(oSOC);
             }
@@ -47,9 +47,9 @@ namespace AlteBex.Service
         public ObservableCollection<Travaux> getTravaux()
         {
             ObservableCollection<Travaux> cTravaux = new ObservableCollection<Travaux>();
-            List<Travaux> roques = cnx.Query<Travaux>("SELECT * FROM [Travaux] ;");
+            List<Travaux> travaux = cnx.Query<Travaux>("SELECT * FROM [Travaux] ;");
 
-            foreach (Travaux oT in roques)
+            foreach (Travaux oT in travaux)
             {
                 cTravaux.Add(oT);
             }
@@ -59,9 +59,9 @@ namespace AlteBex.Service
         public ObservableCollection<Model.BonSAVArticles> getBonSAVArticles(long pIdBonSAV)
         {
             ObservableCollection<Model.BonSAVArticles> cArticles = new ObservableCollection<Model.BonSAVArticles>();
-            List<Model.BonSAVArticles> roques = cnx.Query<Model.BonSAVArticles>("SELECT * FROM [BonSAVArticles] WHERE IdBonSAV='" + pIdBonSAV.ToString() + "' ;");
+            List<Model.BonSAVArticles> articles = cnx.Query<Model.BonSAVArticles>("SELECT * FROM [BonSAVArticles] WHERE IdBonSAV='" + pIdBonSAV.ToString() + "' ;");
 
-            foreach (Model.BonSAVArticles o in roques)
+            foreach (Model.BonSAVArticles o in articles)
             {
                 cArticles.Add(o);
             }
@@ -71,9 +71,9 @@ namespace AlteBex.Service
         public ObservableCollection<Model.Appels> getAppels()
         {
             ObservableCollection<Model.Appels> cAppels = new ObservableCollection<Model.Appels>();
-            List<Model.Appels> roques = cnx.Query<Model.Appels>("SELECT * FROM [Appels] ORDER BY CallID DESC;");
+            List<Model.Appels> appels = cnx.Query<Model.Appels>("SELECT * FROM [Appels] ORDER BY CallID DESC;");
 
-            foreach (Model.Appels oA in roques)
+            foreach (Model.Appels oA in appels)
             {
                 cAppels.Add(oA);
             }
@@ -96,7 +96,7 @@ namespace AlteBex.Service
                     // A call counts as a draft when one of its vouchers has the given status, or
                     // when it has no voucher at all. The UNION merges both sets and removes
                     // duplicates.
-                    List<Model.Appels> roques = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
+                    List<Model.Appels> appelsBrouillon = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
                     + "LEFT JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "                    
                     + " WHERE [BonsSAV].StatutSynchro='" + status + "' "
                     + "UNION "
@@ -105,33 +105,33 @@ namespace AlteBex.Service
                     + "ORDER BY CallID DESC;  "
 );
 
-                    foreach (Model.Appels oA in roques)
+                    foreach (Model.Appels oA in appelsBrouillon)
                     {
                         cAppels.Add(oA);
                     }
                     break;
                 case "Erreur":
 
-                    List<Model.Appels> roques1 = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
+                    List<Model.Appels> appelsErreur = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
                      + "LEFT JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
                      + " WHERE [BonsSAV].StatutSynchro LIKE '%ERREUR%' "
                      + "ORDER BY CallID DESC; "
 );
 
-                    foreach (Model.Appels oA in roques1)
+                    foreach (Model.Appels oA in appelsErreur)
                     {
                         cAppels.Add(oA);
                     }
                     break;
                 case "En cours":
 
-                    List<Model.Appels> roques2 = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
+                    List<Model.Appels> appelsEnCours = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
                       + "LEFT JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
                      + " WHERE [BonsSAV].StatutSynchro='Nouveau' OR [BonsSAV].StatutSynchro='Envoyé' "
                      + "ORDER BY CallID DESC; "
 );
 
-                    foreach (Model.Appels oA in roques2)
+                    foreach (Model.Appels oA in appelsEnCours)
                     {
                         cAppels.Add(oA);
                     }
@@ -141,14 +141,14 @@ namespace AlteBex.Service
                     // EXCEPT drops any call that still has a voucher whose status is set and is
                     // not 'Ok'. A call is archived only when all of its non-null voucher statuses
                     // are 'Ok'.
-                    List<Model.Appels> roques3 = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
+                    List<Model.Appels> appelsArchive = cnx.Query<Model.Appels>("SELECT DISTINCT [Appels].* FROM [Appels] "
                     + "LEFT JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
                     + "WHERE [BonsSAV].StatutSynchro = 'Ok' "
                     + "EXCEPT SELECT [Appels].* "
                     + " FROM [Appels] LEFT JOIN [BonsSAV] ON [BonsSAV].CallID = [Appels].CallID "
                     + " WHERE[BonsSAV].StatutSynchro IS NOT NULL AND [BonsSAV].StatutSynchro IS NOT 'Ok'; "
                     );
-                    foreach (Model.Appels oA in roques3)
+                    foreach (Model.Appels oA in appelsArchive)
                     {
                         cAppels.Add(oA);
                     }
@@ -173,7 +173,7 @@ namespace AlteBex.Service
             // Each criterion is ignored when its filter is empty ('' = '' is true). The text
             // filter is matched against the call id, the client name and the subject. The
             // serial-number test refers to [BonSAVMachine], so callers must join that table.
-            string pReqSql = "((([Appels].CallID LIKE '%" + pFiltreNomCli + "%' "
+            return "((([Appels].CallID LIKE '%" + pFiltreNomCli + "%' "
                     + "OR [Appels].NomClient LIKE '%" + pFiltreNomCli + "%' "
                     + "OR [Appels].Sujet LIKE '%" + pFiltreNomCli + "%' ) "
                     + "OR ('" + pFiltreNomCli + "' = ''))"
@@ -181,7 +181,6 @@ namespace AlteBex.Service
                     + ") OR ('" + pFiltreDate + "' = ''))"
                     + "AND (([BonSAVMachine].NoSerie LIKE '%" + pFiltreNoSerie + "%' "
                     + ") OR ('" + pFiltreNoSerie + "' = '')))";
-            return pReqSql;
         }
 
         /// <summary>
@@ -201,9 +200,7 @@ namespace AlteBex.Service
                 + "WHERE ([BonsSAV].CallID  IS NULL OR [BonsSAV].StatutSynchro='Nouveau') "
                 + "AND ("+ getFiltreSQL(pFiltreDate, pFiltreNomCli, pFiltreNoSerie)+") "
                 + "ORDER BY CallID DESC;";
-            ObservableCollection<Model.Appels> cAppels = new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
-
-            return cAppels;
+            return new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
             
 
         }
@@ -223,8 +220,7 @@ namespace AlteBex.Service
                 + "AND (" + getFiltreSQL(pFiltreDate, pFiltreNomCli, pFiltreNoSerie) + ") "
                 + "ORDER BY CallID DESC;";
 
-            ObservableCollection<Model.Appels> cAppels = new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
-            return cAppels;
+            return new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
         }
         /// <summary>
         /// Récupère les appels d'interventions envoyés en fonction 
@@ -244,8 +240,7 @@ namespace AlteBex.Service
                                 + "AND (" + getFiltreSQL(pFiltreDate, pFiltreNomCli, pFiltreNoSerie) + ") "
                                 + "ORDER BY CallID DESC;";
 
-            ObservableCollection<Model.Appels> cAppels = new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
-            return cAppels;
+            return new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
         }
 
         /// <summary>
@@ -264,8 +259,7 @@ namespace AlteBex.Service
                 + "AND (" + getFiltreSQL(pFiltreDate, pFiltreNomCli, pFiltreNoSerie) + ") "
                 + "ORDER BY CallID DESC;";
 
-            ObservableCollection<Model.Appels> cAppels = new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
-            return cAppels;
+            return new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
         }
 
         /// <summary>
@@ -284,8 +278,7 @@ namespace AlteBex.Service
                + "AND (" + getFiltreSQL(pFiltreDate, pFiltreNomCli, pFiltreNoSerie) + ") "
                + "ORDER BY CallID DESC;";
 
-            ObservableCollection<Model.Appels> cAppels = new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
-            return cAppels;
+            return new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
         }
 
         /// <summary>
@@ -302,8 +295,7 @@ namespace AlteBex.Service
                + "WHERE (" + getFiltreSQL(pFiltreDate, pFiltreNomCli, pFiltreNoSerie) + ") "
                + "ORDER BY CallID DESC;";
 
-            ObservableCollection<Model.Appels> cAppels = new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
-            return cAppels;
+            return new ObservableCollection<Model.Appels>(cnx.Query<Model.Appels>(lReqSql));
         }
         public void saveAppel(Model.Appels pAppel)
         {
@@ -395,7 +387,7 @@ namespace AlteBex.Service
         }
         public void suppressionBonSAV(long pIdBonSAV)
         {
-            modAlteBex.AddLog_static("Suppression du bon " + pIdBonSAV.ToString() + " par l'utilisateur", 3);
+            modAlteBex.AddLog_static("Suppression du bon " + pIdBonSAV.ToString() + " par l'utilisateur", Mod.LogLevel.INFORMATION);
 
             // The voucher and its four child tables are deleted by separate statements with no
             // transaction. A failure part-way leaves some child rows behind.
@@ -414,9 +406,9 @@ namespace AlteBex.Service
         public ObservableCollection<TypeVisites> getTypeVisites()
         {
             ObservableCollection<TypeVisites> cTypeVisites = new ObservableCollection<TypeVisites>();
-            List<TypeVisites> roques = cnx.Query<TypeVisites>("SELECT * FROM [TypeVisites];");
+            List<TypeVisites> typeVisites = cnx.Query<TypeVisites>("SELECT * FROM [TypeVisites];");
 
-            foreach (TypeVisites o in roques)
+            foreach (TypeVisites o in typeVisites)
             {
                 cTypeVisites.Add(o);
             }
@@ -472,8 +464,8 @@ namespace AlteBex.Service
         public ObservableCollection<BonsSAV> getBonsSavParAppel(int call_id)
         {
             ObservableCollection<BonsSAV> bonsSAVs = new ObservableCollection<BonsSAV>();
-            List<BonsSAV> roques = cnx.Query<Model.BonsSAV>("SELECT * FROM [BonsSAV] WHERE CallID ='" + call_id.ToString() + "';");
-            foreach (BonsSAV o in roques)
+            List<BonsSAV> listeBonsSAV = cnx.Query<Model.BonsSAV>("SELECT * FROM [BonsSAV] WHERE CallID ='" + call_id.ToString() + "';");
+            foreach (BonsSAV o in listeBonsSAV)
             {
                 bonsSAVs.Add(o);
             }
@@ -490,10 +482,10 @@ namespace AlteBex.Service
         /// </returns>
         public string getDesignationArticle(string reference)
         {
-            List<Model.Articles> roques = cnx.Query<Model.Articles>("SELECT * FROM [Articles] WHERE Reference ='" + SqlText(reference) + "';");
-            if (roques.Count > 0)
+            List<Model.Articles> articles = cnx.Query<Model.Articles>("SELECT * FROM [Articles] WHERE Reference ='" + SqlText(reference) + "';");
+            if (articles.Count > 0)
             {
-                return roques.First().Designation;
+                return articles.First().Designation;
             }
             else
             {
@@ -528,7 +520,7 @@ namespace AlteBex.Service
 
                 // The id is read back from the object after Insert, so the child rows use the id
                 // the insert left on it rather than the value returned by GetNewIdBonSAV.
-                long ligne = cnx.Insert(oBonsSAV);
+                cnx.Insert(oBonsSAV);
                 // Récupérer l'Id du bon sav avant d'initier les autres fichiers...
                 l_id = oBonsSAV.Id;
 
@@ -618,13 +610,13 @@ namespace AlteBex.Service
             cnx.Delete<BonSAVMachine>(idBonSAV);
         }
 
-        public void saveBonsSavMachineParBonSAV(BonSAVMachine bonSAVMachines, long pIdBonSAV)
+        public void saveBonsSavMachineParBonSAV(BonSAVMachine bonSAVMachine, long pIdBonSAV)
         {
-            if (bonSAVMachines != null && pIdBonSAV >= 0)
+            if (bonSAVMachine != null && pIdBonSAV >= 0)
             {
                 // Efface les données machine enregistrées précédemment
                 cnx.Execute("DELETE FROM [BonSAVMachine] WHERE idBonSAV='" + pIdBonSAV.ToString() + "' ;");
-                cnx.Insert(bonSAVMachines);
+                cnx.Insert(bonSAVMachine);
             }
         }
 
@@ -691,13 +683,13 @@ namespace AlteBex.Service
 
                 if (prestravaux.Count > 0)
                 {
-                    foreach (VM_BonSAV.PresentationTravaux presentration in prestravaux)
+                    foreach (VM_BonSAV.PresentationTravaux presentation in prestravaux)
                     {
-                        if (presentration.IsCheck)
+                        if (presentation.IsCheck)
                         {
                             BonSAVTravaux bonSAVTravaux = new BonSAVTravaux();
                             bonSAVTravaux.idBonSAV = pIdBonSAV;
-                            bonSAVTravaux.idTravaux = presentration.IdTravaux;
+                            bonSAVTravaux.idTravaux = presentation.IdTravaux;
                             cnx.Insert(bonSAVTravaux);
                         }
                     }
@@ -707,22 +699,22 @@ namespace AlteBex.Service
         public ObservableCollection<StatutsIntervention> getStatutsIntervention()
         {
             ObservableCollection<StatutsIntervention> cStatuts = new ObservableCollection<StatutsIntervention>();
-            List<StatutsIntervention> roques = cnx.Query<StatutsIntervention>("SELECT * FROM [StatutsIntervention] ORDER BY id;");
+            List<StatutsIntervention> statuts = cnx.Query<StatutsIntervention>("SELECT * FROM [StatutsIntervention] ORDER BY id;");
 
-            foreach (StatutsIntervention o in roques)
+            foreach (StatutsIntervention o in statuts)
             {
                 cStatuts.Add(o);
             }
 
             return cStatuts;
         }
-        public string getStatutsInterventionById(int idIntervention)
+        public string getStatutsInterventionById(int idStatut)
         {
             // A missing status id returns an empty string instead of throwing, unlike
             // getStatutsMachineById.
             try
             {
-                return cnx.Query<StatutsIntervention>("SELECT * FROM [StatutsIntervention] WHERE id ='" + idIntervention.ToString() + "';").First().libelle;
+                return cnx.Query<StatutsIntervention>("SELECT * FROM [StatutsIntervention] WHERE id ='" + idStatut.ToString() + "';").First().libelle;
             }
             catch (Exception)
             {
@@ -732,18 +724,18 @@ namespace AlteBex.Service
         public ObservableCollection<StatutsMachine> getStatutsMachine()
         {
             ObservableCollection<StatutsMachine> cStatuts = new ObservableCollection<StatutsMachine>();
-            List<StatutsMachine> roques = cnx.Query<StatutsMachine>("SELECT * FROM [StatutsMachine] ORDER BY id;");
+            List<StatutsMachine> statuts = cnx.Query<StatutsMachine>("SELECT * FROM [StatutsMachine] ORDER BY id;");
 
-            foreach (StatutsMachine o in roques)
+            foreach (StatutsMachine o in statuts)
             {
                 cStatuts.Add(o);
             }
 
             return cStatuts;
         }
-        public string getStatutsMachineById(int idMachine)
+        public string getStatutsMachineById(int idStatut)
         {
-            return cnx.Query<StatutsMachine>("SELECT * FROM [StatutsMachine] WHERE id ='" + idMachine.ToString() + "';").First().libelle;
+            return cnx.Query<StatutsMachine>("SELECT * FROM [StatutsMachine] WHERE id ='" + idStatut.ToString() + "';").First().libelle;
         }
         public void saveBonSav(BonsSAV bonsav)
         {
@@ -801,8 +793,8 @@ namespace AlteBex.Service
             ObservableCollection<Model.Machines> l_Machines = new ObservableCollection<Model.Machines>();
             // Shorter serial numbers come first, so an exact match sorts to the top. The results
             // are capped at 300 rows.
-            List<Model.Machines> roques = cnx.Query<Model.Machines>("SELECT * FROM [Machines] WHERE NoSerie LIKE '%" + SqlText(noSerie) + "%' ORDER BY LENGTH(NoSerie), NoSerie LIMIT 300;");
-            foreach (Model.Machines o in roques)
+            List<Model.Machines> machines = cnx.Query<Model.Machines>("SELECT * FROM [Machines] WHERE NoSerie LIKE '%" + SqlText(noSerie) + "%' ORDER BY LENGTH(NoSerie), NoSerie LIMIT 300;");
+            foreach (Model.Machines o in machines)
             {
                 l_Machines.Add(o);
             }
@@ -811,8 +803,8 @@ namespace AlteBex.Service
         public ObservableCollection<Model.Articles> getArticlesFiltre(string reference)
         {
             ObservableCollection<Model.Articles> l_Articles = new ObservableCollection<Model.Articles>();
-            List<Model.Articles> roques = cnx.Query<Model.Articles>("SELECT * FROM [Articles] WHERE Reference LIKE '%" + SqlText(reference) + "%' ORDER BY LENGTH(Reference), Reference LIMIT 300;");
-            foreach (Model.Articles o in roques)
+            List<Model.Articles> articles = cnx.Query<Model.Articles>("SELECT * FROM [Articles] WHERE Reference LIKE '%" + SqlText(reference) + "%' ORDER BY LENGTH(Reference), Reference LIMIT 300;");
+            foreach (Model.Articles o in articles)
             {
                 l_Articles.Add(o);
             }

@@ -23,7 +23,7 @@ namespace AlteBex.View
 
 		void OnButtonClicked(object sender, EventArgs e)
 		{
-			((App)App.Current).MainPage =view;
+			App.Current.MainPage =view;
 		}
 
 	}

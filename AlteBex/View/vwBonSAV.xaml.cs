@@ -249,14 +249,14 @@ namespace AlteBex.View
 
         public int getNbHeuresMachines()
         {
-            int val1 = 0;
+            int nbHeures = 0;
             try {
                 // Empty or non-numeric text yields 0 instead of an exception.
-                val1 = Convert.ToInt32(EnbHmachine.Text);
+                nbHeures = Convert.ToInt32(EnbHmachine.Text);
             }
             catch(Exception) {
             }
-            return val1;
+            return nbHeures;
         }
 
         // Récupère le champ 'Etat Compteur'
@@ -448,9 +448,9 @@ namespace AlteBex.View
         {
             // Setting ItemsSource to null and then back forces the ListView to rebuild its rows
             // from the same collection.
-            System.Collections.IEnumerable List = ListeArticles.ItemsSource;
+            System.Collections.IEnumerable source = ListeArticles.ItemsSource;
             ListeArticles.ItemsSource = null;
-            ListeArticles.ItemsSource = List;
+            ListeArticles.ItemsSource = source;
         }
 
         public void setArticleMinimumHeightRequest(int size)

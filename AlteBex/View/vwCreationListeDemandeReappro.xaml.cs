@@ -19,7 +19,7 @@ namespace AlteBex.View
         private ILibNative iln;
         private SQLiteServices cn;
         private SQLite.SQLiteConnection cnx;
-        private List<Articles> tmpArticle;
+        private List<Articles> articlesCatalogue;
         private Boolean erreur;
 
         public ObservableCollection<DemandeReapproArticle> LignesDeLaDemande;
@@ -30,7 +30,7 @@ namespace AlteBex.View
         private Boolean estCommande;
         private string strCommande = "0";
 
-        public vwCreationListeDemandeReappro(long pSelect, Boolean pEstCommande)
+        public vwCreationListeDemandeReappro(long pIdDemandeSelectionnee, Boolean pEstCommande)
         {
             InitializeComponent();
             
@@ -40,7 +40,7 @@ namespace AlteBex.View
                 demandeLabel.Text = "Demande de réapprovisionnement spécifique";
             }
 
-            idDemandeSelectionnee = pSelect;
+            idDemandeSelectionnee = pIdDemandeSelectionnee;
 
             app = (App)Application.Current;
             iln = app.LibNative;
@@ -54,7 +54,7 @@ namespace AlteBex.View
             listeArticles = new ObservableCollection<Articles>();
             // The catalogue list is capped at 200 rows. Sorting by length first puts "A12" before
             // "A100".
-            tmpArticle = cnx.Query<Articles>("SELECT * FROM Articles WHERE Designation <> '*' ORDER BY LENGTH(Reference), Reference LIMIT 200;");
+            articlesCatalogue = cnx.Query<Articles>("SELECT * FROM Articles WHERE Designation <> '*' ORDER BY LENGTH(Reference), Reference LIMIT 200;");
             DemandeFiltre.ItemsSource = listeArticles;
             LignesDeLaDemande = new ObservableCollection<DemandeReapproArticle>();
             // The general comments of the selected request are loaded into eCommentaires.
@@ -69,20 +69,20 @@ namespace AlteBex.View
                 strCommande = "0";
             }
 
-            foreach (Articles art in tmpArticle)
+            foreach (Articles art in articlesCatalogue)
             {
                 listeArticles.Add(art);
             }
 
             LignesDeLaDemande = new ObservableCollection<DemandeReapproArticle>();
-            List<DemandeReapproArticle> arttmp;
+            List<DemandeReapproArticle> lignesEnregistrees;
 
 
 
             if (idDemandeSelectionnee > 0)
             {
                 idDemande = idDemandeSelectionnee;
-                arttmp = cnx.Query<DemandeReapproArticle>("SELECT * FROM [SYMETIX_M2M_DMDREAPLIG] WHERE idDemande = " + idDemandeSelectionnee.ToString()+";");
+                lignesEnregistrees = cnx.Query<DemandeReapproArticle>("SELECT * FROM [SYMETIX_M2M_DMDREAPLIG] WHERE idDemande = " + idDemandeSelectionnee.ToString()+";");
             }
             else
             {
@@ -92,9 +92,9 @@ namespace AlteBex.View
                 // With no request selected, this reloads lines still marked "A valider" that have
                 // the same estCommande flag. Lines added earlier but never sent therefore show up
                 // again here.
-                arttmp = cnx.Query<DemandeReapproArticle>("SELECT * FROM [SYMETIX_M2M_DMDREAPLIG] WHERE StatutSynchro LIKE '%" + statutASelect + "%' AND COALESCE(estCommande,'0') = '" + strCommande +"';");
+                lignesEnregistrees = cnx.Query<DemandeReapproArticle>("SELECT * FROM [SYMETIX_M2M_DMDREAPLIG] WHERE StatutSynchro LIKE '%" + statutASelect + "%' AND COALESCE(estCommande,'0') = '" + strCommande +"';");
             }
-            foreach (DemandeReapproArticle art in arttmp)
+            foreach (DemandeReapproArticle art in lignesEnregistrees)
             {
                 LignesDeLaDemande.Add(art);
             }
@@ -108,10 +108,10 @@ namespace AlteBex.View
             // Typing expands it to 400 so the results are visible.
             if (SBdemande.Text.Length == 0)
             {
-                tmpArticle = cnx.Query<Articles>("SELECT * FROM Articles WHERE Designation <> '*' ORDER BY LENGTH(Reference), Reference LIMIT 200;");
+                articlesCatalogue = cnx.Query<Articles>("SELECT * FROM Articles WHERE Designation <> '*' ORDER BY LENGTH(Reference), Reference LIMIT 200;");
                 listeArticles = new ObservableCollection<Articles>();
 
-                foreach (Articles art in tmpArticle)
+                foreach (Articles art in articlesCatalogue)
                 {
                     listeArticles.Add(art);
                 }
@@ -127,10 +127,10 @@ namespace AlteBex.View
                 BlocRechercheDemande.MinimumHeightRequest = 400;
 
                 // The typed text goes through StrClean before it is placed in the LIKE pattern.
-                tmpArticle = cnx.Query<Articles>("SELECT * FROM Articles WHERE Designation <> '*' AND Reference LIKE '%" + Objets.StrClean(SBdemande.Text) + "%' ORDER BY LENGTH(Reference), Reference LIMIT 200;");
+                articlesCatalogue = cnx.Query<Articles>("SELECT * FROM Articles WHERE Designation <> '*' AND Reference LIKE '%" + Objets.StrClean(SBdemande.Text) + "%' ORDER BY LENGTH(Reference), Reference LIMIT 200;");
                 listeArticles = new ObservableCollection<Articles>();
 
-                foreach (Articles art in tmpArticle)
+                foreach (Articles art in articlesCatalogue)
                 {
                     listeArticles.Add(art);
                 }
@@ -227,9 +227,7 @@ namespace AlteBex.View
                     // The update runs first. If it touches no row, the reference is not yet in
                     // this request and a new line is inserted. Otherwise only the quantity of the
                     // existing line changes.
-                    Boolean verif = cn.Execute(updateString) < 1;
-
-                    if (verif)
+                    if (cn.Execute(updateString) < 1)
                     {
                         articleAAjouter.idDemandeArticle = idDemandeArticle;
                         articleAAjouter.idDemande = idDemandeSelectionnee;
@@ -241,8 +239,8 @@ namespace AlteBex.View
                         idDemandeArticle += 1;
                     }else 
                     {
-                        DemandeReapproArticle artTmp = LignesDeLaDemande.First(ligne => ligne.ReferenceArticle == articleAAjouter.ReferenceArticle);
-                        artTmp.Quantite = articleAAjouter.Quantite;
+                        DemandeReapproArticle ligneExistante = LignesDeLaDemande.First(ligne => ligne.ReferenceArticle == articleAAjouter.ReferenceArticle);
+                        ligneExistante.Quantite = articleAAjouter.Quantite;
 
                         // Clearing and reassigning ItemsSource redraws the rows so the changed
                         // quantity appears.
@@ -268,13 +266,13 @@ namespace AlteBex.View
         private void bEnvoyer_Click(Object sender, EventArgs args)
         {
             erreur = false;
-            int qteReappro = 0;
+            int nombreLignes = 0;
             
-            // qteReappro counts lines, not units, so three lines of 5 give 3. The erreur flag
+            // nombreLignes counts lines, not units, so three lines of 5 give 3. The erreur flag
             // makes sure the popup shows once even when several quantities are 0.
             foreach (DemandeReapproArticle r in LignesDeLaDemande)
             {
-                qteReappro += 1;
+                nombreLignes += 1;
                 if ((r.Quantite == 0)&&(!erreur))
                 {
                     erreur = true;
@@ -296,7 +294,7 @@ namespace AlteBex.View
                 // and then any header left under id 0 of the same type is deleted.
                 if((idDemandeSelectionnee == 0)||(idDemandeSelectionnee == -1))
                 {
-                    cnx.Execute("INSERT INTO SYMETIX_M2M_DMDREAPENT (idDemande, dateDemande, QuantiteArticles, StatutSynchro, Commentaires, estCommande, statutDemande) VALUES (" + idDemande.ToString() + ", '" + DateTime.Now.ToString("dd/MM/yyyy") + "'," + qteReappro + ",'A envoyer','" + Objets.StrClean(eCommentaires.Text) + "','" + strCommande + "','En cours')");
+                    cnx.Execute("INSERT INTO SYMETIX_M2M_DMDREAPENT (idDemande, dateDemande, QuantiteArticles, StatutSynchro, Commentaires, estCommande, statutDemande) VALUES (" + idDemande.ToString() + ", '" + DateTime.Now.ToString("dd/MM/yyyy") + "'," + nombreLignes + ",'A envoyer','" + Objets.StrClean(eCommentaires.Text) + "','" + strCommande + "','En cours')");
                     cnx.Execute("DELETE FROM SYMETIX_M2M_DMDREAPENT WHERE idDemande = 0 AND estCommande='"+ strCommande + "';");
                 }
                 else

@@ -25,7 +25,7 @@ namespace AlteBex.View
         // Toutes les dates
         private DateTime dateJour = DateTime.Now;
         private string now;  // contient la date du jour (au format JJ/MM/AAAA)
-        private string now2; // contient la date du jour (au format /MM/AAAA)
+        private string motifMoisEnCours; // contient la date du jour (au format /MM/AAAA)
 
         public vwKilometrage()
         {
@@ -48,15 +48,15 @@ namespace AlteBex.View
             // Pads the month to two digits so the pattern "/MM/YYYY" matches the middle of a
             // stored "dd/MM/yyyy" date, e.g. 3 March 2024 gives "/03/2024".
             if (dateJour.Month < 10)
-                now2 = "/0" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
+                motifMoisEnCours = "/0" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
             else
-                now2 = "/" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
+                motifMoisEnCours = "/" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
 
             // s'il existe déjà une saisie kilo, on la montre et indique qu'elle a déjà été saisie ce jour
-            var testKilometrage = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + now2 + "%' AND kilometrage > 0;");
+            var kilometragesDuMois = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + motifMoisEnCours + "%' AND kilometrage > 0;");
             // When a positive reading exists for the current month, the entry field is hidden so
             // only one reading is taken per month.
-            if (testKilometrage != null && testKilometrage.Count != 0)
+            if (kilometragesDuMois != null && kilometragesDuMois.Count != 0)
             {
                 tKilometrage.IsVisible = false;
                 lNouveauKilometrage.IsVisible = false;
@@ -65,8 +65,8 @@ namespace AlteBex.View
                 // recorded and the click handler only closes the page without inserting.
                 bSauvegarder.Text = "OK";
 
-                lNbKilometragePrecedent.Text = testKilometrage[0].kilometrage.ToString() ?? "";
-                lNbDateAncienKilometrage.Text = testKilometrage[0].date;
+                lNbKilometragePrecedent.Text = kilometragesDuMois[0].kilometrage.ToString() ?? "";
+                lNbDateAncienKilometrage.Text = kilometragesDuMois[0].date;
             }
 
             // InitChamps runs after this block and rewrites both labels, with the first reading
@@ -142,29 +142,29 @@ namespace AlteBex.View
                 dateMoisPrecedent = "/0" + moisValeurJour.ToString() + "/" + anneeValeurJour.ToString();
 
             // As the check in initPage, this query keeps the readings above 0 only.
-            var query2 = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + dateMoisEnCours + "%' AND kilometrage > 0;");
+            var relevesMoisEnCours = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + dateMoisEnCours + "%' AND kilometrage > 0;");
 
             // Init des champs des données par défaut
             lNbKilometragePrecedent.Text = "Non renseigné";
             lNbDateAncienKilometrage.Text = "Non renseigné";
 
-            if (query2 != null)
+            if (relevesMoisEnCours != null)
             {
                 // Si il a été saisi un kilométrage dans le mois en cours on l'affiche ...
-                if (query2.Count > 0)
+                if (relevesMoisEnCours.Count > 0)
                 {
-                    lNbKilometragePrecedent.Text = query2[0].kilometrage.ToString() ?? "";
-                    lNbDateAncienKilometrage.Text = query2[0].date;
+                    lNbKilometragePrecedent.Text = relevesMoisEnCours[0].kilometrage.ToString() ?? "";
+                    lNbDateAncienKilometrage.Text = relevesMoisEnCours[0].date;
                 }
                 else
                 {
                     // ... sinon, on recherche le kilométrage du mois précédent pour le montrer
-                    var query3 = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + dateMoisPrecedent + "%';");
+                    var relevesMoisPrecedent = cnx.Query<Kilometrage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE '%" + dateMoisPrecedent + "%';");
                     // If neither month has a row, both labels keep "Non renseigné".
-                    if (query3 != null && query3.Count > 0)
+                    if (relevesMoisPrecedent != null && relevesMoisPrecedent.Count > 0)
                     {
-                        lNbKilometragePrecedent.Text = query3[0].kilometrage.ToString() ?? "";
-                        lNbDateAncienKilometrage.Text = query3[0].date;
+                        lNbKilometragePrecedent.Text = relevesMoisPrecedent[0].kilometrage.ToString() ?? "";
+                        lNbDateAncienKilometrage.Text = relevesMoisPrecedent[0].date;
                     }
                 }
             }

@@ -32,12 +32,12 @@ namespace AlteBex.View
             if(estCommande) { strCommande = "1"; }
             InitializeComponent();
             argSelect = pSelect;
-            String pStr = "";
+            String statut = "";
             // Values 2 to 5 map to the status labels filtered on below.
-            if (pSelect == 2) { pStr = "A envoyer"; }
-            else if (pSelect == 3) { pStr = "Envoyé"; }
-            else if (pSelect == 4) { pStr = "Erreur"; }
-            else if(pSelect == 5) { pStr = "Ok"; }
+            if (pSelect == 2) { statut = "A envoyer"; }
+            else if (pSelect == 3) { statut = "Envoyé"; }
+            else if (pSelect == 4) { statut = "Erreur"; }
+            else if(pSelect == 5) { statut = "Ok"; }
 
             app = (App)Application.Current;
             iln = app.LibNative;
@@ -52,11 +52,10 @@ namespace AlteBex.View
                         WHERE E.StatutSynchro LIKE ? AND COALESCE(E.estCommande,'0') = ? GROUP BY E.idDemande, E.dateDemande, E.StatutSynchro, E.Commentaires, E.estCommande, E.statutDemande
                           ORDER BY E.idDemande DESC;";
 
-            // The status is matched with LIKE '%label%', so a pSelect outside 2–5 leaves pStr
+            // The status is matched with LIKE '%label%', so a pSelect outside 2–5 leaves statut
             // empty and the pattern "%%" returns every status. The order flag is compared as text,
             // with a null estCommande counted as '0'.
-            List<AlteBex.Model.DemandeReappro> myDemande = cnx.Query<AlteBex.Model.DemandeReappro>(strSQL, "%" + pStr + "%", strCommande);
-            foreach (AlteBex.Model.DemandeReappro item in myDemande)
+            foreach (AlteBex.Model.DemandeReappro item in cnx.Query<AlteBex.Model.DemandeReappro>(strSQL, "%" + statut + "%", strCommande))
             {
                 listeDemandes.Add(item);
             }
@@ -81,7 +80,7 @@ namespace AlteBex.View
 
                 // Clearing the selection lets the same row be tapped again; setting it to null
                 // raises ItemSelected once more, which the null check above ignores.
-                MyListReappro.SelectedItem = (object)null;
+                MyListReappro.SelectedItem = null;
             }
 
         }

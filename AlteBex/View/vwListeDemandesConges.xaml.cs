@@ -33,27 +33,26 @@ namespace AlteBex.View
             // COALESCE puts rows with a null idDemande above every numbered request, as if their
             // id were 99999999999999, so unsent requests show first; ties fall back to newest
             // start date.
-            var myconges = cnx.Query<Conges>("SELECT * FROM [SYMETIX_M2M_CONGES] ORDER BY COALESCE([idDemande], 99999999999999) DESC, [dateDebConge] DESC;");
-            foreach (Conges lesconges in myconges)
+            foreach (Conges conge in cnx.Query<Conges>("SELECT * FROM [SYMETIX_M2M_CONGES] ORDER BY COALESCE([idDemande], 99999999999999) DESC, [dateDebConge] DESC;"))
             {
                 // Equals throws if typeConge or StatutSynchro is null, so every row needs both
                 // values set.
-                if (lesconges.typeConge.Equals("Autres"))
+                if (conge.typeConge.Equals("Autres"))
                 {
-                    lesconges.typeConge = lesconges.congeAutres;
+                    conge.typeConge = conge.congeAutres;
                 }
 
                 // Only the display copy changes; these rows are not written back.
-                if (lesconges.StatutSynchro.Equals("Ok"))
+                if (conge.StatutSynchro.Equals("Ok"))
                 {
-                    lesconges.StatutSynchro = "Reçu";
+                    conge.StatutSynchro = "Reçu";
                 }
-                if (lesconges.StatutSynchro.Equals("A envoyer"))
+                if (conge.StatutSynchro.Equals("A envoyer"))
                 {
-                    lesconges.StatutSynchro = "En cours d'envoi";
+                    conge.StatutSynchro = "En cours d'envoi";
                 }
 
-                listeConges.Add(lesconges);
+                listeConges.Add(conge);
             }
             MyListeConges.ItemsSource = listeConges;
         }

@@ -19,7 +19,7 @@ namespace AlteBex.View
         private SQLiteConnection cnx;
         private string now;
         private string now2;
-        private string now3;
+        private string libelleJour;
         private DateTime dateJour;
         private int nb;
         public List<string> champFin;
@@ -38,7 +38,7 @@ namespace AlteBex.View
         public void initPage()
         {
             now = dateJour.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
-            now3 = dateJour.ToString("dddd dd MMMM");
+            libelleJour = dateJour.ToString("dddd dd MMMM");
             app = (App)App.Current;
             iln = app.LibNative;
             cn = app.connexionServices;
@@ -254,7 +254,7 @@ namespace AlteBex.View
 
             // Capitalises only the first letter of the day name, so "lundi 05 mars" becomes "Lundi
             // 05 mars".
-            dateDuJour.Text = now3[0].ToString().ToUpper() + now3.Substring(1);
+            dateDuJour.Text = libelleJour[0].ToString().ToUpper() + libelleJour.Substring(1);
             List<Pointage> lstPointage = cnx.Query<Pointage>("SELECT * FROM SYMETIX_M2M_POINTAGE WHERE date LIKE ?;", now);
             // A missing row and an empty result both give a baseline of ten zero times, matching
             // pickers left at 00:00.

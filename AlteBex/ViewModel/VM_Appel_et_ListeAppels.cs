@@ -166,8 +166,7 @@ namespace AlteBex.ViewModel
             /// </summary>
             public async void SupprimeBon(long pidBonSAV)
             {
-                bool confirmation = await VMAppels_appelante.View.DisplayAlert("Confirmation de suppression", "Voulez vous vraiment supprimer cette machine ?", "Oui", "Non");
-                if (confirmation)
+                if (await VMAppels_appelante.View.DisplayAlert("Confirmation de suppression", "Voulez vous vraiment supprimer cette machine ?", "Oui", "Non"))
                 {
                     VMAppels_appelante.connexion.suppressionBonSAV(pidBonSAV);
                     VMAppels_appelante.initListeMachine();
@@ -515,10 +514,9 @@ namespace AlteBex.ViewModel
             get => _DateIntervention.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
             set
             {
-                CultureInfo ci = CultureInfo.InvariantCulture;
                 try
                 {
-                    _DateIntervention = DateTime.ParseExact(value, "dd/MM/yyyy", ci);
+                    _DateIntervention = DateTime.ParseExact(value, "dd/MM/yyyy", CultureInfo.InvariantCulture);
                 }
                 catch (Exception ex) { DateIntervention = SYMETIX_ClassLib.Objets.Date2StrFr(DateTime.Now, true); }
 
@@ -651,7 +649,7 @@ namespace AlteBex.ViewModel
         // Différentes méthodes
 
         // constructeurs 
-        public int nombreDemandes = 0;
+        public int prochainIdLog = 0;
 
         public VM_Appel_et_ListeAppels(Page view)
         {
@@ -666,7 +664,7 @@ namespace AlteBex.ViewModel
             // idLog is assigned here rather than by the database: start one above the highest
             // existing value, or 1 when the table is empty. enregistreHeure then increments it
             // after each insert.
-            nombreDemandes = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL")) + 1;
+            prochainIdLog = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL")) + 1;
         }
 
         /// <summary>
@@ -681,12 +679,12 @@ namespace AlteBex.ViewModel
             logAppel.loginTech = iln.GetSetting("login"); ;
             logAppel.typeBouton = pBouton;
             logAppel.heureAppuie = pHeure;
-            logAppel.idLog = this.nombreDemandes;
+            logAppel.idLog = this.prochainIdLog;
             string dateLog = DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
             // The login and button label go through StrClean before the SQL text is built. The
             // time and the date are inserted as they are, with the date in dd/MM/yyyy form.
             connexion.Execute("INSERT INTO SYMETIX_M2M_LOG_ETAT_APPEL (numAppel, loginTech, typeBouton, heureAppuie, idLog, StatutSynchro, dateLog) VALUES(" + logAppel.numAppel.ToString() + ",'" + SYMETIX_ClassLib.Objets.StrClean(logAppel.loginTech) + "','" + SYMETIX_ClassLib.Objets.StrClean(logAppel.typeBouton) + "','" + logAppel.heureAppuie + "'," + logAppel.idLog.ToString() + ",'A envoyer','" + dateLog + "')");
-            this.nombreDemandes++;
+            this.prochainIdLog++;
         }
 
         /// <summary>
@@ -702,8 +700,7 @@ namespace AlteBex.ViewModel
 
         public async System.Threading.Tasks.Task confirmationBtn(string message)
         {
-            var answer = await View.DisplayAlert("Confirmation de statut", message, "Oui", "Non");
-            if (answer)
+            if (await View.DisplayAlert("Confirmation de statut", message, "Oui", "Non"))
             {
                 confirmation = true;
             }
@@ -789,10 +786,10 @@ namespace AlteBex.ViewModel
 
                     if (confirmation)
                     {
-                        PresentationHeure yoloPause = new PresentationHeure("00:00", IsNotReadOnly);
-                        yoloPause.Text = DateTime.Now.ToString("HH:mm");
-                        lStatutPause = yoloPause;
-                        enregistreHeure(yoloPause.Text, "En pause");
+                        PresentationHeure hPause = new PresentationHeure("00:00", IsNotReadOnly);
+                        hPause.Text = DateTime.Now.ToString("HH:mm");
+                        lStatutPause = hPause;
+                        enregistreHeure(hPause.Text, "En pause");
                         ((vwAppel)View).changeTextButton("Reprise");
                         UpdateStatutIntervention("En pause");
                         confirmation = false;
@@ -806,12 +803,12 @@ namespace AlteBex.ViewModel
                         await confirmationBtn("Confirmez-vous la reprise de cette intervention");
                         if (confirmation)
                         {
-                            PresentationHeure yoloReprise = new PresentationHeure("00:00", IsNotReadOnly);
-                            yoloReprise.Text = DateTime.Now.ToString("HH:mm");
+                            PresentationHeure hReprise = new PresentationHeure("00:00", IsNotReadOnly);
+                            hReprise.Text = DateTime.Now.ToString("HH:mm");
                             // A resume overwrites the pause time shown, since lStatutPause holds a
                             // single time; both events stay in the log table.
-                            lStatutPause = yoloReprise;
-                            enregistreHeure(yoloReprise.Text, "En cours");
+                            lStatutPause = hReprise;
+                            enregistreHeure(hReprise.Text, "En cours");
                             ((vwAppel)View).changeTextButton("Pause");
                             UpdateStatutIntervention("En cours");
                             confirmation = false;
@@ -918,9 +915,9 @@ namespace AlteBex.ViewModel
         }
 
         // erreurs 
-        private async void affichageErreur(String messgae)
+        private async void affichageErreur(String pMessage)
         {
-            await View.DisplayAlert("Attention !", messgae, "Ok");
+            await View.DisplayAlert("Attention !", pMessage, "Ok");
         }
 
         // initialisation 
@@ -935,8 +932,7 @@ namespace AlteBex.ViewModel
                 }
                 else
                 {
-                    int idDeplacement = SelectedAppels.Deplacement;
-                    ((vwAppel)View).setDeplacementChanged(idDeplacement);
+                    ((vwAppel)View).setDeplacementChanged(SelectedAppels.Deplacement);
                 }
             }
 
@@ -1101,13 +1097,13 @@ namespace AlteBex.ViewModel
         public async void SauvegarderEtEnvoyer(int pCallId)
         {
             iln.AddLog_nonstatic("SauvegarderEtEnvoyer() start:" + pCallId.ToString(), 5, "M2MAppel");
-            // b stays false if the date cannot be parsed as dd/MM/yyyy, the form DateIntervention
+            // dateValide stays false if the date cannot be parsed as dd/MM/yyyy, the form DateIntervention
             // always has, whatever the device culture.
-            bool b = false;
+            bool dateValide = false;
             try
             {
                 DateTime d;
-                b = (DateTime.TryParseExact(DateIntervention, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out d));
+                dateValide = (DateTime.TryParseExact(DateIntervention, "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out d));
             }
             catch { }
 
@@ -1126,7 +1122,7 @@ namespace AlteBex.ViewModel
                         return;
                     }
 
-                    if (!b)
+                    if (!dateValide)
                     {
                         app.AddLog("Sauvegarde de l'appel " + pCallId + " refusé ; champ DateIntervention mal renseigné : " + DateIntervention.ToString(), 4);
                         await View.DisplayAlert("Enregistrement impossible", "Le format de la date de l'intervention est incorrect.", "Ok");
@@ -1287,33 +1283,33 @@ namespace AlteBex.ViewModel
         /// Accepts only H:M, H:MM, HH:M and HH:MM. A single-digit field is checked to be a digit
         /// but not range-checked; a two-digit hour must be 0-23 and a two-digit minute 0-59.
         /// </summary>
-        private bool isValidStringDHeure(string date)
+        private bool isValidStringDHeure(string heure)
         {
-            char[] tabDate = date.ToCharArray();
-            if (date.Length == 3)
+            char[] tabHeure = heure.ToCharArray();
+            if (heure.Length == 3)
             {
-                if (Char.IsNumber(tabDate[0]) && tabDate[1] == ':' && Char.IsNumber(tabDate[2]))
+                if (Char.IsNumber(tabHeure[0]) && tabHeure[1] == ':' && Char.IsNumber(tabHeure[2]))
                 {
                     return true;
                 }
                 return false;
             }
-            else if (date.Length == 4)
+            else if (heure.Length == 4)
             {
-                if (Char.IsNumber(tabDate[0]) && tabDate[1] == ':' && Char.IsNumber(tabDate[2]) && Char.IsNumber(tabDate[3]) && isCorrectMinute(tabDate[2], tabDate[3]))
+                if (Char.IsNumber(tabHeure[0]) && tabHeure[1] == ':' && Char.IsNumber(tabHeure[2]) && Char.IsNumber(tabHeure[3]) && isCorrectMinute(tabHeure[2], tabHeure[3]))
                 {
                     return true;
                 }
-                else if (Char.IsNumber(tabDate[0]) && tabDate[2] == ':' && Char.IsNumber(tabDate[1]) && Char.IsNumber(tabDate[3]) && isCorrectHeure(tabDate[0], tabDate[1]))
+                else if (Char.IsNumber(tabHeure[0]) && tabHeure[2] == ':' && Char.IsNumber(tabHeure[1]) && Char.IsNumber(tabHeure[3]) && isCorrectHeure(tabHeure[0], tabHeure[1]))
                 {
                     return true;
                 }
                 return false;
             }
-            else if (date.Length == 5)
+            else if (heure.Length == 5)
             {
                 // For HH:MM, both fields are range-checked, so "24:00" and "12:60" are refused.
-                if (Char.IsNumber(tabDate[0]) && Char.IsNumber(tabDate[1]) && Char.IsNumber(tabDate[3]) && Char.IsNumber(tabDate[4]) && tabDate[2] == ':' && isCorrectMinute(tabDate[3], tabDate[4]) && isCorrectHeure(tabDate[0], tabDate[1]))
+                if (Char.IsNumber(tabHeure[0]) && Char.IsNumber(tabHeure[1]) && Char.IsNumber(tabHeure[3]) && Char.IsNumber(tabHeure[4]) && tabHeure[2] == ':' && isCorrectMinute(tabHeure[3], tabHeure[4]) && isCorrectHeure(tabHeure[0], tabHeure[1]))
                 {
                     return true;
                 }
@@ -1344,11 +1340,11 @@ namespace AlteBex.ViewModel
         /// </summary>
         private bool isCorrectHeure(char dizaine, char unite)
         {
-            string minute = dizaine.ToString() + unite.ToString();
+            string heure = dizaine.ToString() + unite.ToString();
             try
             {
-                int minuteInt = Int16.Parse(minute);
-                if (minuteInt < 24 && minuteInt > -1)
+                int heureInt = Int16.Parse(heure);
+                if (heureInt < 24 && heureInt > -1)
                     return true;
                 return false;
             }
@@ -1395,32 +1391,32 @@ namespace AlteBex.ViewModel
             PresHeureFin = new PresentationHeure(SelectedAppels.HDepart, IsNotReadOnly);
             DateIntervention = SYMETIX_ClassLib.Objets.Date2StrFr(SelectedAppels.DateIntervention, true);
 
-            int idLog = 0;
-            int idLog2 = 0;
-            int idLog3 = 0;
-            List<LogEtatAppel> select = new List<LogEtatAppel>();
-            List<LogEtatAppel> select2 = new List<LogEtatAppel>();
-            List<LogEtatAppel> select3 = new List<LogEtatAppel>();
+            int idLogDebut = 0;
+            int idLogPause = 0;
+            int idLogFin = 0;
+            List<LogEtatAppel> logsDebut = new List<LogEtatAppel>();
+            List<LogEtatAppel> logsPause = new List<LogEtatAppel>();
+            List<LogEtatAppel> logsFin = new List<LogEtatAppel>();
 
             // The row with the highest idLog for each button type is the most recent press. When
             // nothing matches, COALESCE gives 0, and the query by idLog 0 normally returns
             // nothing, which shows "00:00".
-            idLog = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("Début d'intervention") + "' AND numAppel = " + CallID + ";"));
-            select = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog + ";");
-            if (select.Count != 0)
+            idLogDebut = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("Début d'intervention") + "' AND numAppel = " + CallID + ";"));
+            logsDebut = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLogDebut + ";");
+            if (logsDebut.Count != 0)
             {
-                lStatutDeb = new PresentationHeure(select[0].heureAppuie, IsNotReadOnly);
+                lStatutDeb = new PresentationHeure(logsDebut[0].heureAppuie, IsNotReadOnly);
             }
             else
             {
                 lStatutDeb = new PresentationHeure("00:00", IsNotReadOnly);
             }
 
-            idLog2 = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("En pause") + "' AND numAppel = " + CallID + ";"));
-            select2 = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog2 + ";");
-            if (select2.Count != 0)
+            idLogPause = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("En pause") + "' AND numAppel = " + CallID + ";"));
+            logsPause = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLogPause + ";");
+            if (logsPause.Count != 0)
             {
-                lStatutPause = new PresentationHeure(select2[0].heureAppuie, IsNotReadOnly);
+                lStatutPause = new PresentationHeure(logsPause[0].heureAppuie, IsNotReadOnly);
 
             }
             else
@@ -1428,11 +1424,11 @@ namespace AlteBex.ViewModel
                 lStatutPause = new PresentationHeure("00:00", IsNotReadOnly);
             }
 
-            idLog3 = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("Fin d'intervention") + "' AND numAppel = " + CallID + ";"));
-            select3 = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLog3 + ";");
-            if (select3.Count != 0)
+            idLogFin = int.Parse(connexion.getSelect("SELECT COALESCE(MAX(idLog),0) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE typeBouton = '" + SYMETIX_ClassLib.Objets.StrClean("Fin d'intervention") + "' AND numAppel = " + CallID + ";"));
+            logsFin = cnx.Query<LogEtatAppel>("SELECT * FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE idLog = " + idLogFin + ";");
+            if (logsFin.Count != 0)
             {
-                lStatutFin = new PresentationHeure(select3[0].heureAppuie, IsNotReadOnly);
+                lStatutFin = new PresentationHeure(logsFin[0].heureAppuie, IsNotReadOnly);
             }
             else
             {
@@ -1532,15 +1528,15 @@ namespace AlteBex.ViewModel
                 // deep as the number of such bons.
                 bool recommencer = false;
 
-                foreach (BonsSAV NewBonSAV in colBonsSAV)
+                foreach (BonsSAV bonSAV in colBonsSAV)
                 {
-                    BonSAVMachine machine = connexion.getBonsSavMachineParBonSAV(NewBonSAV.Id);
+                    BonSAVMachine machine = connexion.getBonsSavMachineParBonSAV(bonSAV.Id);
                     // Ici le code vérifie que les BonsSAV créés pour chaque appel possède une machine est pas vide.
                     //Si la machine est vide, le BoSAV est supprimé puis la colBonsSAV est reconstruite pour reboucler
                     if (machine.NoSerie == null || machine.NoSerie == "")
                     {
-                        connexion.suppressionBonSAV(NewBonSAV.Id);
-                        colBonsSAV.Remove(NewBonSAV);
+                        connexion.suppressionBonSAV(bonSAV.Id);
+                        colBonsSAV.Remove(bonSAV);
                         recommencer = true;
                         break;
                     }

@@ -417,10 +417,10 @@ namespace AlteBex.ViewModel
 
             this.initIsNotReadOnly();
 
-            this.initListeRadioButtonTypeTravauxt();
+            this.initListeRadioButtonTypeTravaux();
         }
 
-        public void initListeRadioButtonTypeTravauxt()
+        public void initListeRadioButtonTypeTravaux()
         {
             PresTypesTravaux = new PresentationTypeTravaux(this);
             PresTypesTravaux.IsEnable = (this.IsNotReadOnly) ? true : false;
@@ -695,7 +695,7 @@ namespace AlteBex.ViewModel
 
         private async void retourPagePrecedente()
         {
-            await ((App)Application.Current).MainPage.Navigation.PopAsync();
+            await Application.Current.MainPage.Navigation.PopAsync();
         }
         private BonSAVArticles ajouterNouvelleLigneArticle()
         {
@@ -1045,7 +1045,7 @@ namespace AlteBex.ViewModel
 
         public static BonSAVMachine initNouvelleMachine(long pIdBonSAV)
         {
-            BonSAVMachine Machine = new BonSAVMachine()
+            return new BonSAVMachine()
             {
                 Designation = "",
                 IdBonSAV = pIdBonSAV,
@@ -1055,7 +1055,6 @@ namespace AlteBex.ViewModel
                 EtatCompteur = "Présent",
                 NoSerie = ""
             };
-            return Machine;
         }
 
 
@@ -1413,14 +1412,14 @@ namespace AlteBex.ViewModel
                     this.MonVM.RaisePropertyChanged("ListeRadioButtonTypeTravaux");
                 }
             }
-            public PresentationTypeTravaux(VM_BonSAV pBMBon)
+            public PresentationTypeTravaux(VM_BonSAV pMonVM)
             {
-                this.MonVM = pBMBon;
+                this.MonVM = pMonVM;
                 ListeRadioButtonTypeTravaux = new Dictionary<int, string>();
                 ListeRadioButtonTypeTravaux.Add(0, "Entretien");
                 ListeRadioButtonTypeTravaux.Add(1, "Réparation");
                 ListeRadioButtonTypeTravaux.Add(2, "Remise en état");
-                this.IsNotReadOnly = pBMBon.IsNotReadOnly;
+                this.IsNotReadOnly = pMonVM.IsNotReadOnly;
             }
         }
         /// <summary>
@@ -1469,7 +1468,7 @@ namespace AlteBex.ViewModel
         }
         public class PresentationArticles
         {
-            SQLiteServices cnx;
+            SQLiteServices connexion;
             private string _Reference;
             private string _Designation;
             private double _Quantite;
@@ -1521,14 +1520,14 @@ namespace AlteBex.ViewModel
                 this.Designation = article.Designation;
                 this.Quantite = article.Quantite;
                 this.ArticlesRecherches = new ObservableCollection<Articles>();
-                this.cnx = connexion;
+                this.connexion = connexion;
             }
             /// <summary>
-            /// cnx must have been given in the constructor; the results replace any earlier search.
+            /// connexion must have been given in the constructor; the results replace any earlier search.
             /// </summary>
             public void Search()
             {
-                this.ArticlesRecherches = cnx.getArticlesFiltre(this.Reference);
+                this.ArticlesRecherches = connexion.getArticlesFiltre(this.Reference);
             }
         }
     }

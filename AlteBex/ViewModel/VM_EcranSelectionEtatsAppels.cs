@@ -98,19 +98,19 @@ namespace AlteBex.ViewModel
             // converted to an int here rather than trusted as one.
             c_setPage = new Command<object>((object selection) =>
             {
-                int selection2;
+                int lSelection;
                 try
                 {
-                    selection2 = Convert.ToInt32(selection);
+                    lSelection = Convert.ToInt32(selection);
                 }
                 catch (Exception)
                 {
                     // Any parameter that cannot convert, such as a non-numeric string, falls back
                     // to 5 so the tap still opens the "Tout" list instead of doing nothing.
-                    selection2 = 5;
+                    lSelection = 5;
                 }
 
-                this.setPage(selection2);
+                this.setPage(lSelection);
             });
 
             c_fermer = new Command(() =>

@@ -145,10 +145,10 @@ namespace AlteBex.ViewModel
                 date = "/" + DateTime.Now.Month.ToString() + "/" + DateTime.Now.Year.ToString();
             }
 
-            List<Pointage> l;
+            List<Pointage> kilometrages;
 
-            l = cnx.Query<Model.Pointage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE ? AND kilometrage > 0;", "%" + date + "%");
-            if (l != null && l.Count == 0)
+            kilometrages = cnx.Query<Model.Pointage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE ? AND kilometrage > 0;", "%" + date + "%");
+            if (kilometrages != null && kilometrages.Count == 0)
             {
                 await LoginView.DisplayAlert("ATTENTION !", "Veuillez saisir le kilométrage de votre véhicule !", "Ok");
             }
@@ -230,7 +230,7 @@ namespace AlteBex.ViewModel
                 ShowWaiterLogin();
 
                 this.Infos = "Authentification en cours...";
-                app.AddLog("Connexion avec le login " + LoginView.getLogin(), 3);
+                app.AddLog("Connexion avec le login " + LoginView.getLogin(), Mod.LogLevel.INFORMATION);
                 bool retOk = await CheckLoginAsync(LoginView.getLogin(), LoginView.getPassword());
                 this.Infos = " ";
                 
@@ -250,7 +250,7 @@ namespace AlteBex.ViewModel
                         // install finish, so the steps below run only when no update is needed.
                         if (MySoftwareUpdateInfos.UpdateRequired)
                         {
-                            app.AddLog("Mise à jour obligatoire détectée (Version actuelle : " + MySoftwareUpdateInfos.InstalledVersion + ",  Nouvelle version : " + MySoftwareUpdateInfos.LastVersion + ")", 3);
+                            app.AddLog("Mise à jour obligatoire détectée (Version actuelle : " + MySoftwareUpdateInfos.InstalledVersion + ",  Nouvelle version : " + MySoftwareUpdateInfos.LastVersion + ")", Mod.LogLevel.INFORMATION);
                             await LoginView.DisplayAlert("Mise à jour obligatoire", "Une mise à jour obligatoire a été détectée et doit être installée. \n\n (Version actuelle : " + MySoftwareUpdateInfos.InstalledVersion + ",  Nouvelle version : " + MySoftwareUpdateInfos.LastVersion + ")" + "\n\n Appuyez sur Ok puis patientez pendant le téléchargement.", "Ok");
                             this.Infos = "Téléchargement de la nouvelle version...";
                             await AsyncInstallMajFromFTP();//téléchargement de l'apk de la màj si présent et installation
@@ -552,7 +552,7 @@ namespace AlteBex.ViewModel
             {
                 // Also downloads when the tables exist but the column list is empty, for example
                 // after an earlier download failed.
-                download_check_lists = ((string)cn.getSelect("SELECT COUNT(*) FROM SYMETIX_M2M_CHKLSTCOL")).Trim() == "0";
+                download_check_lists = cn.getSelect("SELECT COUNT(*) FROM SYMETIX_M2M_CHKLSTCOL").Trim() == "0";
             }
             if (download_check_lists)
             {
@@ -608,10 +608,9 @@ namespace AlteBex.ViewModel
                 return false;
             }
 
-            var login = Task.Run(() => {
+            await Task.Run(() => {
                 ResultLogin = iln.CheckLogin(pLogin, pPassword);
             });
-            await login;
             return ResultLogin;
         }
 
@@ -620,24 +619,22 @@ namespace AlteBex.ViewModel
             
             // Downloads and applies server data first, then sends local changes, all off the UI
             // thread.
-            var t = Task.Run(() => {
+            await Task.Run(() => {
 
-                app.AddLog("Début de synchro manuelle", 3);
+                app.AddLog("Début de synchro manuelle", Mod.LogLevel.INFORMATION);
                 iln.resetLastErrorMessage();
                 iln.ScanDownloadAndRunDataUpdate_nonstatic();
                 iln.SendDatas_nonstatic(null,false);
-                app.AddLog("Fin de synchro manuelle", 3);
+                app.AddLog("Fin de synchro manuelle", Mod.LogLevel.INFORMATION);
             });
-            await t;
         }
         
         private async Task AsyncInstallMajFromFTP()
         {
 
-            var t = Task.Run(() => {
+            await Task.Run(() => {
                 iln.InstallFtpVersion();
             });
-            await t;
         }
         private bool reinitOk;
         /// <summary>

@@ -29,12 +29,12 @@ static class Program
         ["CONGES"] = new[] { "CONGES", "SYMETIX_M2M_CONGES", "idDemande" },
         ["DEMANDESREAPPRO"] = new[] { "DEMANDEREAPPRO", "SYMETIX_M2M_DMDREAPENT", "idDemande" },
     };
-    static string Root, L;
+    static string Root, Login;
 
-    static string H(string s) => SHA1(s, false);
-    static string Get => Path.Combine(Root, H("SERVER-" + L));
-    static string Send => Path.Combine(Root, H(L + "-SERVER"));
-    static string State => Path.Combine(Root.TrimEnd('/') + ".backoffice", L); // outside the served folder
+    static string Hash(string s) => SHA1(s, false);
+    static string Get => Path.Combine(Root, Hash("SERVER-" + Login));
+    static string Send => Path.Combine(Root, Hash(Login + "-SERVER"));
+    static string State => Path.Combine(Root.TrimEnd('/') + ".backoffice", Login); // outside the served folder
     static string Inbox => Path.Combine(State, "inbox");
 
     static int Main(string[] args)
@@ -57,19 +57,19 @@ static class Program
         bool hk = a.Remove("--hk");
         string cmd = a.Count > 0 ? a[0] : "";
         if (cmd != "versions" && a.Count > 1)
-            L = a[1].Trim().ToLower();
+            Login = a[1].Trim().ToLower();
         switch (cmd + "/" + a.Count)
         {
             case "params/7":
-                Write(Root, H("pour:" + L + ":params"), H(a[2]) + "|" + string.Join("|", a.Skip(3).Select(x => StrCrypt(x, KC + L))));
+                Write(Root, Hash("pour:" + Login + ":params"), Hash(a[2]) + "|" + string.Join("|", a.Skip(3).Select(x => StrCrypt(x, KC + Login))));
                 break;
             case "publish/4":
                 Publish(a[2].ToUpper(), a[3], hk);
                 break;
-            case "hkack/2": Write(Get, H("pour:" + L + ":HKACK"), ""); break;
-            case "sndlogs/2": Write(Get, H("pour:" + L + ":SNDLOGS"), ""); break;
-            case "snddb/2": Write(Get, H("pour:" + L + ":SNDDB"), ""); break;
-            case "nack/2": Write(Get, H("NACK"), ""); break;
+            case "hkack/2": Write(Get, Hash("pour:" + Login + ":HKACK"), ""); break;
+            case "sndlogs/2": Write(Get, Hash("pour:" + Login + ":SNDLOGS"), ""); break;
+            case "snddb/2": Write(Get, Hash("pour:" + Login + ":SNDDB"), ""); break;
+            case "nack/2": Write(Get, Hash("NACK"), ""); break;
             case "versions/4":
                 Write(Path.Combine(Root, "updates"), "versions.dat", a[1] + "\n" + a[2] + "\n" + a[3] + "\n");
                 if (apk != null)
@@ -140,26 +140,26 @@ static class Program
         ds.WriteXml(sw, XmlWriteMode.WriteSchema);
         Print(ds);
         if (type == "CHECKLISTPARAMS")
-            Pack(sw.ToString(), Path.Combine(Root, H("SERVER-tous")), H("pour:tous:" + type) + ".x", KC + "tous");
+            Pack(sw.ToString(), Path.Combine(Root, Hash("SERVER-tous")), Hash("pour:tous:" + type) + ".x", KC + "tous");
         else
-            Pack(sw.ToString(), Get, H("pour:" + L + ":" + type), KC + L + (withHk ? Hk() : ""));
+            Pack(sw.ToString(), Get, Hash("pour:" + Login + ":" + type), KC + Login + (withHk ? Hk() : ""));
     }
 
     // The device's hardware key: from its HK file (still in SEND, or kept by an earlier read).
     static string Hk()
     {
-        string f = Path.Combine(Send, H("de:" + L + ":HK")), kept = Path.Combine(State, "hk");
+        string f = Path.Combine(Send, Hash("de:" + Login + ":HK")), kept = Path.Combine(State, "hk");
         if (File.Exists(f))
             KeepHk(File.ReadAllText(f));
         if (!File.Exists(kept))
-            throw new Exception("HK inconnu : le terminal de " + L + " n'a pas encore envoyé son fichier HK");
+            throw new Exception("HK inconnu : le terminal de " + Login + " n'a pas encore envoyé son fichier HK");
         return File.ReadAllText(kept);
     }
 
     static string KeepHk(string content)
     {
         string[] p = content.Split(':');
-        string hk = StrDecrypt(p[0], KC + L, false);
+        string hk = StrDecrypt(p[0], KC + Login, false);
         Directory.CreateDirectory(State);
         File.WriteAllText(Path.Combine(State, "hk"), hk);
         return "HK=" + hk + " version=" + (p.Length > 1 ? p[1] : "");
@@ -168,7 +168,7 @@ static class Program
     static string[] Passwords()
     {
         string kept = Path.Combine(State, "hk");
-        return File.Exists(kept) ? new[] { KC + L + File.ReadAllText(kept), KC + L } : new[] { KC + L };
+        return File.Exists(kept) ? new[] { KC + Login + File.ReadAllText(kept), KC + Login } : new[] { KC + Login };
     }
 
     // A data set sent by the device (XML without schema, its XSD beside it), with the password that opened it.
@@ -208,14 +208,14 @@ static class Program
         var names = new Dictionary<string, string>();
         foreach (string f in Flux.Keys)
         {
-            names[H("de:" + L + ":" + f)] = f;
-            names[H("de:" + L + ":" + f + ":XSD")] = f + ".XSD";
+            names[Hash("de:" + Login + ":" + f)] = f;
+            names[Hash("de:" + Login + ":" + f + ":XSD")] = f + ".XSD";
         }
         foreach (string t in Getters)
-            names[H("de:" + L + ":" + t + ":LASTSYNC")] = t + ":LASTSYNC";
-        names[H("de:" + L + ":HK")] = "HK";
-        names[H("de:" + L + ":REINIT")] = "REINIT";
-        names[H("de:" + L + ":CORRUPTED")] = "CORRUPTED";
+            names[Hash("de:" + Login + ":" + t + ":LASTSYNC")] = t + ":LASTSYNC";
+        names[Hash("de:" + Login + ":HK")] = "HK";
+        names[Hash("de:" + Login + ":REINIT")] = "REINIT";
+        names[Hash("de:" + Login + ":CORRUPTED")] = "CORRUPTED";
 
         var received = new List<string>();
         foreach (string f in Directory.Exists(Send) ? Directory.GetFiles(Send).Where(x => !x.EndsWith(".sndtmp")).OrderBy(File.GetLastWriteTimeUtc).ToArray() : new string[0])
@@ -248,18 +248,18 @@ static class Program
         {
             string pw;
             DataSet ds = Load(f, out pw);
-            Console.WriteLine(Path.GetExtension(f).TrimStart('.') + " reçu" + (pw == KC + L ? "" : " (clé HK)") + " :");
+            Console.WriteLine(Path.GetExtension(f).TrimStart('.') + " reçu" + (pw == KC + Login ? "" : " (clé HK)") + " :");
             Print(ds);
         }
 
-        string notif = Path.Combine(Root, H("NOTIFSERVER"), H(L + "-SERVER"));
+        string notif = Path.Combine(Root, Hash("NOTIFSERVER"), Hash(Login + "-SERVER"));
         if (File.Exists(notif))
         {
             Console.WriteLine("NOTIF reçue");
             File.Delete(notif);
         }
         string support = Path.Combine(Root, "support");
-        foreach (string f in Directory.Exists(support) ? Directory.GetFiles(support, "*.gz").Where(x => Path.GetFileName(x).ToLower().StartsWith(L + "_")).ToArray() : new string[0])
+        foreach (string f in Directory.Exists(support) ? Directory.GetFiles(support, "*.gz").Where(x => Path.GetFileName(x).ToLower().StartsWith(Login + "_")).ToArray() : new string[0])
         {
             string dest = Path.Combine(State, "support", Path.GetFileNameWithoutExtension(f));
             Directory.CreateDirectory(Path.GetDirectoryName(dest));
@@ -270,7 +270,7 @@ static class Program
     }
 
     // ACK files for every row received (GetACK_simple: name and content crypted with the sender's key; GetACK_multi:
-    // LOGSINTEGR packed with KC+L), then the H("ACK") trigger. Acked data sets leave the inbox.
+    // LOGSINTEGR packed with KC+Login), then the Hash("ACK") trigger. Acked data sets leave the inbox.
     static void Ack(string status)
     {
         var ids = new List<string>();
@@ -286,15 +286,15 @@ static class Program
                 if (k[0] == "LOGSINTEGR")
                     ids.Add("'" + key.Replace("'", "''") + "'");
                 else
-                    Write(Path.Combine(Root, H("ACK-" + L + "-" + k[0])), Convert.ToBase64String(Encoding.UTF8.GetBytes(StrCrypt(key, pw).Replace("/", "_"))), StrCrypt(status, pw));
+                    Write(Path.Combine(Root, Hash("ACK-" + Login + "-" + k[0])), Convert.ToBase64String(Encoding.UTF8.GetBytes(StrCrypt(key, pw).Replace("/", "_"))), StrCrypt(status, pw));
                 n++;
             }
             File.Delete(f);
             File.Delete(f + ".XSD");
         }
         if (ids.Count > 0)
-            Pack(status + "\r\n" + string.Join(",", ids), Path.Combine(Root, H("ACK-" + L + "-LOGSINTEGR")), TimeStampMs(), KC + L);
-        Write(Get, H("ACK"), "");
+            Pack(status + "\r\n" + string.Join(",", ids), Path.Combine(Root, Hash("ACK-" + Login + "-LOGSINTEGR")), TimeStampMs(), KC + Login);
+        Write(Get, Hash("ACK"), "");
         Console.WriteLine(n + " ligne(s) acquittée(s) : " + status);
     }
 }

@@ -65,8 +65,8 @@ namespace Android.App
         public void GetMemoryInfo(MemoryInfo outInfo)
         {
             var lines = File.ReadAllLines("/proc/meminfo");
-            long Kb(string key) => long.Parse(lines.First(l => l.StartsWith(key + ":")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
-            outInfo.AvailMem = Kb("MemAvailable");
+            long Bytes(string key) => long.Parse(lines.First(l => l.StartsWith(key + ":")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
+            outInfo.AvailMem = Bytes("MemAvailable");
         }
     }
 
