@@ -48,9 +48,9 @@ namespace SYMETIX_ClassLib
         /// </summary>
         public static string StrCrypt(string pText, string pKey)
         {
-            using (Aes des = CryptoFor(pKey))
+            using (Aes aes = CryptoFor(pKey))
             {
-                return Convert.ToBase64String(des.EncryptCbc(Encoding.UTF8.GetBytes(pText ?? ""), des.IV));
+                return Convert.ToBase64String(aes.EncryptCbc(Encoding.UTF8.GetBytes(pText ?? ""), aes.IV));
             }
         }
 
@@ -61,9 +61,9 @@ namespace SYMETIX_ClassLib
         {
             try
             {
-                using (Aes des = CryptoFor(pKey))
+                using (Aes aes = CryptoFor(pKey))
                 {
-                    return Encoding.UTF8.GetString(des.DecryptCbc(Convert.FromBase64String(pText), des.IV));
+                    return Encoding.UTF8.GetString(aes.DecryptCbc(Convert.FromBase64String(pText), aes.IV));
                 }
             }
             catch (Exception)

@@ -111,7 +111,7 @@ public class SYMETIX_GZip
             string sKey = SYMETIX_ClassLib.Objets.MD5("<KEY_PREFIX>" + EncryptPassword + "<KEY_SUFFIX>", false);
 
             byte[] KeyArray = null;
-            byte[] SaltByte = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] IVBytes = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             MemoryStream memStream = new MemoryStream();
             pZip = new GZipStream(memStream, CompressionMode.Compress);
             pZip.Write(pBytes2, 0, pBytes2.Length);
@@ -123,7 +123,7 @@ public class SYMETIX_GZip
             KeyArray = Encoder.GetBytes(sKey);
 
             // On chiffre ensuite
-            ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateEncryptor(KeyArray, SaltByte);
+            ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateEncryptor(KeyArray, IVBytes);
             FileStream fsEncrypted = new FileStream(pDestinationFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             CryptoStream csEncrypt = new CryptoStream(fsEncrypted, cryptTransform, CryptoStreamMode.Write);
             // On écrit le tableau dans le fichier chiffré
@@ -178,7 +178,7 @@ public class SYMETIX_GZip
                 byte[] SourceFile = null;
                 byte[] StreamDecompress = null;
 
-                byte[] SaltByte = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+                byte[] IVBytes = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
                 //Now we get the key
                 KeyArray = Encoder.GetBytes(sKey);
@@ -190,17 +190,17 @@ public class SYMETIX_GZip
                 pStream.Read(SourceFile, 0, (int)pStream.Length);
 
                 // On décrypte le fichier
-                ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateDecryptor(KeyArray, SaltByte);
+                ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateDecryptor(KeyArray, IVBytes);
 
                 // On charge le résultat déchiffré dans un MemoryStream
-                MemoryStream msEncrypt = new MemoryStream();
-                CryptoStream cs = new CryptoStream(msEncrypt, cryptTransform, CryptoStreamMode.Write);
+                MemoryStream msDecrypt = new MemoryStream();
+                CryptoStream cs = new CryptoStream(msDecrypt, cryptTransform, CryptoStreamMode.Write);
                 cs.Write(SourceFile, 0, SourceFile.Length - 1);
                 cs.FlushFinalBlock();
 
                 // On décompresse le fichier
-                msEncrypt.Position = 0;
-                pZip = new GZipStream(msEncrypt, CompressionMode.Decompress);
+                msDecrypt.Position = 0;
+                pZip = new GZipStream(msDecrypt, CompressionMode.Decompress);
                 SourceFile = new byte[2];
                 ReadAllBytesFromStream(pZip, ref SourceFile);
 
@@ -373,15 +373,13 @@ public class SYMETIX_GZipMultiFiles {
     /// <remarks></remarks>
     public void ExportAllFiles(string pDestinationPath) {
         //Sauvegarde tous les fichiers des l'archive dans le répertoire pDestination
-        File f;
         FileStream fDis = null;
         
         if ( !Directory.Exists(pDestinationPath) ) {
             Directory.CreateDirectory(pDestinationPath);
         }
 
-        foreach ( File f_loopVariable in Files ) {
-            f = f_loopVariable;
+        foreach ( File f in Files ) {
             // Un nom de l'archive reste dans le répertoire de destination
             string sRelatif = Path.GetRelativePath(pDestinationPath, Path.Combine(pDestinationPath, f.FileName));
             if ( Path.IsPathRooted(sRelatif) || sRelatif == ".." || sRelatif.StartsWith(".." + Path.DirectorySeparatorChar) ) {
@@ -421,13 +419,13 @@ public class SYMETIX_GZipMultiFiles {
             string sKey = SYMETIX_ClassLib.Objets.MD5("<KEY_PREFIX>" + EncryptPassword + "<KEY_SUFFIX>", false);
 
             byte[] KeyArray = null;
-            byte[] SaltByte = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] IVBytes = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
             //Now we get the key
             KeyArray = new UTF8Encoding().GetBytes(sKey);
 
             // On chiffre
-            ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateEncryptor(KeyArray, SaltByte);
+            ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateEncryptor(KeyArray, IVBytes);
             FileStream fsEncrypted = new FileStream(pGzFileName, FileMode.Create, FileAccess.Write, FileShare.Read);
             CryptoStream csEncrypt = new CryptoStream(fsEncrypted, cryptTransform, CryptoStreamMode.Write);
             // On écrit le tableau dans le fichier chiffré
@@ -467,7 +465,7 @@ public class SYMETIX_GZipMultiFiles {
             string sKey = SYMETIX_ClassLib.Objets.MD5("<KEY_PREFIX>" + DecryptPassword + "<KEY_SUFFIX>", false);
 
             byte[] KeyArray = null;
-            byte[] SaltByte = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+            byte[] IVBytes = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
 
             UTF8Encoding UTF8Encoder = new UTF8Encoding();
 
@@ -480,17 +478,17 @@ public class SYMETIX_GZipMultiFiles {
             KeyArray = UTF8Encoder.GetBytes(sKey);
 
             // On décrypte le fichier
-            ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateDecryptor(KeyArray, SaltByte);
+            ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateDecryptor(KeyArray, IVBytes);
 
             // On charge le résultat déchiffré dans un MemoryStream
-            MemoryStream msEncrypt = new MemoryStream();
-            CryptoStream cs = new CryptoStream(msEncrypt, cryptTransform, CryptoStreamMode.Write);
+            MemoryStream msDecrypt = new MemoryStream();
+            CryptoStream cs = new CryptoStream(msDecrypt, cryptTransform, CryptoStreamMode.Write);
             cs.Write(abData, 0, abData.Length - 1);
             cs.FlushFinalBlock();
 
             // On décompresse le fichier
-            msEncrypt.Position = 0;
-            GZipStream oGZip = new GZipStream(msEncrypt, CompressionMode.Decompress);
+            msDecrypt.Position = 0;
+            GZipStream oGZip = new GZipStream(msDecrypt, CompressionMode.Decompress);
             abData = new byte[Math.Min(abData.Length * 20L + 1, Array.MaxLength)];
             nbBytesDecompressed = SYMETIX_GZip.ReadAllBytesFromStream(oGZip, ref abData);
 

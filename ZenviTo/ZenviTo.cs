@@ -89,7 +89,7 @@ namespace ZenviTo
             string[] lKeysArrayString = { };
             string sDeleteLine = "";
             String sUpdate = "";
-            string[] lKeysStringEndDelimiterCharacter = { };
+            string[] lKeysArrayStringUpdateOnly = { };
 
             string[] lKeysArrayUpdateOnly = { };
             string[] lKeysEndDelimiterCharacterUpdateOnly = { };
@@ -99,7 +99,7 @@ namespace ZenviTo
             // Per-row deletion needs a key to build its WHERE clause, so it is silently turned off
             // when no key is given rather than throwing.
             bool lDeleteBeforeByRow = pDeleteBeforeByRow && !string.IsNullOrEmpty(pKeyFieldForDeleteByRowOrUpdate);
-            string lcType = null;
+            string lcNomChamp = null;
 
             List<string> lFieldsToWrite = new List<string>();
 
@@ -129,13 +129,13 @@ namespace ZenviTo
 
                 for (int i=0; i<=lDTSeekingColumns.Columns.Count-1; i++)
                 {
-                    lcType = lDTSeekingColumns.Columns[i].ColumnName;
+                    lcNomChamp = lDTSeekingColumns.Columns[i].ColumnName;
 
                     try
                     {
                         // Only columns present in both tables are written, so a destination column
                         // missing from the source is dropped rather than written as NULL.
-                        if (pDTsource.Columns.Contains(lcType))  lFieldsToWrite.Add(lcType);
+                        if (pDTsource.Columns.Contains(lcNomChamp))  lFieldsToWrite.Add(lcNomChamp);
                     }
                     catch (System.Exception)
                     {
@@ -186,24 +186,24 @@ namespace ZenviTo
                     lKeysEndDelimiterCharacterUpdateOnly = pKeyFieldForDeleteByRowOrUpdate.Split(',');
 
                     lKeysArrayString = pKeyFieldForDeleteByRowOrUpdate.Split(',');
-                    lKeysStringEndDelimiterCharacter = pKeyFieldForDeleteByRowOrUpdate.Split(',');
+                    lKeysArrayStringUpdateOnly = pKeyFieldForDeleteByRowOrUpdate.Split(',');
 
                     for (int i=0; i<=lKeysArray.Length-1; i++)
                     {
 
                         // Spaces around key names are trimmed, so "Id, Code" gives the keys Id and
                         // Code.
-                        lcType = lKeysArray[i].Trim();
-                        lKeysArrayString[i] = lcType;
-                        lKeysStringEndDelimiterCharacter[i] = lcType;
+                        lcNomChamp = lKeysArray[i].Trim();
+                        lKeysArrayString[i] = lcNomChamp;
+                        lKeysArrayStringUpdateOnly[i] = lcNomChamp;
 
                         // Prefix for one key condition, closed after the value by the matching end
                         // delimiter; for a string key Code the result is " AND [Code]='abc'".
-                        lKeysArray[i] = " AND " +lc_separatorStart + lcType + lc_separatorEnd + "=";
-                        lKeysArrayUpdateOnly[i] = " AND " + lc_separatorStart + lcType + lc_separatorEnd + "=";
+                        lKeysArray[i] = " AND " +lc_separatorStart + lcNomChamp + lc_separatorEnd + "=";
+                        lKeysArrayUpdateOnly[i] = " AND " + lc_separatorStart + lcNomChamp + lc_separatorEnd + "=";
                         // The key's type is read from the column-defining table, so each key must
                         // exist there or the indexer fails and the whole call throws.
-                        TypeCode lTypeCode = Type.GetTypeCode(lDTSeekingColumns.Columns[lcType].DataType);
+                        TypeCode lTypeCode = Type.GetTypeCode(lDTSeekingColumns.Columns[lcNomChamp].DataType);
 
                         switch (lTypeCode)
                         {
@@ -220,8 +220,8 @@ namespace ZenviTo
 
                             default:
                                 {
-                                    lKeysEndDelimiterCharacter[i] = " /*" + lDTSeekingColumns.Columns[lcType].DataType.ToString() + "*/ ";
-                                    lKeysEndDelimiterCharacterUpdateOnly[i] = " /*" + lDTSeekingColumns.Columns[lcType].DataType.ToString() + "*/ ";
+                                    lKeysEndDelimiterCharacter[i] = " /*" + lDTSeekingColumns.Columns[lcNomChamp].DataType.ToString() + "*/ ";
+                                    lKeysEndDelimiterCharacterUpdateOnly[i] = " /*" + lDTSeekingColumns.Columns[lcNomChamp].DataType.ToString() + "*/ ";
                                     break;
                                 }
                         }
@@ -264,9 +264,9 @@ namespace ZenviTo
 
                     for (int i=0; i<=lFieldsToWrite.Count-1;i++)
                     {
-                        lcType = lFieldsToWrite[i];
+                        lcNomChamp = lFieldsToWrite[i];
 
-                        TypeCode lTypeCode = Type.GetTypeCode(lDTSeekingColumns.Columns[lcType].DataType);
+                        TypeCode lTypeCode = Type.GetTypeCode(lDTSeekingColumns.Columns[lcNomChamp].DataType);
                         switch (lTypeCode)
                         {
 
@@ -276,7 +276,7 @@ namespace ZenviTo
                                     {
                                         // Dates go out as ISO text with milliseconds, whatever the
                                         // culture; DBNull becomes SQL NULL.
-                                        string lc_date = lRows[j][lcType] is DateTime lDate ? lDate.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) : "";
+                                        string lc_date = lRows[j][lcNomChamp] is DateTime lDate ? lDate.ToString("yyyy-MM-dd HH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture) : "";
 
                                         if (!string.IsNullOrEmpty(lc_date))
                                         {
@@ -303,7 +303,7 @@ namespace ZenviTo
                                         sbFieldsValues.Append("'");
                                         // A DBNull string value gives an empty string '' rather
                                         // than NULL.
-                                        sbFieldsValues.Append(Objets.StrClean(lRows[j][lcType].ToString()));
+                                        sbFieldsValues.Append(Objets.StrClean(lRows[j][lcNomChamp].ToString()));
                                         sbFieldsValues.Append("',");
                                     }
                                     catch (System.Exception)
@@ -323,7 +323,7 @@ namespace ZenviTo
                                     {
                                         // Non-text values are written without quotes after going
                                         // through ValClean.
-                                        sbFieldsValues.Append(Objets.ValClean(lRows[j][lcType].ToString(), false, true));
+                                        sbFieldsValues.Append(Objets.ValClean(lRows[j][lcNomChamp].ToString(), false, true));
                                         sbFieldsValues.Append(",");
                                     }
                                     catch (System.Exception)
@@ -358,12 +358,12 @@ namespace ZenviTo
                         // a row that already exists ends up matching the source row.
                         for (int i=0; i<=lFieldsToWrite.Count-1;i++)
                         {
-                            lcType = lFieldsToWrite[i];
+                            lcNomChamp = lFieldsToWrite[i];
                             sbFieldsValues.Append(lc_separatorStart);
                             sbFieldsValues.Append(lFieldsToWrite[i]);
                             sbFieldsValues.Append(lc_separatorEnd + " = ");
 
-                            TypeCode lTypeCode = Type.GetTypeCode(lDTSeekingColumns.Columns[lcType].DataType);
+                            TypeCode lTypeCode = Type.GetTypeCode(lDTSeekingColumns.Columns[lcNomChamp].DataType);
 
                             switch (lTypeCode)
                             {
@@ -371,7 +371,7 @@ namespace ZenviTo
                                     {
                                         try
                                         {
-                                            string lc_date = Objets.StrClean(lRows[j][lcType].ToString());
+                                            string lc_date = Objets.StrClean(lRows[j][lcNomChamp].ToString());
 
                                             if (!string.IsNullOrEmpty(lc_date))
                                             {
@@ -396,7 +396,7 @@ namespace ZenviTo
                                         try
                                         {
                                             sbFieldsValues.Append("'");
-                                            sbFieldsValues.Append(Objets.StrClean(lRows[j][lcType].ToString()));
+                                            sbFieldsValues.Append(Objets.StrClean(lRows[j][lcNomChamp].ToString()));
                                             sbFieldsValues.Append("',");
                                         }
                                         catch (System.Exception)
@@ -411,7 +411,7 @@ namespace ZenviTo
                                     {
                                         try
                                         {
-                                            sbFieldsValues.Append(Objets.ValClean(lRows[j][lcType].ToString(), false, true));
+                                            sbFieldsValues.Append(Objets.ValClean(lRows[j][lcNomChamp].ToString(), false, true));
                                             sbFieldsValues.Append(",");
                                         }
                                         catch (System.Exception)
@@ -431,7 +431,7 @@ namespace ZenviTo
                         // Key values are cleaned and wrapped the same way as in the DELETE
                         // conditions, so both statements target the same row.
                         for (int i=0, loopTo1 = lKeysArrayUpdateOnly.Length; i<=loopTo1-1;i++)
-                            sValues = sValues + lKeysArrayUpdateOnly[i] + Objets.StrClean(lRows[j][lKeysStringEndDelimiterCharacter[i]].ToString()) + lKeysEndDelimiterCharacterUpdateOnly[i];
+                            sValues = sValues + lKeysArrayUpdateOnly[i] + Objets.StrClean(lRows[j][lKeysArrayStringUpdateOnly[i]].ToString()) + lKeysEndDelimiterCharacterUpdateOnly[i];
 
                         lContent.Add(sValues);
                     }

@@ -500,31 +500,31 @@ namespace SylaTor
 
         public bool ReinitDB(string pLogin = "")
         {
-            string aFileName;
+            string aLogin;
 
             if (pLogin != "")
-                aFileName = pLogin;
+                aLogin = pLogin;
             else
-                aFileName = B1MLogin;
+                aLogin = B1MLogin;
 
-            aFileName = aFileName.ToLower().Trim();
+            aLogin = aLogin.ToLower().Trim();
 
-            string tmpStr = SHA1("de:" + aFileName + ":REINIT", false);
-            FTPDirSend = "/" + SHA1(aFileName + "-SERVER", false);
+            string NomFic = SHA1("de:" + aLogin + ":REINIT", false);
+            FTPDirSend = "/" + SHA1(aLogin + "-SERVER", false);
 
-            FileWrite(TEMP + tmpStr, "");
+            FileWrite(TEMP + NomFic, "");
             try
             {
 
-                AddLog("ReInitDB : FTPSend(" + TEMP + tmpStr + ", " + FTPDirSend + ")", 4);
+                AddLog("ReInitDB : FTPSend(" + TEMP + NomFic + ", " + FTPDirSend + ")", 4);
                 lock (FTP)
                 {
-                    if (!FTP.FTPSend(TEMP + tmpStr, FTPDirSend, null, true, "", false, null, -1))
+                    if (!FTP.FTPSend(TEMP + NomFic, FTPDirSend, null, true, "", false, null, -1))
                     {
                         return false;
                     }
 
-                    NomFicNotif = SYMETIX_ClassLib.Objets.SHA1(aFileName + "-SERVER", false);
+                    NomFicNotif = SYMETIX_ClassLib.Objets.SHA1(aLogin + "-SERVER", false);
                     if (!SendServerNotif(""))
                     {
                         AddLog("ReInitDB : L'envoi de la demande de reinit a réussi, mais pas l'envoi de la notif au serveur.", 1);
@@ -566,11 +566,11 @@ namespace SylaTor
             SYMETIX_GZip.FileCompress(DBFullPath, DBGZipName);
 
             bool FtpOK = false;
-            int fileCnt = 0;
+            int nbTentatives = 0;
 
-            while ((!FtpOK) && (fileCnt < nRetry))
+            while ((!FtpOK) && (nbTentatives < nRetry))
             {
-                fileCnt++;
+                nbTentatives++;
                 chrono.Reset();
                 chrono.Start();
                 FtpOK = FTP.FTPSend(DBGZipName, "/support", null, true, pLogin + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_BonsSAV.db.gz", true, null, DownloadAppTimeout);
@@ -586,10 +586,10 @@ namespace SylaTor
 
             if (FtpOK)
             {
-                s = "Ok (Temps passé : " + elapsedTime + " pour " + len.ToString() + " octets ; soit " + ((int)((double)len / elapsed.TotalSeconds / 1024.0)).ToString() + " ko/s)";
+                s = "Ok (Temps passé : " + elapsedTime + " pour " + len.ToString() + " octets ; soit " + ((int)(len / elapsed.TotalSeconds / 1024.0)).ToString() + " ko/s)";
             }
 
-            s = s + " (" + fileCnt.ToString() + " tentatives sur " + nRetry.ToString() + ")";
+            s = s + " (" + nbTentatives.ToString() + " tentatives sur " + nRetry.ToString() + ")";
 
             AddLog("Envoi de la base de données " + DBGZipName + " : " + s, 3);
             My.Computer.FileSystem.DeleteFile(DBGZipName);
@@ -603,7 +603,7 @@ namespace SylaTor
 
         static public bool SendLogs_static(string pLogin, int nRetry = FTPNbAutoRetry2)
         {
-            int fileCnt = 0;
+            int nbTentatives = 0;
             long sentLength;
             bool sent;
             lock (lockSendLogs)
@@ -623,11 +623,11 @@ namespace SylaTor
                         sentLength = new FileInfo(LogFile).Length;
                     }
 
-                    while (!(sent = FTP.FTPSend(LogFileGZipName, "/support", null, true, pLogin + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log.gz", true, null, DownloadAppTimeout)) && (fileCnt < nRetry))
+                    while (!(sent = FTP.FTPSend(LogFileGZipName, "/support", null, true, pLogin + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".log.gz", true, null, DownloadAppTimeout)) && (nbTentatives < nRetry))
                     {
-                        AddLog("Envoi des logs au support échoué : Tentative " + fileCnt + "/" + nRetry, 2);
+                        AddLog("Envoi des logs au support échoué : Tentative " + nbTentatives + "/" + nRetry, 2);
                         Thread.Sleep(10000);
-                        fileCnt++;
+                        nbTentatives++;
                     }
 
                     if (sent)
@@ -713,7 +713,7 @@ namespace SylaTor
 
         public String GetSelect(string pReqSql)
         {
-            return sqlTools.GetSelect(pReqSql).ToString();
+            return sqlTools.GetSelect(pReqSql);
         }
 
         public string CheckPointage()
@@ -780,13 +780,13 @@ namespace SylaTor
 
         static public string GetNbArticles()
         {
-            return sqlTools.GetSelect("SELECT COUNT(*) FROM [Articles]").ToString();
+            return sqlTools.GetSelect("SELECT COUNT(*) FROM [Articles]");
         }
 
         public long GetNewIdBonSAV()
         {
             string nId = IdSociete + DateTime.Now.ToString("yyMMdd") + Int32.Parse(empID).ToString("00") + "00";
-            long ReqId = long.Parse((string)sqlTools.GetSelect("SELECT CAST(COALESCE(MAX(Id)," + nId + ")+1 AS VARCHAR) AS NewId FROM BonsSAV" + " WHERE Id>=" + nId));
+            long ReqId = long.Parse(sqlTools.GetSelect("SELECT CAST(COALESCE(MAX(Id)," + nId + ")+1 AS VARCHAR) AS NewId FROM BonsSAV" + " WHERE Id>=" + nId));
             long LBIId = (long)xVal(LastIdBonSAV);
             if (LBIId >= ReqId)
             {
@@ -819,7 +819,7 @@ namespace SylaTor
         /// <returns>True si il est existant </returns>
         public bool articleExiste(string refArticle)
         {
-            return ((string)sqlTools.GetSelect("SELECT Reference FROM Articles" + " WHERE Reference = '" + (refArticle ?? "").Replace("'", "''") + "'") == refArticle);
+            return (sqlTools.GetSelect("SELECT Reference FROM Articles" + " WHERE Reference = '" + (refArticle ?? "").Replace("'", "''") + "'") == refArticle);
         }
 
         public void RenseignePointageDepuisInters()
@@ -829,22 +829,22 @@ namespace SylaTor
 
         static public void RenseignePointageDepuisInters_static()
         {
-            string trd = DateTime.Now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+            string todayFr = DateTime.Now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             string today = DateTime.Now.ToString("yyyy-MM-dd");
 
-            string aQuery = "SELECT hDebutInter, hFinInter FROM SYMETIX_M2M_POINTAGE WHERE date = '" + trd + "';";
+            string aQuery = "SELECT hDebutInter, hFinInter FROM SYMETIX_M2M_POINTAGE WHERE date = '" + todayFr + "';";
 
             DataTable aTable = sqlTools.QueryToDataTable(aQuery);
 
             try
             {
-                string MinDebutInter = GetStr(sqlTools.GetSelect("SELECT MIN(heureAppuie) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE dateLog LIKE '" + trd + "%' AND heureAppuie IS NOT NULL AND heureAppuie <>'00:00:00' AND typeBouton = 'Début d''intervention';"));
+                string MinDebutInter = GetStr(sqlTools.GetSelect("SELECT MIN(heureAppuie) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE dateLog LIKE '" + todayFr + "%' AND heureAppuie IS NOT NULL AND heureAppuie <>'00:00:00' AND typeBouton = 'Début d''intervention';"));
                 if (MinDebutInter == "")
                 {
                     MinDebutInter = GetStr(sqlTools.GetSelect("SELECT MIN(HArrivee) FROM Appels WHERE DateIntervention LIKE '" + today + "%' AND HArrivee IS NOT NULL AND HArrivee<>'00:00:00';"));
                 }
 
-                string MaxFinInter = GetStr(sqlTools.GetSelect("SELECT MAX(heureAppuie) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE dateLog LIKE '" + trd + "%' AND heureAppuie IS NOT NULL AND heureAppuie <>'00:00:00' AND typeBouton = 'Fin d''intervention';"));
+                string MaxFinInter = GetStr(sqlTools.GetSelect("SELECT MAX(heureAppuie) FROM SYMETIX_M2M_LOG_ETAT_APPEL WHERE dateLog LIKE '" + todayFr + "%' AND heureAppuie IS NOT NULL AND heureAppuie <>'00:00:00' AND typeBouton = 'Fin d''intervention';"));
                 if (MaxFinInter == "")
                 {
                     MaxFinInter = GetStr(sqlTools.GetSelect("SELECT MAX(HDepart) FROM Appels WHERE DateIntervention LIKE '" + today + "%' AND HDepart IS NOT NULL AND HDepart<>'00:00:00';"));
@@ -854,14 +854,14 @@ namespace SylaTor
                 {
                     if (aTable.Rows.Count < 1)
                     {
-                        sqlTools.ExecuteQuery("INSERT INTO SYMETIX_M2M_POINTAGE (date, hDebutInter, hFinInter, hDebutPause, hFinPause, StatutSynchro) VALUES ('" + trd + "','" + MinDebutInter + "','00:00:00','00:00:00','00:00:00','A envoyer')");
+                        sqlTools.ExecuteQuery("INSERT INTO SYMETIX_M2M_POINTAGE (date, hDebutInter, hFinInter, hDebutPause, hFinPause, StatutSynchro) VALUES ('" + todayFr + "','" + MinDebutInter + "','00:00:00','00:00:00','00:00:00','A envoyer')");
                     }
                     else
                     {
                         // Une heure jamais saisie (00:00:00, vide) est remplacée, sinon on garde la plus tôt
                         if (GetStr(aTable.Rows[0]["hDebutInter"]) is "" or "00:00:00" || string.Compare(MinDebutInter, GetStr(aTable.Rows[0]["hDebutInter"])) == -1)
                         {
-                            sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_POINTAGE SET hDebutInter='" + MinDebutInter + "', StatutSynchro='A envoyer' WHERE date LIKE '" + trd + "';");
+                            sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_POINTAGE SET hDebutInter='" + MinDebutInter + "', StatutSynchro='A envoyer' WHERE date LIKE '" + todayFr + "';");
                         }
                     }
 
@@ -872,7 +872,7 @@ namespace SylaTor
                     if (aTable.Rows.Count > 0)
                         if (string.Compare(MaxFinInter, GetStr(aTable.Rows[0]["hFinInter"])) == 1)
                         {
-                            sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_POINTAGE SET hFinInter='" + MaxFinInter + "', StatutSynchro='A envoyer' WHERE date LIKE '" + trd + "';");
+                            sqlTools.ExecuteQuery("UPDATE SYMETIX_M2M_POINTAGE SET hFinInter='" + MaxFinInter + "', StatutSynchro='A envoyer' WHERE date LIKE '" + todayFr + "';");
                         }
                 }
             }
@@ -887,12 +887,12 @@ namespace SylaTor
             string msg = "";
             DateTime now = DateTime.Now;
 
-            string aTEST = "SELECT hDebutInter, hDebutPause, hFinPause, hFinInter,";
-            aTEST = aTEST + "hDebutJournee, hFinJournee, hDebutPause1, hFinPause1, hDebutPause2,";
-            aTEST = aTEST + " hFinPause2, hDebutPause3, hFinPause3";
-            aTEST = aTEST + " FROM SYMETIX_M2M_POINTAGE WHERE date = '" + now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) + "';";
+            string aQuery = "SELECT hDebutInter, hDebutPause, hFinPause, hFinInter,";
+            aQuery = aQuery + "hDebutJournee, hFinJournee, hDebutPause1, hFinPause1, hDebutPause2,";
+            aQuery = aQuery + " hFinPause2, hDebutPause3, hFinPause3";
+            aQuery = aQuery + " FROM SYMETIX_M2M_POINTAGE WHERE date = '" + now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) + "';";
 
-            DataTable dt = sqlTools.QueryToDataTable(aTEST);
+            DataTable dt = sqlTools.QueryToDataTable(aQuery);
             if (dt != null && dt.Rows != null && dt.Rows.Count > 0)
             {
                 DateTime hDebutInter;
@@ -1000,8 +1000,8 @@ namespace SylaTor
             string[] Trouvers_TypeCompare = new string[] { "INT", "VARCHAR", "VARCHAR", "INT", "INT", "INT" };
 
             string cat;
-            string tmpStr = "";
-            string tmpStr1 = "";
+            string StatutSynchro = "";
+            string ValeurId = "";
             string ReqSql;
             string hk = "";
 
@@ -1039,17 +1039,17 @@ namespace SylaTor
                         {
                             if (FTP.FTPGet($"{cat}/{f}", TEMP, pAutoDeleteFromFTP: false, pDeleteBeforeDownload: true))
                             {
-                                tmpStr1 = encoder.GetString(Convert.FromBase64String(f));
-                                tmpStr1 = tmpStr1.Replace("_", "/");
-                                tmpStr1 = StrDecrypt(tmpStr1, Kcom + B1MLogin + hk, false);
-                                tmpStr = StrDecrypt(My.Computer.FileSystem.ReadAllText(TEMP + "/" + f), Kcom + B1MLogin + hk, false);
+                                ValeurId = encoder.GetString(Convert.FromBase64String(f));
+                                ValeurId = ValeurId.Replace("_", "/");
+                                ValeurId = StrDecrypt(ValeurId, Kcom + B1MLogin + hk, false);
+                                StatutSynchro = StrDecrypt(My.Computer.FileSystem.ReadAllText(TEMP + "/" + f), Kcom + B1MLogin + hk, false);
 
-                                ReqSql = "UPDATE [" + TablesCIBLES[i] + "] SET [StatutSynchro]='" + StrClean(tmpStr) + "' WHERE [" + Trouvers[i] + "]=";
+                                ReqSql = "UPDATE [" + TablesCIBLES[i] + "] SET [StatutSynchro]='" + StrClean(StatutSynchro) + "' WHERE [" + Trouvers[i] + "]=";
 
                                 if (Trouvers_TypeCompare[i] == "VARCHAR")
-                                    ReqSql += "'" + StrClean(tmpStr1) + "'";
+                                    ReqSql += "'" + StrClean(ValeurId) + "'";
                                 else
-                                    ReqSql += tmpStr1;
+                                    ReqSql += ValeurId;
                                 ReqSql += " AND [StatutSynchro] <> 'A envoyer'";
 
                                 sqlTools.ExecuteQuery(ReqSql);
@@ -1130,13 +1130,13 @@ namespace SylaTor
                         ftp = new List<string>();
                     }
 
-                    foreach (string fxxxx in ftp)
+                    foreach (string f in ftp)
                     {
-                        if ((fxxxx != ".") & (fxxxx != "..") & ((!fxxxx.EndsWith(".sndtmp")) & (!fxxxx.EndsWith(".dwntmp"))))
+                        if ((f != ".") & (f != "..") & ((!f.EndsWith(".sndtmp")) & (!f.EndsWith(".dwntmp"))))
                         {
-                            if (FTP.FTPGet(cat + "/" + fxxxx, TEMP, pAutoDeleteFromFTP: false, pDeleteBeforeDownload: true))
+                            if (FTP.FTPGet(cat + "/" + f, TEMP, pAutoDeleteFromFTP: false, pDeleteBeforeDownload: true))
                             {
-                                string[] Splitted = SYMETIX_GZip.GzFileToStr(TEMP + "/" + fxxxx, Kcom + B1MLogin).Split(new string[] { "\r\n" }, StringSplitOptions.None);
+                                string[] Splitted = SYMETIX_GZip.GzFileToStr(TEMP + "/" + f, Kcom + B1MLogin).Split(new string[] { "\r\n" }, StringSplitOptions.None);
                                 string StatutSynchro = Splitted[0];
                                 string ValeursId = Splitted[1];
                                 string ReqSql = "UPDATE [" + TablesCIBLES[i] + "] SET [StatutSynchro]='" + StrClean(StatutSynchro) + "' WHERE [" + Trouvers[i] + "] IN (" + ValeursId + ")";
@@ -1165,9 +1165,8 @@ namespace SylaTor
         {
             AddLog("GetNACK : Start", 5);
 
-            string hkack = null;
-            hkack = SHA1("NACK", false);
-            FTP.FTPGet(FTPDirGet + "/" + hkack, TEMP, pAutoDeleteFromFTP: false);
+            string NomFicNACK = SHA1("NACK", false);
+            FTP.FTPGet(FTPDirGet + "/" + NomFicNACK, TEMP, pAutoDeleteFromFTP: false);
 
             SendDatas();
 
@@ -1410,18 +1409,18 @@ namespace SylaTor
         {
             lock (_SendingServerNotif)
             {
-                string aFN = NomFicNotif;
+                string NomFic = NomFicNotif;
 
                 if (pLogin != "")
                 {
-                    aFN = SHA1(pLogin + "-SERVER", false);
+                    NomFic = SHA1(pLogin + "-SERVER", false);
                 }
-                AddLog("SendNotif->" + FTPDirNotif + "/" + aFN + " : Start", 5);
-                My.Computer.FileSystem.WriteAllText(TEMP + aFN, "", false);
+                AddLog("SendNotif->" + FTPDirNotif + "/" + NomFic + " : Start", 5);
+                My.Computer.FileSystem.WriteAllText(TEMP + NomFic, "", false);
 
-                if (!FTP.FTPSend(TEMP + aFN, "/" + FTPDirNotif, null, true, "", false, null, -1))
+                if (!FTP.FTPSend(TEMP + NomFic, "/" + FTPDirNotif, null, true, "", false, null, -1))
                 {
-                    AddLog("ECHEC: SendServerNotif : L'envoi du fichier " + aFN + " a échoué : " + FTP.LastErrorMessage, 0);
+                    AddLog("ECHEC: SendServerNotif : L'envoi du fichier " + NomFic + " a échoué : " + FTP.LastErrorMessage, 0);
                     return false;
                 }
                 AddLog("SendNotif : Done", 4);
@@ -1434,9 +1433,9 @@ namespace SylaTor
             lock (_SendingHK)
             {
                 AddLog("SendHK : Start", 5);
-                string tmpHK = SHA1("de:" + B1MLogin + ":HK", false);
-                FileWrite(TEMP + tmpHK, StrCrypt(HK, Kcom + B1MLogin) + ":" + My.Application.Info.Version.ToString());
-                FTP.FTPSend(TEMP + tmpHK, FTPDirSend, null, true, "", true, null, -1);
+                string NomFicHK = SHA1("de:" + B1MLogin + ":HK", false);
+                FileWrite(TEMP + NomFicHK, StrCrypt(HK, Kcom + B1MLogin) + ":" + My.Application.Info.Version.ToString());
+                FTP.FTPSend(TEMP + NomFicHK, FTPDirSend, null, true, "", true, null, -1);
                 SendServerNotif();
                 AddLog("SendHK : Done", 4);
             }
@@ -1720,7 +1719,7 @@ namespace SylaTor
 
             DataSet DS = new DataSet();
             string statutSynchroWhere = "";
-            bool FromOkForForce = false;
+            bool EnvoiOk = false;
             try
             {
                 if (pReSend)
@@ -1799,7 +1798,7 @@ namespace SylaTor
                     sqlTools.ExecuteQuery("UPDATE BonsSAV SET StatutSynchro='Envoyé' WHERE (" + statutSynchroWhere + ") AND rowid IN (SELECT value FROM json_each(?))", rowIds);
                 }
                 AddLog("SendDatas_BonsSAV : End", 4);
-                FromOkForForce = true;
+                EnvoiOk = true;
             }
             catch (Exception e)
             {
@@ -1809,7 +1808,7 @@ namespace SylaTor
 
             try
             {
-                if (FromOkForForce)
+                if (EnvoiOk)
                 {
                     var app = ((AlteBex.App)Xamarin.Forms.Application.Current);
                     app.AddLog("Synchro.SendDatas_BonsSAV.Appels.RefreshListesAppels : Start", 5);
@@ -2375,11 +2374,11 @@ namespace SylaTor
 
                 pIntegrationReport.AddTable(pTableName: "SYMETIX_M2M_CONGES", pKeyField: "idDemande", pUseINSERTorIGNOREthenUPDATE: true);
 
-                string cnt = sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_CONGES").ToString();
+                string cnt = sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_CONGES");
                 AddLog("clsGetterConges.DoIntegreData : Start (" + cnt + " congés.)", 5);
 
                 bool AutoTablesOK = IntegreAutoTables(pIntegrationReport, pPrgBarGlobale, pPrgBarEtape, null);
-                ((object)sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_CONGES")).ToString();
+                sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_CONGES");
                 AddLog("clsGetterConges.DoIntegreData : Done (" + cnt + " congés.)", 4);
 
                 return AutoTablesOK;
@@ -2399,11 +2398,11 @@ namespace SylaTor
                 pIntegrationReport.AddTable(pTableName: "SYMETIX_M2M_DMDREAPENT", pKeyField: "idDemande", pUseINSERTorIGNOREthenUPDATE: true);
                 pIntegrationReport.AddTable(pTableName: "SYMETIX_M2M_DMDREAPLIG", pKeyField: "idDemandeArticle", pUseINSERTorIGNOREthenUPDATE: true);
 
-                string cnt = sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_DMDREAPENT").ToString();
+                string cnt = sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_DMDREAPENT");
                 AddLog("clsGetterDemandeReap.DoIntegreData : Start (" + cnt + " demandes.)", 5);
 
                 bool AutoTablesOK = IntegreAutoTables(pIntegrationReport, pPrgBarGlobale, pPrgBarEtape, null);
-                ((object)sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_DMDREAPENT")).ToString();
+                sqlTools.GetSelect("SELECT COUNT(*) FROM SYMETIX_M2M_DMDREAPENT");
                 AddLog("clsGetterDemandeReap.DoIntegreData : Done (" + cnt + " demandes.)", 4);
 
                 // Mettre à jour les demandes en traitées si toutes les pièces sont à 0
@@ -2443,7 +2442,7 @@ namespace SylaTor
 
                 success = success && IntegreAutoTables(pIntegrationReport, pPrgBarGlobale, pPrgBarEtape);
 
-                // Oblige l'application à reconstruire les ecilr à la prochaine ouverture
+                // Oblige l'application à reconstruire les listes d'appels à la prochaine ouverture
                 try
                 {
                     var app = ((AlteBex.App)Xamarin.Forms.Application.Current);
@@ -2474,15 +2473,15 @@ namespace SylaTor
                 pIntegrationReport.AddTable(pTableName: "Machines", pKeyField: "NoSerie");
                 pIntegrationReport.AddTable(pTableName: "Articles", pKeyField: "Reference");
 
-                var nbMachine = sqlTools.GetSelect("SELECT COUNT(*) FROM Machines").ToString();
-                var nbarticles = sqlTools.GetSelect("SELECT COUNT(*) FROM Articles").ToString();
+                var nbMachine = sqlTools.GetSelect("SELECT COUNT(*) FROM Machines");
+                var nbarticles = sqlTools.GetSelect("SELECT COUNT(*) FROM Articles");
 
                 AddLog("clsGetterArticles.DoIntegreData : Start (" + nbMachine + " machines ; " + nbarticles + " pièces.)", 5);
 
                 bool success = IntegreAutoTables(pIntegrationReport, pPrgBarGlobale, pPrgBarEtape);
 
-                sqlTools.GetSelect("SELECT COUNT(*) FROM Machines").ToString();
-                sqlTools.GetSelect("SELECT COUNT(*) FROM Articles").ToString();
+                sqlTools.GetSelect("SELECT COUNT(*) FROM Machines");
+                sqlTools.GetSelect("SELECT COUNT(*) FROM Articles");
 
                 AddLog("clsGetterArticles.DoIntegreData : Done (" + nbMachine + " machines ; " + nbarticles + " pièces.)", 4);
 
@@ -2526,7 +2525,7 @@ namespace SylaTor
                 sqlTools.CleanDate(pTableName: "Appels", pFieldName: "DateIntervention");
 
                 //Récupérer le nb d'appels avant intégration pour vérifier évolution après
-                string appcount = ((object)sqlTools.GetSelect("SELECT COUNT(*) FROM [Appels]")).ToString();
+                string appcount = sqlTools.GetSelect("SELECT COUNT(*) FROM [Appels]");
                 int onBeforeAppelCount = Int32.Parse(appcount);
                 AddLog("AVANT: Appels.Count=" + appcount, 5);
 
@@ -2564,7 +2563,7 @@ namespace SylaTor
                                     aQuery = "DELETE FROM [Appels] WHERE CallID=" + toDeleteCallId + " AND CallID NOT IN (SELECT CallID FROM [BonsSAV] WHERE CallID=" + toDeleteCallId + ") ;";
                                     try
                                     {
-                                        cptCallRowsdeleted = (int)sqlTools.ExecuteQuery(aQuery);
+                                        cptCallRowsdeleted = sqlTools.ExecuteQuery(aQuery);
                                         cptNbCallDeleted += cptCallRowsdeleted;
                                     }
                                     catch (System.Exception ex)
@@ -2600,9 +2599,9 @@ namespace SylaTor
 
                 success = success && IntegreAutoTables(pIntegrationReport, pPrgBarGlobale, pPrgBarEtape, null);
                 sqlTools.ExecuteQuery("UPDATE [Appels] SET Deplacement=-1 WHERE Deplacement IS NULL");
-                AddLog("APRES: Appels.Count=" + ((object)sqlTools.GetSelect("SELECT COUNT(*) FROM [Appels]"))?.ToString(), 5);
+                AddLog("APRES: Appels.Count=" + sqlTools.GetSelect("SELECT COUNT(*) FROM [Appels]"), 5);
 
-                // Oblige l'application à reconstruire les ecilr à la prochaine ouverture
+                // Oblige l'application à reconstruire les listes d'appels à la prochaine ouverture
                 try
                 {
                     var app = ((AlteBex.App)Xamarin.Forms.Application.Current);
