@@ -18,7 +18,7 @@ namespace AlteBex.View
         private SQLiteServices cn;
         private SQLiteConnection cnx;
         private string now;
-        private string now2;
+        private string motifMoisEnCours;
         private string libelleJour;
         private DateTime dateJour;
         private int nb;
@@ -46,11 +46,11 @@ namespace AlteBex.View
             // Pads the month to two digits. March 2024 gives "/03/2024".
             if (dateJour.Month < 10)
             {
-                now2 = "/0" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
+                motifMoisEnCours = "/0" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
             }
             else
             {
-                now2 = "/" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
+                motifMoisEnCours = "/" + dateJour.Month.ToString() + "/" + dateJour.Year.ToString();
             }
             // InitChamps must run before any comparison, since it fills champInit with the
             // baseline that the leave checks compare against.
