@@ -101,11 +101,11 @@ namespace AlteBex
         /// async void so it can be called from event handlers; the caller does not wait for the
         /// alert to close.
         /// </summary>
-        public static async void ShowException(Page P, Exception ex)
+        public static async void ShowException(Page pPage, Exception ex)
         {
 
             // The exception dump is limited to depth 10.
-            await P.DisplayAlert("ERREUR", "Une exception s'est produite :\r\n\r\n" + Objets.StrDumpException(ex, 10) + "\r\n", "Ok");
+            await pPage.DisplayAlert("ERREUR", "Une exception s'est produite :\r\n\r\n" + Objets.StrDumpException(ex, 10) + "\r\n", "Ok");
 
         }
 

@@ -64,7 +64,7 @@ namespace AlteBex
             // Codes are sorted numerically, so "10" comes after "9"; a non-numeric code casts to 0
             // and sorts first.
             tbColumns = connexionServices.QueryToListOfDictionary("SELECT Code, Name FROM SYMETIX_M2M_CHKLSTCOL ORDER BY CAST(Code AS INTEGER)");
-            foreach (Dictionary<string, object> l in tbColumns)
+            foreach (Dictionary<string, object> colonne in tbColumns)
             {
                 LaGrid.ColumnDefinitions.Add(new ColumnDefinition());
             }
@@ -74,7 +74,7 @@ namespace AlteBex
             // Row 0 is the header row, so data rows start at index 1.
             LaGrid.RowDefinitions.Add(new RowDefinition { Height = 50 });
             tbLignes = connexionServices.QueryToListOfDictionary("SELECT Code, Name, U_Commentaire FROM SYMETIX_M2M_CHKLSTLIG ORDER BY CAST(Code AS INTEGER)");
-            foreach (Dictionary<string, object> l in tbLignes)
+            foreach (Dictionary<string, object> ligne in tbLignes)
             {
                 LaGrid.RowDefinitions.Add(new RowDefinition());
             }
@@ -83,9 +83,9 @@ namespace AlteBex
             // Header
 
             int j = 1;
-            foreach (Dictionary<String, object> l in tbColumns)
+            foreach (Dictionary<String, object> colonne in tbColumns)
             {
-                Label MonLabel = new Label { Text = (l["Name"]).ToString() };
+                Label MonLabel = new Label { Text = (colonne["Name"]).ToString() };
                 MonLabel.BackgroundColor = color;
                 MonLabel.VerticalTextAlignment = TextAlignment.Center;
                 LaGrid.Children.Add(MonLabel, j, 0);
@@ -97,15 +97,15 @@ namespace AlteBex
             // Left
 
             int i = 1;
-            foreach (Dictionary<String, object> l in tbLignes)
+            foreach (Dictionary<String, object> ligne in tbLignes)
             {
-                Label MonLabel = new Label { Text = (l["Name"]).ToString() };
+                Label MonLabel = new Label { Text = (ligne["Name"]).ToString() };
                 StackLayout MonStack1 = new StackLayout();
                 MonStack1.BackgroundColor = color;
                 MonStack1.Children.Add(MonLabel);
 
                 // A NULL U_Commentaire comes back as DBNull, whose ToString() is "".
-                Label MonLabel2 = new Label { Text = (l["U_Commentaire"]).ToString() };
+                Label MonLabel2 = new Label { Text = (ligne["U_Commentaire"]).ToString() };
                 StackLayout MonStack2 = new StackLayout();
                 MonStack2.Children.Add(MonLabel2);
 

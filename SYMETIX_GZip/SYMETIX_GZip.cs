@@ -88,22 +88,22 @@ public class SYMETIX_GZip
     public static void BytesToGzFile(byte[] pBytes, string pDestinationFile, string EncryptPassword="") {
 
         Encoding Encoder = Encoding.GetEncoding("ISO-8859-1");
-        byte[] pBytes2 = pBytes;
-        GZipStream pZip = null;
+        byte[] abData = pBytes;
+        GZipStream oGZip = null;
 
         if ( string.IsNullOrEmpty(EncryptPassword) ) {
 
-            FileStream pStream = null;
+            FileStream oOutStream = null;
             // Sauvegarde le fichier GZ
-            pStream = new FileStream(pDestinationFile, FileMode.Create, FileAccess.Write, FileShare.Read);
-            pZip = new GZipStream(pStream, CompressionMode.Compress);
+            oOutStream = new FileStream(pDestinationFile, FileMode.Create, FileAccess.Write, FileShare.Read);
+            oGZip = new GZipStream(oOutStream, CompressionMode.Compress);
 
-            pZip.Write(pBytes2, 0, pBytes2.Length);
+            oGZip.Write(abData, 0, abData.Length);
 
-            if ( pZip != null )
-                pZip.Close();
-            if ( pStream != null )
-                pStream.Close();
+            if ( oGZip != null )
+                oGZip.Close();
+            if ( oOutStream != null )
+                oOutStream.Close();
 
         } else {
 
@@ -113,13 +113,13 @@ public class SYMETIX_GZip
             byte[] KeyArray = null;
             byte[] IVBytes = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
             MemoryStream memStream = new MemoryStream();
-            pZip = new GZipStream(memStream, CompressionMode.Compress);
-            pZip.Write(pBytes2, 0, pBytes2.Length);
-            pZip.Flush();
-            pZip.Close();
+            oGZip = new GZipStream(memStream, CompressionMode.Compress);
+            oGZip.Write(abData, 0, abData.Length);
+            oGZip.Flush();
+            oGZip.Close();
 
             // On deffinit les variables
-            pBytes2 = memStream.ToArray();
+            abData = memStream.ToArray();
             KeyArray = Encoder.GetBytes(sKey);
 
             // On chiffre ensuite
@@ -127,7 +127,7 @@ public class SYMETIX_GZip
             FileStream fsEncrypted = new FileStream(pDestinationFile, FileMode.Create, FileAccess.Write, FileShare.Read);
             CryptoStream csEncrypt = new CryptoStream(fsEncrypted, cryptTransform, CryptoStreamMode.Write);
             // On écrit le tableau dans le fichier chiffré
-            csEncrypt.Write(pBytes2, 0, pBytes2.Length);
+            csEncrypt.Write(abData, 0, abData.Length);
             csEncrypt.FlushFinalBlock();
             // Fermeture des flux
             fsEncrypted.Close();
@@ -146,9 +146,9 @@ public class SYMETIX_GZip
     /// <returns></returns>
     /// <remarks></remarks>
     public static byte[] GzFileToBytes(string pSourceFile, string DecryptPassword = "") {
-        GZipStream pZip = null;
-        FileStream pStream = null;
-        byte[] pBytes = null;
+        GZipStream oGZip = null;
+        FileStream oInFile = null;
+        byte[] bytesDecompressed = null;
 
         // Encoder en ISO-8859-1
         System.Text.Encoding Encoder = System.Text.Encoding.GetEncoding("ISO-8859-1");
@@ -156,17 +156,17 @@ public class SYMETIX_GZip
         try {
             if ( string.IsNullOrEmpty(DecryptPassword) ) {
                  
-                pStream = new FileStream(pSourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-                pZip = new GZipStream(pStream, CompressionMode.Decompress);
+                oInFile = new FileStream(pSourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                oGZip = new GZipStream(oInFile, CompressionMode.Decompress);
 
-                pBytes = new byte[Math.Min(new FileInfo(pSourceFile).Length * 20 + 1, Array.MaxLength)]; // On met comme taille de tableau temporaire, 20 fois le fichier d'origine (ce qui doit être énormément), dans la limite d'un tableau
-                ReadAllBytesFromStream(pZip, ref pBytes);
-                if ( pStream != null )
-                    pStream.Close();
-                if ( pZip != null )
-                    pZip.Close();
+                bytesDecompressed = new byte[Math.Min(new FileInfo(pSourceFile).Length * 20 + 1, Array.MaxLength)]; // On met comme taille de tableau temporaire, 20 fois le fichier d'origine (ce qui doit être énormément), dans la limite d'un tableau
+                ReadAllBytesFromStream(oGZip, ref bytesDecompressed);
+                if ( oInFile != null )
+                    oInFile.Close();
+                if ( oGZip != null )
+                    oGZip.Close();
 
-                return pBytes;
+                return bytesDecompressed;
 
 
             } else { // Décryptage...
@@ -175,7 +175,7 @@ public class SYMETIX_GZip
                 string sKey = SYMETIX_ClassLib.Objets.MD5("<KEY_PREFIX>" + DecryptPassword + "<KEY_SUFFIX>", false);
 
                 byte[] KeyArray = null;
-                byte[] SourceFile = null;
+                byte[] abData = null;
                 byte[] StreamDecompress = null;
 
                 byte[] IVBytes = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
@@ -184,10 +184,10 @@ public class SYMETIX_GZip
                 KeyArray = Encoder.GetBytes(sKey);
 
                 // On lit le fichier chiffré
-                pStream = new FileStream(pSourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-                SourceFile = new byte[pStream.Length + 1];
+                oInFile = new FileStream(pSourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+                abData = new byte[oInFile.Length + 1];
                 // On charge le fichier zippé dans un tableau
-                pStream.Read(SourceFile, 0, (int)pStream.Length);
+                oInFile.Read(abData, 0, (int)oInFile.Length);
 
                 // On décrypte le fichier
                 ICryptoTransform cryptTransform = new TripleDESCryptoServiceProvider().CreateDecryptor(KeyArray, IVBytes);
@@ -195,30 +195,30 @@ public class SYMETIX_GZip
                 // On charge le résultat déchiffré dans un MemoryStream
                 MemoryStream msDecrypt = new MemoryStream();
                 CryptoStream cs = new CryptoStream(msDecrypt, cryptTransform, CryptoStreamMode.Write);
-                cs.Write(SourceFile, 0, SourceFile.Length - 1);
+                cs.Write(abData, 0, abData.Length - 1);
                 cs.FlushFinalBlock();
 
                 // On décompresse le fichier
                 msDecrypt.Position = 0;
-                pZip = new GZipStream(msDecrypt, CompressionMode.Decompress);
-                SourceFile = new byte[2];
-                ReadAllBytesFromStream(pZip, ref SourceFile);
+                oGZip = new GZipStream(msDecrypt, CompressionMode.Decompress);
+                abData = new byte[2];
+                ReadAllBytesFromStream(oGZip, ref abData);
 
                 // Fermeture des flux
                 cs.Close();
-                pZip.Close();
+                oGZip.Close();
 
-                if ( pStream != null )
-                    pStream.Close();
+                if ( oInFile != null )
+                    oInFile.Close();
 
-                return SourceFile;
+                return abData;
             }
 
         } catch ( Exception ex ) {
-            if ( pStream != null )
-                pStream.Close();
-            if ( pZip != null )
-                pZip.Close();
+            if ( oInFile != null )
+                oInFile.Close();
+            if ( oGZip != null )
+                oGZip.Close();
             throw;
         }
     }
@@ -302,7 +302,7 @@ public class SYMETIX_GZipMultiFiles {
     /// <param name="pFileName"></param>
     /// <remarks></remarks>
     public void AddFile(string pFileName) {
-        FileStream pFile = null;
+        FileStream oInFile = null;
         File oFile;
         string sFileName = null;
         string sFilePath = null;
@@ -328,10 +328,10 @@ public class SYMETIX_GZipMultiFiles {
         //Chargement du fichier
         oFile = new File();
         oFile.FileName = sFileName;
-        pFile = new FileStream(sFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        oFile.Data = new byte[pFile.Length];
-        pFile.Read(oFile.Data, 0, (int)pFile.Length);
-        pFile.Close();
+        oInFile = new FileStream(sFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        oFile.Data = new byte[oInFile.Length];
+        oInFile.Read(oFile.Data, 0, (int)oInFile.Length);
+        oInFile.Close();
         Files.Add(oFile);
     }
 

@@ -267,9 +267,9 @@ namespace AlteBex.View
         }
 
         // Défini le champ 'Etat Compteur'
-        public void setEtatCompteur(string pVal)
+        public void setEtatCompteur(string pEtatCompteur)
         {
-            pkEtatCompteur.SelectedItem = pVal;
+            pkEtatCompteur.SelectedItem = pEtatCompteur;
         }
         // Défini la taille de la fenêtre de recherche des N°Série
         public void setSBnoSerieMinimumHeightRequest(int height)

@@ -323,9 +323,9 @@ namespace AlteBex.View
         /// <summary>
         /// Null or unparsable text gives 00:00, the same as "not entered".
         /// </summary>
-        public TimeSpan getTime(string x){
+        public TimeSpan getTime(string pHeure){
 			try{
-				return TimeSpan.Parse (x);
+				return TimeSpan.Parse (pHeure);
 			}catch{
 				return new TimeSpan (0, 0, 0);
 			}

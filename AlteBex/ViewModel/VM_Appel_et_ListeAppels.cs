@@ -471,7 +471,7 @@ namespace AlteBex.ViewModel
         /// changes everywhere. The exception swallowed here is the one thrown while the presenters
         /// are still null, before LoadPresentationHeure has run.
         /// </summary>
-        public bool IsNotReadOnly { get => _isNotReadOnly; set { _isNotReadOnly = value; try { PresentationHeure tmp1 = PresHeureDebut; tmp1.IsNotReadOnly = value; PresHeureDebut = tmp1; PresentationHeure tmp2 = PresHeureFin; tmp2.IsNotReadOnly = value; PresHeureFin = tmp2; } catch (Exception e) { } RaisePropertyChanged("IsNotReadOnly"); } }
+        public bool IsNotReadOnly { get => _isNotReadOnly; set { _isNotReadOnly = value; try { PresentationHeure presHeureDebut = PresHeureDebut; presHeureDebut.IsNotReadOnly = value; PresHeureDebut = presHeureDebut; PresentationHeure presHeureFin = PresHeureFin; presHeureFin.IsNotReadOnly = value; PresHeureFin = presHeureFin; } catch (Exception e) { } RaisePropertyChanged("IsNotReadOnly"); } }
         // deplacement présenté sélectionné
         private PresentationDeplacement _presDeplacement;
         public PresentationDeplacement PresDeplacement
@@ -1124,7 +1124,7 @@ namespace AlteBex.ViewModel
 
                     if (!dateValide)
                     {
-                        app.AddLog("Sauvegarde de l'appel " + pCallId + " refusé ; champ DateIntervention mal renseigné : " + DateIntervention.ToString(), 4);
+                        app.AddLog("Sauvegarde de l'appel " + pCallId + " refusé ; champ DateIntervention mal renseigné : " + DateIntervention, 4);
                         await View.DisplayAlert("Enregistrement impossible", "Le format de la date de l'intervention est incorrect.", "Ok");
                         return;
                     }

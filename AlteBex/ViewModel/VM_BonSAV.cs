@@ -1071,15 +1071,15 @@ namespace AlteBex.ViewModel
         {
             this.Typevisite = this.connexionServices.getTypeVisites();
             this.PresTypesVisite = new ObservableCollection<PresentationTypeVisite>();
-            // ltv is enumerated without a null check, so the service must return a collection,
+            // listeTypesVisite is enumerated without a null check, so the service must return a collection,
             // even an empty one.
-            ObservableCollection<BonSAVTypeVisite> ltv = this.connexionServices.getBonSAVTypeVisiteParBonSAV(this.MonModeleBonSAV.Id);
+            ObservableCollection<BonSAVTypeVisite> listeTypesVisite = this.connexionServices.getBonSAVTypeVisiteParBonSAV(this.MonModeleBonSAV.Id);
             if (Typevisite != null && Typevisite.Count > 0)
             {
                 foreach (TypeVisites tv in this.Typevisite)
                 {
                     PresentationTypeVisite PT = new PresentationTypeVisite(tv, IsNotReadOnly, this);
-                    foreach (BonSAVTypeVisite Btv in ltv)
+                    foreach (BonSAVTypeVisite Btv in listeTypesVisite)
                     {
                         if (PT.CheckIfIdEqu(Btv.idTypeVisites))
                         {

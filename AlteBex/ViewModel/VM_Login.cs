@@ -132,22 +132,22 @@ namespace AlteBex.ViewModel
         /// </summary>
         private async void VerificationKilometrage()
         {
-            string date;
-            DateTime val = DateTime.Now;
+            string motifMoisEnCours;
+            DateTime dateJour = DateTime.Now;
             // The month is zero-padded so the pattern matches dates stored as dd/MM/yyyy; for
             // March 2024 the pattern is "%/03/2024%".
-            if (val.Month < 10)
+            if (dateJour.Month < 10)
             {
-                date = "/0" + DateTime.Now.Month.ToString() + "/" + DateTime.Now.Year.ToString();
+                motifMoisEnCours = "/0" + DateTime.Now.Month.ToString() + "/" + DateTime.Now.Year.ToString();
             }
             else
             {
-                date = "/" + DateTime.Now.Month.ToString() + "/" + DateTime.Now.Year.ToString();
+                motifMoisEnCours = "/" + DateTime.Now.Month.ToString() + "/" + DateTime.Now.Year.ToString();
             }
 
             List<Pointage> kilometrages;
 
-            kilometrages = cnx.Query<Model.Pointage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE ? AND kilometrage > 0;", "%" + date + "%");
+            kilometrages = cnx.Query<Model.Pointage>("SELECT * FROM SYMETIX_M2M_KILOMETRAGE WHERE date LIKE ? AND kilometrage > 0;", "%" + motifMoisEnCours + "%");
             if (kilometrages != null && kilometrages.Count == 0)
             {
                 await LoginView.DisplayAlert("ATTENTION !", "Veuillez saisir le kilométrage de votre véhicule !", "Ok");
@@ -159,10 +159,10 @@ namespace AlteBex.ViewModel
         /// </summary>
         private async void VerificationPointage()
         {
-            String s = this.app.LibNative.CheckPointage();
-            if (s != "")
+            String messagePointage = this.app.LibNative.CheckPointage();
+            if (messagePointage != "")
             {
-                await LoginView.DisplayAlert("ATTENTION !", s, "Ok");
+                await LoginView.DisplayAlert("ATTENTION !", messagePointage, "Ok");
             }
         }
         private async void confirmationFermeture()

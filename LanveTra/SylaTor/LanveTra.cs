@@ -297,8 +297,7 @@ namespace SylaTor
             parametersToFormat = parametersToFormat.Replace('/', ' ');
             parametersToFormat = parametersToFormat.Replace('\\', ' ');
 
-            var uri = new Uri(baseUrl + HttpUtility.UrlEncode(parametersToFormat));
-            Xamarin.Forms.Device.OpenUri(uri);
+            Xamarin.Forms.Device.OpenUri(new Uri(baseUrl + HttpUtility.UrlEncode(parametersToFormat)));
             return true;
         }
 
@@ -319,7 +318,7 @@ namespace SylaTor
             string[] Authentification = null;
             string Password = null;
 
-            string tmpFile = null;
+            string NomFicParams = null;
             bool online = IsWANConnected(true);
 
             LastLoginMessage = "";
@@ -338,9 +337,9 @@ namespace SylaTor
             {
                 try
                 {
-                    tmpFile = SHA1("pour:" + B1MLogin + ":params", false);
+                    NomFicParams = SHA1("pour:" + B1MLogin + ":params", false);
                     // ON COMMENCE PAR CHECKER LE MDP ET RECUPERER LES INFOS DES COMMERCIAUX
-                    if (!FTP.FTPGet(tmpFile
+                    if (!FTP.FTPGet(NomFicParams
                                         , TEMP
                                         , pAutoDeleteFromFTP: true))
                     {
@@ -350,7 +349,7 @@ namespace SylaTor
                             {
                                 FTP.Disconnect();
                                 LastLoginMessage = "Impossible de récupérer le paramétrage sur le serveur FTP : " + FTPError;
-                                AddLog("Impossible de récupérer le paramétrage " + tmpFile + " sur le serveur FTP : " + FTPError);
+                                AddLog("Impossible de récupérer le paramétrage " + NomFicParams + " sur le serveur FTP : " + FTPError);
                                 throw new SylaTorException("Impossible de récupérer le paramétrage sur le serveur FTP : " + FTPError);
                             }
                         }
@@ -358,16 +357,16 @@ namespace SylaTor
                         {
                             FTP.Disconnect();
                             LastLoginMessage = "Impossible de récupérer le paramétrage sur le serveur FTP : " + FTPError;
-                            AddLog("Impossible de récupérer le paramétrage " + tmpFile + " sur le serveur FTP : " + FTPError);
+                            AddLog("Impossible de récupérer le paramétrage " + NomFicParams + " sur le serveur FTP : " + FTPError);
                             throw new SylaTorException("Impossible de récupérer le paramétrage sur le serveur FTP : " + FTPError);
                         }
                     }
                     else
                     {
-                        String paramLoginFile = FileRead(TEMP + tmpFile);
+                        String paramLoginFile = FileRead(TEMP + NomFicParams);
                         Sep = paramLoginFile.ToCharArray()[40];
                         Authentification = paramLoginFile.Split(Sep);
-                        My.Computer.FileSystem.DeleteFile(TEMP + tmpFile);
+                        My.Computer.FileSystem.DeleteFile(TEMP + NomFicParams);
                         Password = Authentification[0];
                         LocalSaveSetting(AppName, B1MLogin, "empName", StrDecrypt(Authentification[1], Kcom + B1MLogin, false));
                         LocalSaveSetting(AppName, B1MLogin, "empID", Authentification[2]);
@@ -414,11 +413,11 @@ namespace SylaTor
 
         public SoftwareUpdateInfos GetSoftwareUpdateInfos()
         {
-            SoftwareUpdateInfos pSoftwareUpdateInfos = new SoftwareUpdateInfos();
-            pSoftwareUpdateInfos.InstalledVersion = My.Application.Info.Version.ToString();
-            pSoftwareUpdateInfos.MinimalVersion = "1.0.0.0def";
-            pSoftwareUpdateInfos.LastVersion = "1.0.0.0def";
-            pSoftwareUpdateInfos.UpdateMessage = "";
+            SoftwareUpdateInfos UpdateInfos = new SoftwareUpdateInfos();
+            UpdateInfos.InstalledVersion = My.Application.Info.Version;
+            UpdateInfos.MinimalVersion = "1.0.0.0def";
+            UpdateInfos.LastVersion = "1.0.0.0def";
+            UpdateInfos.UpdateMessage = "";
 
             if (SYMETIX_ClassLib.Objets.IsWANConnected(true))
             {
@@ -429,11 +428,11 @@ namespace SylaTor
                     if (FTP.FTPGet("/updates/versions.dat", TEMP, pAutoDeleteFromFTP: true))
                     {
                         var vers = new System.IO.StringReader(SYMETIX_ClassLib.Objets.FileRead(TEMP + "/versions.dat"));
-                        pSoftwareUpdateInfos.MinimalVersion = vers.ReadLine().Trim();
-                        pSoftwareUpdateInfos.LastVersion = vers.ReadLine().Trim();
-                        pSoftwareUpdateInfos.UpdateMessage = vers.ReadLine();
+                        UpdateInfos.MinimalVersion = vers.ReadLine().Trim();
+                        UpdateInfos.LastVersion = vers.ReadLine().Trim();
+                        UpdateInfos.UpdateMessage = vers.ReadLine();
 
-                        AddLog("GetSoftwareUpdateInfos : Current=" + pSoftwareUpdateInfos.InstalledVersion + ", Minimal =" + pSoftwareUpdateInfos.MinimalVersion + ", LastVersion=" + pSoftwareUpdateInfos.LastVersion + ", UpdateMessage=" + pSoftwareUpdateInfos.UpdateMessage, 4);
+                        AddLog("GetSoftwareUpdateInfos : Current=" + UpdateInfos.InstalledVersion + ", Minimal =" + UpdateInfos.MinimalVersion + ", LastVersion=" + UpdateInfos.LastVersion + ", UpdateMessage=" + UpdateInfos.UpdateMessage, 4);
                     }
                     else
                     {
@@ -443,16 +442,16 @@ namespace SylaTor
                 catch (Exception ex)
                 {
                     AddLog("GetSoftwareUpdateInfos : EXCEPTION : " + ex.Message + ex.StackTrace);
-                    pSoftwareUpdateInfos.LastVersion = pSoftwareUpdateInfos.LastVersion + ex.Message + ex.StackTrace;
+                    UpdateInfos.LastVersion = UpdateInfos.LastVersion + ex.Message + ex.StackTrace;
                 }
             }
             else
                 AddLog("GetSoftwareUpdateInfos : Pas connecté à internet", 4);
 
-            pSoftwareUpdateInfos.UpdateAvailable = SYMETIX_ClassLib.Objets.IsUpperVersion(pSoftwareUpdateInfos.InstalledVersion, pSoftwareUpdateInfos.LastVersion);
-            pSoftwareUpdateInfos.UpdateRequired = SYMETIX_ClassLib.Objets.IsUpperVersion(pSoftwareUpdateInfos.InstalledVersion, pSoftwareUpdateInfos.MinimalVersion);
-            AddLog("GetSoftwareUpdateInfos : UpdateAvailable=" + pSoftwareUpdateInfos.UpdateAvailable.ToString() + ", UpdateRequired=" + pSoftwareUpdateInfos.UpdateRequired.ToString(), 4);
-            return pSoftwareUpdateInfos;
+            UpdateInfos.UpdateAvailable = SYMETIX_ClassLib.Objets.IsUpperVersion(UpdateInfos.InstalledVersion, UpdateInfos.LastVersion);
+            UpdateInfos.UpdateRequired = SYMETIX_ClassLib.Objets.IsUpperVersion(UpdateInfos.InstalledVersion, UpdateInfos.MinimalVersion);
+            AddLog("GetSoftwareUpdateInfos : UpdateAvailable=" + UpdateInfos.UpdateAvailable.ToString() + ", UpdateRequired=" + UpdateInfos.UpdateRequired.ToString(), 4);
+            return UpdateInfos;
         }
 
         public void InstallFtpVersion()
@@ -962,10 +961,10 @@ namespace SylaTor
         {
             AddLog("GetHKACK : Start", 5);
 
-            string hkack = SHA1("pour:" + B1MLogin + ":HKACK", false);
+            string NomFicHKACK = SHA1("pour:" + B1MLogin + ":HKACK", false);
             if (LocalGetSetting(AppName, B1MLogin, "HKACK", "false") == "false")
             {
-                if (FTP.FTPGet(FTPDirGet + "/" + hkack, TEMP, pAutoDeleteFromFTP: false))
+                if (FTP.FTPGet(FTPDirGet + "/" + NomFicHKACK, TEMP, pAutoDeleteFromFTP: false))
                 {
                     AddLog("GetHKACK : Set to true", 5);
                     LocalSaveSetting(AppName, B1MLogin, "HKACK", "true");
@@ -979,7 +978,7 @@ namespace SylaTor
             }
             else
             {
-                FTP.FTPDelete(FTPDirGet + "/" + hkack);
+                FTP.FTPDelete(FTPDirGet + "/" + NomFicHKACK);
             }
             AddLog("GetHKACK : Done.", 4);
         }
@@ -996,10 +995,10 @@ namespace SylaTor
             AddLog("GetACK_simple : Start.", 5);
             string[] Tables = new string[] { "APPELS", "KILOMETRAGE", "POINTAGE", "CONGES", "DEMANDEREAPPRO", "LOGETATAPPEL" };
             string[] TablesCIBLES = new string[] { "BonsSAV", "SYMETIX_M2M_KILOMETRAGE", "SYMETIX_M2M_POINTAGE", "SYMETIX_M2M_CONGES", "SYMETIX_M2M_DMDREAPENT", "SYMETIX_M2M_LOG_ETAT_APPEL" };
-            string[] Trouvers = new string[] { "Id", "date", "date", "idDemande", "idDemande", "idLog" };
-            string[] Trouvers_TypeCompare = new string[] { "INT", "VARCHAR", "VARCHAR", "INT", "INT", "INT" };
+            string[] ChampsId = new string[] { "Id", "date", "date", "idDemande", "idDemande", "idLog" };
+            string[] ChampsId_TypeCompare = new string[] { "INT", "VARCHAR", "VARCHAR", "INT", "INT", "INT" };
 
-            string cat;
+            string FTPDirACK;
             string StatutSynchro = "";
             string ValeurId = "";
             string ReqSql;
@@ -1020,33 +1019,33 @@ namespace SylaTor
                 UTF8Encoding encoder = new UTF8Encoding();
                 for (int i = 0, loopTo = Tables.Length - 1; i <= loopTo; i++)
                 {
-                    cat = "/" + SHA1("ACK-" + B1MLogin + "-" + Tables[i], false);
-                    List<string> ftp;
+                    FTPDirACK = "/" + SHA1("ACK-" + B1MLogin + "-" + Tables[i], false);
+                    List<string> Fichiers;
                     try
                     {
-                        ftp = FTP.FTPListDirectory(cat, true);
+                        Fichiers = FTP.FTPListDirectory(FTPDirACK, true);
                     }
                     catch (Exception exx)
                     {
-                        AddLog("GetACK_simple : Echec de la récupération de la liste des fichiers pour ACK " + B1MLogin + " " + Tables[i] + " dans " + cat + " : " + exx.Message + exx.StackTrace + FTP.LastErrorMessage, 1);
-                        ftp = new List<string>();
+                        AddLog("GetACK_simple : Echec de la récupération de la liste des fichiers pour ACK " + B1MLogin + " " + Tables[i] + " dans " + FTPDirACK + " : " + exx.Message + exx.StackTrace + FTP.LastErrorMessage, 1);
+                        Fichiers = new List<string>();
                     }
 
                     bool Deverrouilleenregistrements = false;
-                    foreach (String f in ftp)
+                    foreach (String f in Fichiers)
                     {
                         if ((f != ".") & (f != "..") & ((!f.EndsWith(".sndtmp")) & (!f.EndsWith(".dwntmp"))))
                         {
-                            if (FTP.FTPGet($"{cat}/{f}", TEMP, pAutoDeleteFromFTP: false, pDeleteBeforeDownload: true))
+                            if (FTP.FTPGet($"{FTPDirACK}/{f}", TEMP, pAutoDeleteFromFTP: false, pDeleteBeforeDownload: true))
                             {
                                 ValeurId = encoder.GetString(Convert.FromBase64String(f));
                                 ValeurId = ValeurId.Replace("_", "/");
                                 ValeurId = StrDecrypt(ValeurId, Kcom + B1MLogin + hk, false);
                                 StatutSynchro = StrDecrypt(My.Computer.FileSystem.ReadAllText(TEMP + "/" + f), Kcom + B1MLogin + hk, false);
 
-                                ReqSql = "UPDATE [" + TablesCIBLES[i] + "] SET [StatutSynchro]='" + StrClean(StatutSynchro) + "' WHERE [" + Trouvers[i] + "]=";
+                                ReqSql = "UPDATE [" + TablesCIBLES[i] + "] SET [StatutSynchro]='" + StrClean(StatutSynchro) + "' WHERE [" + ChampsId[i] + "]=";
 
-                                if (Trouvers_TypeCompare[i] == "VARCHAR")
+                                if (ChampsId_TypeCompare[i] == "VARCHAR")
                                     ReqSql += "'" + StrClean(ValeurId) + "'";
                                 else
                                     ReqSql += ValeurId;
@@ -1107,7 +1106,7 @@ namespace SylaTor
             AddLog("GetACK_multi : Start.", 5);
             string[] Tables = new string[] { "LOGSINTEGR" };
             string[] TablesCIBLES = new string[] { "LogsIntegrations" };
-            string[] Trouvers = new string[] { "Id" };
+            string[] ChampsId = new string[] { "Id" };
 
             if (!DemarreSiLibre(ref GetACK_AlreadyRunning))
             {
@@ -1118,28 +1117,28 @@ namespace SylaTor
             {
                 for (int i = 0, loopTo = Tables.Length - 1; i <= loopTo; i++)
                 {
-                    string cat = "/" + SHA1("ACK-" + B1MLogin + "-" + Tables[i], false);
-                    List<string> ftp;
+                    string FTPDirACK = "/" + SHA1("ACK-" + B1MLogin + "-" + Tables[i], false);
+                    List<string> Fichiers;
                     try
                     {
-                        ftp = FTP.FTPListDirectory(cat, true);
+                        Fichiers = FTP.FTPListDirectory(FTPDirACK, true);
                     }
                     catch (Exception exx)
                     {
                         AddLog("GetACK_multi : Echec de la récupération de la liste des fichiers : " + exx.Message + exx.StackTrace + FTP.LastErrorMessage, 1);
-                        ftp = new List<string>();
+                        Fichiers = new List<string>();
                     }
 
-                    foreach (string f in ftp)
+                    foreach (string f in Fichiers)
                     {
                         if ((f != ".") & (f != "..") & ((!f.EndsWith(".sndtmp")) & (!f.EndsWith(".dwntmp"))))
                         {
-                            if (FTP.FTPGet(cat + "/" + f, TEMP, pAutoDeleteFromFTP: false, pDeleteBeforeDownload: true))
+                            if (FTP.FTPGet(FTPDirACK + "/" + f, TEMP, pAutoDeleteFromFTP: false, pDeleteBeforeDownload: true))
                             {
                                 string[] Splitted = SYMETIX_GZip.GzFileToStr(TEMP + "/" + f, Kcom + B1MLogin).Split(new string[] { "\r\n" }, StringSplitOptions.None);
                                 string StatutSynchro = Splitted[0];
                                 string ValeursId = Splitted[1];
-                                string ReqSql = "UPDATE [" + TablesCIBLES[i] + "] SET [StatutSynchro]='" + StrClean(StatutSynchro) + "' WHERE [" + Trouvers[i] + "] IN (" + ValeursId + ")";
+                                string ReqSql = "UPDATE [" + TablesCIBLES[i] + "] SET [StatutSynchro]='" + StrClean(StatutSynchro) + "' WHERE [" + ChampsId[i] + "] IN (" + ValeursId + ")";
 
                                 sqlTools.ExecuteQuery(ReqSql);
                             }
@@ -1295,7 +1294,7 @@ namespace SylaTor
                 return;
             }
 
-            List<String> ftp = new List<string>();
+            List<String> Fichiers = new List<string>();
             if (FileNameHKACK != SYMETIX_ClassLib.Objets.SHA1("pour:" + B1MLogin + ":HKACK", false))
             {
                 // si les variables n'ont pas encore été initialisées pour ce login
@@ -1317,7 +1316,7 @@ namespace SylaTor
                 lock (FTP)
                 {
                     FTP.AutoRetry = 1;
-                    ftp = FTP.FTPListDirectory(FTPDirGet, true);
+                    Fichiers = FTP.FTPListDirectory(FTPDirGet, true);
                 }
             }
             catch (System.Exception exx)
@@ -1325,14 +1324,14 @@ namespace SylaTor
                 AddLog("ScanDownloadAndRunDataUpdate : Echec de la récupération de la liste des fichiers : " + exx.Message + exx.StackTrace + FTP.LastErrorMessage, 1);
                 if (!FTP.LastErrorMessage.Contains("(550)") && !FTP.LastErrorMessage.Contains("(501) No such directory")) // un répertoire absent : rien à télécharger
                     LastErrorMessage = "Echec de la récupération de la liste des fichiers : " + FTP.LastErrorMessage;
-                ftp = new List<string>();
+                Fichiers = new List<string>();
             }
             FTP.AutoRetry = oldretry;
 
             try
             {
-                AddLog("ScanDownloadAndRunDataUpdate : " + ftp.Count().ToString() + " fichiers détectés dans " + FTPDirGet, 4);
-                foreach (String f in ftp)
+                AddLog("ScanDownloadAndRunDataUpdate : " + Fichiers.Count().ToString() + " fichiers détectés dans " + FTPDirGet, 4);
+                foreach (String f in Fichiers)
                 {
                     {
                         if (f == FileNameRESTORE)
@@ -1434,7 +1433,7 @@ namespace SylaTor
             {
                 AddLog("SendHK : Start", 5);
                 string NomFicHK = SHA1("de:" + B1MLogin + ":HK", false);
-                FileWrite(TEMP + NomFicHK, StrCrypt(HK, Kcom + B1MLogin) + ":" + My.Application.Info.Version.ToString());
+                FileWrite(TEMP + NomFicHK, StrCrypt(HK, Kcom + B1MLogin) + ":" + My.Application.Info.Version);
                 FTP.FTPSend(TEMP + NomFicHK, FTPDirSend, null, true, "", true, null, -1);
                 SendServerNotif();
                 AddLog("SendHK : Done", 4);
@@ -2116,8 +2115,7 @@ namespace SylaTor
                 {
                     if (pReport.LogRowIdsWhenIntegrated)
                     {
-                        int nTables = pReport.Tables.Count;
-                        if (nTables > 0)
+                        if (pReport.Tables.Count > 0)
                         {
                             foreach (TableToIntegrate tableinfos in pReport.Tables)
                             {
@@ -2139,8 +2137,7 @@ namespace SylaTor
 
                                         try
                                         {
-                                            int aRet = sqlTools.ExecuteQuery(aQuery);
-                                            if (aRet < 1)
+                                            if (sqlTools.ExecuteQuery(aQuery) < 1)
                                                 AddLog("SendDateSync : Echec à l'execution de '" + aQuery + "'", 0);
                                         }
                                         catch (Exception ex)

@@ -47,9 +47,8 @@ namespace AlteBex.Test.Control
         /// </summary>
         public void onAfficheFull(object sender,SelectedItemChangedEventArgs e)
         {
-            PopupLayout l = new PopupLayout();
+            PopupLayout popup = new PopupLayout();
 
-            PopupLayout v = l;
             StackLayout big = new StackLayout()
             {
                 VerticalOptions = LayoutOptions.Center,
@@ -61,7 +60,7 @@ namespace AlteBex.Test.Control
     }};
 
             // The popup shows the StackLayout built above, with the image.
-            l.ShowPopup(big);
+            popup.ShowPopup(big);
 
          }
 
